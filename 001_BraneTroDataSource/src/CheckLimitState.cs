@@ -1,0 +1,13 @@
+/*
+ * Result of a limit check. Unset (0) is also the enum's default value, so a fresh result reads as
+ * not yet checked.
+ */
+namespace BraneTro.DataSource
+{
+	public enum CheckLimitState
+	{
+		Unset = 0,
+		Completed = 1,
+		Failed = 2,
+	}
+}

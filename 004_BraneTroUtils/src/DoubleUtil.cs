@@ -444,10 +444,10 @@ namespace BraneTro.Utils
     /// <returns></returns>
     public static int GetDecimalPlaces(double tick)
     {
-      // F20 in the invariant culture always prints twenty decimals after a '.', and trailing zeros
-      // are trimmed to count the rest: 0.25 gives 2, and zero gives 0 because the loop stops on
-      // the point; NaN and infinities print without a point and also give 0.
-      var s = Math.Abs(tick).ToString("F20", CultureInfo.InvariantCulture);
+      // The custom format prints up to fifteen significant decimals without trailing zeros (F20
+      // would print the exact binary digits, 20 for 0.01): 0.25 gives 2, and whole numbers, NaN
+      // and infinities print without a point and give 0.
+      var s = Math.Abs(tick).ToString("0.###############", CultureInfo.InvariantCulture);
       int i = s.IndexOf('.');
       if (i < 0)
         return 0;

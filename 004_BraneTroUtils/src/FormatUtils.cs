@@ -412,7 +412,7 @@ namespace BraneTro.Utils
         /// <returns>
         /// The System.Int32.
         /// </returns>
-        public static int GetDayOfWeekIndex(DayOfWeek dayOfWeek)
+        public static int GetDayOfWeekIndex(this DayOfWeek dayOfWeek)
         {
             // Maps to a Monday-first index from 0 to 6, unlike the enum's own values where Sunday
             // is 0; Sunday becomes 6 here.

@@ -102,6 +102,16 @@ namespace BraneTro.DataSource
 		/// Контракт на разницу цен
 		/// </summary>
 		CFD = 1 << 18,
+
+		/// <summary>
+		/// Любой тип: фильтр с этим флагом пропускает все бумаги.
+		/// </summary>
+		All = 1 << 19,
+
+		/// <summary>
+		/// Фьючерс срочного рынка (базовый актив опциона).
+		/// </summary>
+		Forts = Futures,
 	}
 
 	/// <summary>

@@ -7,6 +7,7 @@ namespace BraneTro.DataSource
 	public enum CheckLimitState
 	{
 		Unset = 0,
+		Unknown = Unset,
 		Completed = 1,
 		Failed = 2,
 	}

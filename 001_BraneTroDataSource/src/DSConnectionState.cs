@@ -46,5 +46,19 @@ namespace BraneTro.DataSource
 		/// На последней попытке соединение не было установлено.
 		/// </summary>
 		Failed,
+
+		/// <summary>
+		/// Связь потеряна, источник переподключается.
+		/// </summary>
+		Lost,
+		ConnectionLost = Lost,
+		Reconecting,
+		Ready = Connected,
+		Synchronizing = Loading,
+		Synchronized = Connected,
+		Disconnect = Disconnected,
+		Disconnecting = Closing,
+		Down = Broken,
+		BadConnectionState = Failed,
 	}
 }

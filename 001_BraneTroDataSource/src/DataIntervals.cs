@@ -23,6 +23,7 @@ namespace BraneTro.DataSource
 		SECONDS = 2,
 		[LocalizeDescription("DataIntervals.TICK")]
 		TICK = 3,
+		TICKS = TICK,
 		[LocalizeDescription("DataIntervals.VOLUME")]
 		VOLUME = 4,
 		[LocalizeDescription("DataIntervals.PRICERANGE")]

@@ -30,4 +30,16 @@ namespace BraneTro.DataSource
 	/// Single-item counterpart of BlockDelegate&lt;T&gt;.
 	/// </summary>
 	public delegate void DSDelegate<in T>(ITradeSource ds, T info);
+
+	public delegate void NetBarsDelegate(ISecurityData data, System.Collections.Generic.List<IDataBar> bars);
+
+	public delegate void NetQueueDelegate(ISecurityData data, QueueDataOperation operation, System.Collections.Generic.IList<QueueData> queue);
+
+	public delegate void NewFinInfoDelegate(ISecurityData data, FinInfo finInfo);
+
+	public delegate void TransactionDelegate(TransactionInfo info);
+
+	public delegate void NewSecuritiesInfo(System.Collections.Generic.IEnumerable<IDataSourceSecurity> securities);
+
+	public delegate void SettingsChangedHandler(object sender, System.EventArgs e);
 }

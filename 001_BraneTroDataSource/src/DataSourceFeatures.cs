@@ -30,5 +30,10 @@ namespace BraneTro.DataSource
 		/// Показывает как сохраненные так и подгруженные бумаги. Дубликатов нет, сохранились только свежие.
 		/// </summary>
 		CachedSecuritiesShowed = 4,
+
+		/// <summary>
+		/// Использует дополнительные площадки (альтернативного источника).
+		/// </summary>
+		UseAdditionalPlaces = 5,
 	}
 }

@@ -81,6 +81,20 @@ namespace BraneTro.DataSource
 		/// Активатор не установлен.
 		/// </summary>
 		NoActivator = 256,
+		Valid = Licensed,
+		NoKey = WaitKey,
+		InvalidLicense = WrongKey,
+		InvalidUser = InvalidLogin,
+		NoLogin = 512,
+		InvalidLimitations = 1024,
+		ExpiredLicense = 2048,
+		OneDayMore = 4096,
+		InvalidDate = 8192,
+		InvalidLogin = 16384,
+		Idle = 32768,
+		Undefined = 65536,
+		Intruder = 131072,
+		LoggedOut = 262144,
 	}
 
 	/// <summary>

@@ -25,7 +25,8 @@ namespace BraneTro.DataSource
             /// <summary>
             /// string
             /// </summary>
-            String // Sesame: DealNumber (NTOrderNoDeal или TradeNoExch либо после запуска программы или при нажатии переподключения), FINAM: paperid
+            String, // Sesame: DealNumber (NTOrderNoDeal или TradeNoExch либо после запуска программы или при нажатии переподключения), FINAM: paperid
+            Number = Long
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ using System.Xml;
 namespace BraneTro.Utils.Cache
 {
     using Microsoft.Extensions.Logging;
-    using Logging;
+    using BraneTro.Logging;
     using Newtonsoft.Json;
     using System.IO.Compression;
 

@@ -179,6 +179,11 @@ namespace BraneTro.DataSource
 
         public TimeSpan Shift => m_shift;
 
+        /// <summary>
+        /// Length of one unit of the interval (one minute for 5M).
+        /// </summary>
+        public TimeSpan GetShift() => GetShift(1);
+
         public TimeSpan GetShift(DateTime date)
         {
             return GetShift(Value, date);

@@ -262,7 +262,7 @@ namespace BraneTro.Utils.Cache
 
         public virtual void Save(string cachePath)
         {
-            // Passes null as the second argument of the other Save overload.
+            // Writes plain XML through the other Save overload.
             Save(cachePath, null);
         }
 

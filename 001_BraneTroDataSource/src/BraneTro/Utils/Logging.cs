@@ -11,7 +11,7 @@ namespace BraneTro.Utils
     {
         public static bool On { get; set; } = true;
 
-        public static readonly ILogger DataSource = LoggerManager.GetLogger<DataSource.BarUtils>();
+        public static readonly ILogger DataSource = LoggerManager.GetLogger<DataSource.IDataSource>();
 
         public static void Exception(ILogger log, string message, Exception exception)
         {

@@ -1,8 +1,8 @@
 /*
  * Observable collection of disposable items that disposes its items whenever it is cleared, and
- * hands Attach, Lock and the dispose-state queries to an inner DisposeHelper subclass. Dispose on
- * the collection only calls Clear, so every item is disposed and removed while the helper's use
- * count stays as it was.
+ * hands Attach, Dispose, Lock and the dispose-state queries to an inner DisposeHelper subclass.
+ * Dispose releases one use, and only the last one clears the collection, so every item is then
+ * disposed and removed.
  */
 namespace BraneTro.Utils
 {
@@ -36,7 +36,7 @@ namespace BraneTro.Utils
 
     public void Dispose()
     {
-      Clear();
+      m_helper.Dispose();
     }
 
     #endregion
@@ -94,7 +94,7 @@ namespace BraneTro.Utils
       {
         // Only the explicit path disposes items; from the finalizer the items are left alone.
         if (disposing)
-          Clear();
+          m_collection.Clear();
       }
 
       internal void Clear()

@@ -196,7 +196,9 @@ namespace BraneTro.Utils
     /// <returns>Has code.</returns>
     public override int GetHashCode()
     {
-      return m_value.GetHashCode();
+      // Equal values may differ by up to 1e-6 and that equality is not transitive, so only one
+      // hash for every value keeps equal values in the same bucket.
+      return 0;
     }
 
 

@@ -189,9 +189,9 @@ namespace BraneTro.Utils
     /// <summary>Реализация контракта ICloneable</summary>
     public object Clone()
     {
-      // MemberwiseClone copies every field of this instance, the day index included; all of them
-      // are value types.
-      object result = MemberwiseClone();
+      // The copy constructor copies every field, the day index included, but not the subscribers
+      // of PropertyChanged.
+      object result = new EventDaySchedule(this);
       return result;
     }
     #endregion // ICloneable Members

@@ -124,13 +124,14 @@ namespace BraneTro.Utils
       return m_day[index];
     }
 
-    public static string DayScheduleToString(EventDaySchedule daySchedule)
+    public static string DayScheduleToString(EventDaySchedule daySchedule, TimeSpan? after = null)
     {
-      // Passing MinValue yields the day's earliest enabled slot; a day with none yields
+      // Without after, MinValue yields the day's earliest enabled slot; with it, the first slot
+      // later than after. A day with none yields
       // TimeSpan.MinValue, whose negative ticks make the DateTime constructor throw
       // ArgumentOutOfRangeException, so callers pass only days with an enabled slot.
       // default(DateTime) plus the index is the same date as the day's DayOfWeek property.
-      var dateTime = new DateTime(daySchedule.GetNearestStart(TimeSpan.MinValue).Ticks);
+      var dateTime = new DateTime(daySchedule.GetNearestStart(after ?? TimeSpan.MinValue).Ticks);
       var day = FormatUtils.ConvertDayOfWeekToString(default(DateTime).AddDays(daySchedule.DayOfWeekIndex));
       return $"{day} {dateTime:t}";
     }
@@ -317,7 +318,7 @@ namespace BraneTro.Utils
 
     public override int GetHashCode()
     {
-      return (m_enabled.GetHashCode() * 397) ^ (m_day != null ? m_day.GetHashCode() : 0);
+      return m_day.Aggregate(m_enabled.GetHashCode(), (hashCode, day) => (hashCode * 397) ^ day.GetHashCode());
     }
     #endregion // IEquatable<EventWeekSchedule> Members
 
@@ -330,7 +331,10 @@ namespace BraneTro.Utils
         if (hest != -1)
         {
           var scheduleForDate = m_day[hest];
-          return DayScheduleToString(scheduleForDate);
+          // Today's entry shows the slot still ahead, not the day's earliest one, which has passed.
+          TimeSpan curTime = DateTime.Now - DateTime.Today;
+          bool isToday = hest == DateTime.Now.DayOfWeek.GetDayOfWeekIndex() && scheduleForDate.GetNearestStart(curTime) != TimeSpan.MinValue;
+          return DayScheduleToString(scheduleForDate, isToday ? curTime : (TimeSpan?)null);
         }
 
         return RM.GetStringOrId("Not defined");

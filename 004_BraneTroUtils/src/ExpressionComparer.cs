@@ -3,8 +3,8 @@
  * is accepted. The constructor fixes the type and builds the first sort through SetSort. Each
  * later SetSort call replaces the compiled delegate, and Compare only invokes it. GenerateCompare
  * builds an expression tree that casts both arguments to the type, reads the property from each
- * and calls the property type's own CompareTo. It compiles that tree once, so sorting does no
- * per-call reflection.
+ * and calls the property type's own CompareTo (for a nullable one, that of its value). It
+ * compiles that tree once, so sorting does no per-call reflection.
  */
 using System;
 using System.Collections;
@@ -92,15 +92,18 @@ namespace BraneTro.Utils
             MemberExpression propY = Expression.Property(parameterCastY, propertyName);
 
             Type propertyType = propX.Type;
-            // Picks the CompareTo overload that takes the property's own type, e.g.
-            // int.CompareTo(int) for an int property, which avoids boxing. If no such overload
-            // exists, this is null and Expression.Call throws.
-            var compare = propertyType.GetMethod("CompareTo", new[] { propertyType });
+            // A nullable property has no CompareTo of its own, so its Value is compared.
+            Expression keyX = IsNullable(propertyType) ? Expression.Property(propX, "Value") : (Expression)propX;
+            Expression keyY = IsNullable(propertyType) ? Expression.Property(propY, "Value") : (Expression)propY;
+            // Picks the CompareTo overload that takes the key's own type, e.g.
+            // int.CompareTo(int) for an int or int? property, which avoids boxing. If no such
+            // overload exists, this is null and Expression.Call throws.
+            var compare = keyX.Type.GetMethod("CompareTo", new[] { keyX.Type });
             // Only Ascending keeps x as the receiver; Descending and a null direction both swap
             // the operands. So comparing 3 with 5 gives -1 for ascending and 1 otherwise.
             Expression value = direction == ListSortDirection.Ascending
-                                   ? Expression.Call(propX, compare, propY)
-                                   : Expression.Call(propY, compare, propX);
+                                   ? Expression.Call(keyX, compare, keyY)
+                                   : Expression.Call(keyY, compare, keyX);
             if (IsNullable(propertyType))
             {
                 var hasValuePropX = propertyType.GetProperty("HasValue");
@@ -108,7 +111,8 @@ namespace BraneTro.Utils
                     Expression.Property(propX, hasValuePropX),
                     Expression.Property(propY, hasValuePropX));
 
-                value = Expression.AndAlso(bothHasValue, value);
+                // A null on either side compares as equal.
+                value = Expression.Condition(bothHasValue, value, Expression.Constant(0));
             }
             Expression<Func<object, object, int>> func =
                 Expression.Lambda<Func<object, object, int>>(value, parameterExperssionX, parameterExperssionY);

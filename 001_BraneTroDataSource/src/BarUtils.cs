@@ -1623,16 +1623,16 @@ namespace BraneTro.DataSource
 			DateTime date = bars[startIndex].Date.Date;
 			var count = bars.Count;
 			DateTime last = bars[count - 1].Date.Date;
-			// When startIndex is on the last day, 0 is returned.
+			// When startIndex is on the last day there is no next day, and count is returned.
 			if (last == date)
 			{
-				return 0;
+				return count;
 			}
 
 			var chunk = (last - date).TotalDays;
-			// Jump size uses the same estimate as FindFirstIndexForDate, startIndex divided by the
-			// day span, plus one.
-			var delta = (int)(startIndex / chunk + 1);
+			// Jump size estimates bars per day from the bars after startIndex divided by the day
+			// span, plus one.
+			var delta = (int)((count - startIndex) / chunk + 1);
 			var index = startIndex;
 			while (delta >= 10)
 			{

@@ -173,7 +173,7 @@ namespace BraneTro.DataSource
         {
             unchecked
             {
-                return (m_value * 397) ^ Base.GetHashCode();
+                return Base.IsSecondsOrMore() ? ToSeconds() : (m_value * 397) ^ Base.GetHashCode();
             }
         }
 

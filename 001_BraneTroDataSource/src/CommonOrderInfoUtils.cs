@@ -60,12 +60,7 @@ namespace BraneTro.DataSource
 
         public static bool IsNullOrEmpty(this ICommentInfo info)
         {
-            if (info == null ||
-                (string.IsNullOrEmpty(info.TradeName) && string.IsNullOrEmpty(info.Signal) && string.IsNullOrEmpty(info.Note)))
-                return true;
-
-            var infoWithPortfolio = info as ICommentInfoWithPortfolio;
-            return infoWithPortfolio == null || infoWithPortfolio.PortfolioOrderId == 0;
+            return info == null || !info.IsHasComment();
         }
 
         /// <summary>

@@ -37,6 +37,12 @@ namespace BraneTro.DataSource
 		/// Привязка по логину и паролю к серверу.
 		/// </summary>
 		Guild = 256 + NoLicense,
+
+		/// <summary>
+		/// Привязка к провайдеру данных.
+		/// </summary>
+		BindToProvider = 64,
+		BindToUser = UserName,
 	}
 
 	/// <summary>

@@ -15,13 +15,16 @@ namespace BraneTro.DataSource
 		Market,
 		Stop,
 		StopLimit,
-		StopPrice = Stop,
 		Take,
-		TakeProfit = Take,
 		Fictitious,
 		FictitiousFall,
 		FictitiousGrowth,
 		FictitiousLimit,
+		/// <summary>
+		/// Aliases, declared last so that they do not shift the values after them.
+		/// </summary>
+		StopPrice = Stop,
+		TakeProfit = Take,
 	}
 
 	public enum OrderStatus

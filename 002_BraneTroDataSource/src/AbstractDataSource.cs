@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BraneTro.Utils;
-using BraneTro.Utils.Serialization;
 
 namespace BraneTro.DataSource
 {
@@ -294,7 +293,7 @@ namespace BraneTro.DataSource
         {
             base.AfterDisconnect();
             FlushSecurities();
-            m_allTrades.FlushAndClear();
+            m_allTrades.FlushAndClear(true);
         }
 
         private void FlushSecurities()
@@ -429,7 +428,7 @@ namespace BraneTro.DataSource
             security.FullName = s.Name ?? s.Id;
             security.TradePlace = tradePlace;
 
-            security.Tick = s.Tick.IsZero() ? Math.Pow(10d, -s.Decimals) : s.Tick;
+            security.Tick = DoubleUtil.IsZero(s.Tick) ? Math.Pow(10d, -s.Decimals) : s.Tick;
             security.LotTick = s.LotTick;
             security.LotSize = s.LotSize;
 

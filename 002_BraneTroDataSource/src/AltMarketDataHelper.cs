@@ -14,7 +14,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using static BraneTro.DataSource.TransactionInfoState;
 using BraneTro.DataCommon;
 using BraneTro.DataSource.Entity;
 using BraneTro.Logging;

@@ -303,7 +303,7 @@ namespace BraneTro.DataSource
                     // Any state other than Connected or Connecting means the main side is no
                     // longer ready.
                     m_isMainDsReady = false;
-                    if (!value.IsConnectedState())
+                    if (!IsConnectedState(value))
                     {
                         // Queued on a background task, so the setter does not block on
                         // disconnecting the other source.
@@ -330,7 +330,7 @@ namespace BraneTro.DataSource
                 // Reads the current field rather than the sender argument.
                 var altDataSource = (IConnectable)m_altDataSource;
 
-                if (!newState.IsConnectedState())
+                if (!IsConnectedState(newState))
                 {
                     // A ready main connection is shown as Connecting while its data side is down.
                     if (IsReady)

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 
-using BraneTro.DataSource.Utils;
 using BraneTro.Logging;
 using BraneTro.Utils;
 using BraneTro.Utils.Profiling;
@@ -471,7 +470,7 @@ namespace BraneTro.DataSource
                         // Either price can fire, and the limit price is taken from whichever one
                         // fired, with slippage added for a buy and subtracted for a sell. Missing
                         // slippage counts as 0.
-                        if (info.IsBuy)
+                        if (info.Info.IsBuy)
                         {
                             if (info.Info.StopPrice <= trade.Price)
                             {

@@ -1,4 +1,5 @@
 using System;
+using BraneTro.Utils;
 // ReSharper disable AccessToModifiedClosure
 // ReSharper disable InconsistentNaming
 // ReSharper disable StringLiteralTypo

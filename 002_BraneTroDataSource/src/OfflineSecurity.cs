@@ -1,6 +1,5 @@
 namespace BraneTro.DataSource
 {
-	using BraneTro.Script;
 
 	/// <summary>
 	/// Инструмент работы с оффлайн провайдером данных.

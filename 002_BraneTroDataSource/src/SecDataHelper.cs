@@ -19,7 +19,7 @@ namespace BraneTro.DataSource
     using Microsoft.Extensions.Logging;
 
     using BraneTro.DataCommon;
-    using BraneTro.DataCommon.Interfaces;
+    using JetBrains.Annotations;
     using BraneTro.Logging;
     using BraneTro.Utils;
 
@@ -752,7 +752,7 @@ namespace BraneTro.DataSource
         /// MaxDaysTicksScan days. It stops requesting days once the count reaches maxTradesCount,
         /// but iterations already running still add their days.
         /// </summary>
-        public virtual IEnumerable<ITrade> GetTrades(DateTime startTime, DateTime endTime, int maxTradesCount)
+        public virtual IEnumerable<ITrade> GetTrades(DateTime startTime, DateTime endTime, int maxTradesCount = int.MaxValue)
         {
             var tlist = new TradesAggregationList();
             var totalCount = 0;

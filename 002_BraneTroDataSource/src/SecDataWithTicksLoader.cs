@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BraneTro.Logging;
-using BraneTro.Utility;
 using BraneTro.Utils;
 
 namespace BraneTro.DataSource

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using BraneTro.Utility;
 using BraneTro.Utils;
 
 namespace BraneTro.DataSource

@@ -43,9 +43,9 @@ namespace BraneTro.DataSource
 				// The window is at least 3 days or one day per processor, whichever is larger;
 				// daily candles use 21 days and weekly candles 90.
 				int days = Math.Max(3, Environment.ProcessorCount);
-				if (Interval.Base == IntervalType.Days1)
+				if (Interval.Base == DataIntervals.DAYS)
 					days = 21;
-				if (Interval.Base == IntervalType.Weeks1)
+				if (Interval.Base == DataIntervals.WEEKS)
 					days = 90;
 
 				IReadOnlyList<IDataBar> ticks;
@@ -70,7 +70,7 @@ namespace BraneTro.DataSource
 				{
 					Thread.Sleep(10);
 				}
-				HandleCandles(bars, hasData, !hasData);
+				HandleCandles(bars, hasData, !hasData, true);
 			}, TaskCreationOptions.LongRunning);
 		}
 

@@ -249,13 +249,13 @@ namespace BraneTro.DataSource.Entity
 			// The result of CopyTo is cast to CachedExtendedOrderInfo, so it must return that type
 			// here.
 			Info = (CachedExtendedOrderInfo)CommonOrderInfoUtils.CopyTo(order.Info, Info);
-			var isNanOrder = Info.OrderPrice.IsNaN();
+			var isNanOrder = DoubleUtil.IsNaN(Info.OrderPrice);
 			if (isNanOrder)
 				Info.OrderPrice = 0;
-			var isNanStop = Info.StopPrice != null && Info.StopPrice.Value.IsNaN();
+			var isNanStop = Info.StopPrice != null && DoubleUtil.IsNaN(Info.StopPrice.Value);
 			if (isNanStop)
 				Info.StopPrice = 0;
-			var isNanTake = Info.TakePrice != null && Info.TakePrice.Value.IsNaN();
+			var isNanTake = Info.TakePrice != null && DoubleUtil.IsNaN(Info.TakePrice.Value);
 			if (isNanTake)
 				Info.TakePrice = 0;
 
@@ -265,9 +265,9 @@ namespace BraneTro.DataSource.Entity
 			SessionId = order.SessionId;
 
 			Type = order.OrderType;
-			var isNanQuantity = order.Quantity.IsNaN();
+			var isNanQuantity = DoubleUtil.IsNaN(order.Quantity);
 			Quantity = isNanQuantity ? 0 : order.Quantity;
-			var isNanRestQuantity = order.RestQuantity.IsNaN();
+			var isNanRestQuantity = DoubleUtil.IsNaN(order.RestQuantity);
 			RestQuantity = isNanRestQuantity ? 0 : order.RestQuantity;
 
 			Status = order.Status;

@@ -108,13 +108,13 @@ namespace BraneTro.DataSource.Entity
 
 			Id = trade.Id;
 			OrderId = trade.OrderId.ToString();
-			var isNanPrice = trade.Price.IsNaN();
+			var isNanPrice = DoubleUtil.IsNaN(trade.Price);
 			Price = isNanPrice ? 0 : trade.Price;
-			var isNanQuantity = trade.Quantity.IsNaN();
+			var isNanQuantity = DoubleUtil.IsNaN(trade.Quantity);
 			Quantity = isNanQuantity ? 0 : trade.Quantity;
 			IsBuy = trade.IsBuy;
 			Date = trade.Date;
-			var isNanCommission = trade.Commission.IsNaN();
+			var isNanCommission = DoubleUtil.IsNaN(trade.Commission);
 			Commission = isNanCommission ? 0 : trade.Commission;
 			CommissionCurrency = trade.CommissionCurrency;
 			if (isNanPrice | isNanQuantity | isNanCommission)

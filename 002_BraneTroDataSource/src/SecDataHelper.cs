@@ -748,7 +748,7 @@ namespace BraneTro.DataSource
         /// <summary>
         /// First takes today's cached trades inside the range. Then it loads earlier days backward
         /// in parallel, starting the day before today's first trade. With no usable today data it
-        /// starts on endTime's day. The scan runs down to startTime's day, with at most
+        /// starts on endTime's day, or today when endTime is open-ended. The scan runs down to startTime's day, with at most
         /// MaxDaysTicksScan days. It stops requesting days once the count reaches maxTradesCount,
         /// but iterations already running still add their days.
         /// </summary>
@@ -756,7 +756,7 @@ namespace BraneTro.DataSource
         {
             var tlist = new TradesAggregationList();
             var totalCount = 0;
-            var curDay = endTime == DateTime.MaxValue ? DateTime.MaxValue : endTime.AddDays(1);
+            var curDay = endTime == DateTime.MaxValue ? DateTimeUtils.Today.AddDays(1) : endTime.AddDays(1);
             var today = GetAllTradesForSecurity();
             // Today's list is used only when it starts before endTime. Its first trade's date then
             // becomes the anchor for the backward scan.

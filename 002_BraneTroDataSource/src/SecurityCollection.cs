@@ -5,7 +5,7 @@
  * Most methods lock the shared Locker and return materialized arrays or lists, so callers can use
  * the result after the lock is released. GetSecurityById, GetOption and the full-name lookup read
  * without that lock. The full-name index is built lazily on first use from the instruments present
- * at that moment.
+ * at that moment; Add files later instruments into it.
  */
 using System;
 using System.Collections;
@@ -31,7 +31,7 @@ namespace BraneTro.DataSource
         /// </summary>
         private readonly Dictionary<string, OptionSecurity> m_options = new();
         /// <summary>
-        /// Null until the first full-name lookup; once it is built, Remove deletes entries from it.
+        /// Null until the first full-name lookup; once it is built, Add and Remove keep it current.
         /// </summary>
         private Dictionary<string, IDataSourceSecurity> m_securitiesByFullName;
 
@@ -68,6 +68,8 @@ namespace BraneTro.DataSource
                 // An instrument whose Id is already present replaces the earlier one instead of
                 // failing.
                 m_securities[security.Id] = security;
+                if (m_securitiesByFullName != null && !string.IsNullOrEmpty(security.FullName))
+                    m_securitiesByFullName[security.FullName] = security;
                 Update(security);
             }
         }

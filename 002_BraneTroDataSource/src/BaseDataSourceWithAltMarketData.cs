@@ -474,12 +474,12 @@ namespace BraneTro.DataSource
                     return secData;
 
                 IDataSource altDs2 = altDs;
-                // The security is expected to resolve to a SecurityWithAltSource; the explicit
-                // cast throws for any other type.
-                SecurityWithAltSource sec = (SecurityWithAltSource)GetSecurityById(security.Id);
-                Contract.Assert(sec != null, "Unknown security!");
+                // A security that is not a SecurityWithAltSource has no alternative counterpart.
+                var found = GetSecurityById(security.Id);
+                Contract.Assert(found != null, "Unknown security!");
+                var sec = found as SecurityWithAltSource;
 
-                if (sec.AltSecurity != null)
+                if (sec?.AltSecurity != null)
                 {
                     secData = altDs2.GetSecurityData(sec.AltSecurity);
                     if (secData != null)
@@ -597,9 +597,9 @@ namespace BraneTro.DataSource
                 // alternative place.
                 var tradePlace = tp ?? GetTradePlaceById(mainTp);
                 string tradeSecId = GetTradeSecurityIdFromAltSecurity(AltDataSourceTypeName, ass);
-                var tradeSec = GetSecurityById(tradeSecId);
-
-                // The broker-side lookup must give a plain security and never a linked wrapper.
+                // A pair found for the trade id is unwrapped to its broker security, so pairs
+                // never nest.
+                var tradeSec = CastToTradeSecurity(GetSecurityById(tradeSecId));
                 Contract.Assert(!(tradeSec is SecurityWithAltSource));
 
                 sec = UpdateSecurity(tradePlace, sec, tradeSec, ass);
@@ -931,7 +931,7 @@ namespace BraneTro.DataSource
                     NetQueueEvent += queueInfo;
                 }
 
-                if (!hadFinInfoSubs)
+                if (!hadFinInfoSubs && finInfo != null)
                 {
                     MainData.Attach(NewFinInfo, null, null);
 
@@ -939,7 +939,7 @@ namespace BraneTro.DataSource
                         m_altData.Attach(m_tradeData.AltSourceFinInfo, null, null);
                 }
 
-                if (!hadQueueSubs)
+                if (!hadQueueSubs && queueInfo != null)
                 {
                     MainData.Attach(null, null, NetQueue);
 
@@ -949,7 +949,7 @@ namespace BraneTro.DataSource
 
                 // Trades arrive from two places, the alternative data and TradeData, and both go
                 // through BlockTrade.
-                if (!hasTradesSubs)
+                if (!hasTradesSubs && tradeInfo != null)
                 {
                     m_altData.Attach(null, BlockTrade, null);
                     m_tradeData?.Attach(null, BlockTrade, null);
@@ -1025,9 +1025,14 @@ namespace BraneTro.DataSource
             /// <returns>Список загруженных свечек.</returns>
             public List<IDataBar> GetBars(List<IDataBar> oldBars, DateTime startTime, DateTime endTime, Interval preferedInterval, int maxBarsCount, NetBarsDelegate asyncLoadHandler)
             {
-                // Bars returned by the call are shifted below. Bars delivered later to
-                // asyncLoadHandler are passed through with this wrapper as the sender.
-                var result = m_altData.GetBars(oldBars, startTime, endTime, preferedInterval, maxBarsCount, (data, newBars) => asyncLoadHandler(this, newBars));
+                // Bars returned by the call and bars delivered later to asyncLoadHandler, with this
+                // wrapper as the sender, are shifted alike. Without a handler none is passed on.
+                var result = m_altData.GetBars(oldBars, startTime, endTime, preferedInterval, maxBarsCount, asyncLoadHandler == null ? null : (data, newBars) => asyncLoadHandler(this, ShiftBars(newBars)));
+                return ShiftBars(result);
+            }
+
+            private List<IDataBar> ShiftBars(List<IDataBar> result)
+            {
                 bool useShift = IsNotZeroAltTimeDiff;
 
                 if (useShift)
@@ -1054,7 +1059,7 @@ namespace BraneTro.DataSource
                 bool useShift = IsNotZeroAltTimeDiff;
                 if (useShift)
                 {
-                    var result = trades.Select(trade => new Trade()).ToArray();
+                    var result = trades.Select(trade => new Trade { TradeNo = trade.TradeNo, Date = trade.Date, Price = trade.Price, Quantity = trade.Quantity, OpenInterest = trade.OpenInterest, Direction = trade.Direction }).ToArray();
                     result.ForEach(trade => trade.Date += m_dataSource.TimeDiffrenceWithAlt);
                     trades = result;
                 }

@@ -44,7 +44,10 @@ namespace BraneTro.DataSource
 	public enum TradeDataOperation
 	{
 		Add,
-		New,
+		/// <summary>
+		/// New trades of the feed are added trades: SecDataHelper sends New, ConditionalHelper waits for Add.
+		/// </summary>
+		New = Add,
 	}
 
 	public enum QueueDataOperation

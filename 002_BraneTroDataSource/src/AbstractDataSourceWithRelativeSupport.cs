@@ -3,7 +3,7 @@
  * themselves. Security, trade-place and expiration queries go to the parent when one is set, and
  * fall back to the base implementation when the parent is null or returns null. New orders are
  * validated, optionally balance-checked and then routed: fictitious types go to the base class,
- * Limit and None go to the abstract NewLimitOrder, and every other type goes to the
+ * Limit, None and Market go to the abstract NewLimitOrder, and every other type goes to the
  * ConditionalHelper. Cancels follow the same split. The ConditionalHelper exists only after
  * OnAfterLoadOrders has run, so order calls made before orders are loaded have no helper to use.
  */
@@ -204,6 +204,7 @@ namespace BraneTro.DataSource
             {
                 case OrderType.Limit:
                 case OrderType.None:
+                case OrderType.Market:
                     // The unrounded price, which may be null, is passed on; rounding is left to
                     // the NewLimitOrder implementation.
                     return NewLimitOrder(security, account, type, isBuy, price, quantity, comment, endDate);
@@ -250,6 +251,12 @@ namespace BraneTro.DataSource
 
             LoggerManager.Debug(s_log, "[{0}] CancelOrder: {1}:{2}",
                 Name, order.Id, order.OrderType);
+
+            if (OrderTypeHelper.IsFictitious(order.OrderType))
+            {
+                base.CancelOrder(order, parameters);
+                return;
+            }
 
             // Orders held by the conditional helper were never sent to the broker, so they are
             // cancelled locally.

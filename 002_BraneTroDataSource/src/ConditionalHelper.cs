@@ -276,7 +276,7 @@ namespace BraneTro.DataSource
             // happen outside the lock.
             var cloned = new List<OrderInfo>();
             int i = 0;
-            while (++i < 2)
+            while (i++ < 2)
             {
                 // The transaction id is matched against InternalId, which ProcessMatchedOrders
                 // sets to the id of the limit order it placed. That id is written only after
@@ -334,7 +334,7 @@ namespace BraneTro.DataSource
                 {
                     var orders = m_sd2Orders[data];
                     // Every trade in the batch is tested against this security's orders; an order
-                    // matched by one trade is skipped by the later ones.
+                    // matched or expired by one trade is skipped by the later ones.
                     trades.ForEachToArray(trd => ProcessNewTrade(orders, trd, matched, expired));
                 }
 
@@ -434,7 +434,7 @@ namespace BraneTro.DataSource
             foreach (var info in orders.Where(info =>
                 info.Status == OrderStatus.Active &&
                 info.Date < trade.Date &&
-                !matched.Contains(info)))
+                !matched.Contains(info) && !expired.Contains(info)))
             {
                 // A trade later than ExpirationDate expires the order instead of testing its
                 // price.

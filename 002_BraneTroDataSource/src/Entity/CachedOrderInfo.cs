@@ -230,12 +230,12 @@ namespace BraneTro.DataSource.Entity
 		}
 
 		/// <summary>
-		/// Filled, Executed and ModificationFailed count as active here; Cancelled and Unknown do
-		/// not.
+		/// The statuses Order counts as active (Active, Forwarding ...) and also Filled, Executed and
+		/// ModificationFailed count as active here; Cancelled and Unknown do not.
 		/// </summary>
 		private static bool IsActive(OrderStatus status)
 		{
-			return status == OrderStatus.Filled || status == OrderStatus.Pending ||
+			return Order.CheckActive(status) || status == OrderStatus.Filled || status == OrderStatus.Pending ||
 				   status == OrderStatus.Executed || status == OrderStatus.StopActive ||
 				   status == OrderStatus.PartlyFilled || status == OrderStatus.ModificationFailed;
 		}

@@ -511,7 +511,7 @@ namespace BraneTro.DataSource
               {
                 if (resend & reset)
                 {
-                  m_lastReset = DateTime.Now;
+                  m_lastReset = DateTimeUtils.Now;
                   // Marking endTime as requested stops later calls with the same endTime from
                   // entering the tail branch again.
                   m_minRequestedDate = endTime;
@@ -845,8 +845,8 @@ namespace BraneTro.DataSource
               s_log.DebugFormat("HandleCandle for {2} interval {3} count={0} from={1} tasks={4} end={5}", handleBars.Count, bar.Date, m_secData.Security, m_interval, tasks.Count, cacheFilled);
 
               // A task returns true once its whole window has been delivered, or once it has been
-              // disposed.
-              List<AsyncTask> completed = tasks.Where(task => task.HandleCandles(this, handleBars)).ToList();
+              // disposed. An ignored bar on an empty cache leaves the tasks nothing to look at.
+              List<AsyncTask> completed = tasks.Where(task => handleBars.Count > 0 && task.HandleCandles(this, handleBars)).ToList();
 
               // Completed tasks are detached only on this path; without follow-up requests they
               // stay registered until ClearTasks.
@@ -994,15 +994,17 @@ namespace BraneTro.DataSource
         }
 
         /// <summary>
-        /// Detaches tasks from m_tasks and logs each one; disposing a task is left to ClearTasks.
+        /// Detaches tasks from m_tasks under m_tasksLock and logs each one; disposing a task is left
+        /// to ClearTasks.
         /// </summary>
         private void RemoveCompletedTasks(List<AsyncTask> completed)
         {
-          completed.ForEach(task =>
-          {
-            m_tasks.Remove(task);
-            s_log.DebugFormat("Detach loading task {3}: {0}-{1} {2}", task.StartTime, task.EndTime, task.PreferredInterval, m_secData.Security);
-          });
+          lock (m_tasksLock)
+            completed.ForEach(task =>
+            {
+              m_tasks.Remove(task);
+              s_log.DebugFormat("Detach loading task {3}: {0}-{1} {2}", task.StartTime, task.EndTime, task.PreferredInterval, m_secData.Security);
+            });
         }
         #endregion
 

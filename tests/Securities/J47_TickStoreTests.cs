@@ -10,6 +10,7 @@ using Xunit;
 
 namespace BraneTro.Tests
 {
+    [Collection("Global")]
     public class J47_TickStoreTests
     {
         internal static bool WaitFor(Func<bool> done, int ms = 5000)

@@ -104,6 +104,8 @@ namespace BraneTro.DataSource
 
         public void SetQueue(IEnumerable<QueueData> buy, IEnumerable<QueueData> sell)
         {
+            // The book is created first, so its lazy creation cannot later replace what is set here.
+            CheckData();
             lock (Locker)
             {
                 if (buy != null)

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Contracts;
 
 using BraneTro.Utils;
 
@@ -67,13 +66,13 @@ namespace BraneTro.DataSource
         /// <see cref="ILicensedDataSource.LicenseState" />
         public LicenseState LicenseState
         {
-            get { return FindChecker(LicenseCheckerInstances).GetState(); }
+            get { return FindChecker(LicenseCheckerInstances)?.GetState() ?? LicenseState.Undefined; }
         }
 
         /// <see cref="ILicensedDataSource.ExpiredDate" />
         public DateTime ExpiredDate
         {
-            get { return FindChecker(LicenseCheckerInstances).ExpiredDate; }
+            get { return FindChecker(LicenseCheckerInstances)?.ExpiredDate ?? DateTime.MinValue; }
         }
 
         /// <summary>
@@ -108,15 +107,15 @@ namespace BraneTro.DataSource
             var licInfos = CreateLicenseCheckers();
             licInfos.ForEachToArray(checker => CheckLicenseState(checker, key));
             CurrentChecker = FindChecker(licInfos);
-            return CurrentChecker.GetState();
+            return CurrentChecker?.GetState() ?? LicenseState.Undefined;
         }
 
         /// <summary>
         /// Returns the first checker whose state is neither Licensed nor OneDayMore, or the last
         /// checker if every one is in one of those two states. For example, states Licensed, some
         /// other state, Licensed give the second checker; Licensed then OneDayMore also give the
-        /// second, because it is the last. The sequence must hold at least one checker for the
-        /// assertion to hold.
+        /// second, because it is the last. Null when there is no checker: the source then reports
+        /// Undefined, a state the Scheduler refuses.
         /// </summary>
         private static ILicenseChecker FindChecker(IEnumerable<ILicenseChecker> checkers)
         {
@@ -128,7 +127,6 @@ namespace BraneTro.DataSource
                 if (state != LicenseState.Licensed && state != LicenseState.OneDayMore)
                     break;
             }
-            Contract.Assert(licInfo != null);
             return licInfo;
         }
 

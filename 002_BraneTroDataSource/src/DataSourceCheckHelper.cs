@@ -54,7 +54,7 @@ namespace BraneTro.DataSource
 
 		private bool UpdateInternal()
 		{
-			var guid = new Guid(m_key);
+			if (!Guid.TryParse(m_key, out var guid)) return false;
 			int realHash = m_hash;
 			byte[] b = guid.ToByteArray();
 			int p = (b[3] << 24) | (b[2] << 16) | (b[1] << 8) | b[0];

@@ -222,9 +222,10 @@ namespace BraneTro.DataSource
                             }
                         }
 
-                        // A null or empty name only detaches the old source.
+                        // A null or empty name detaches and drops the old source.
                         if (string.IsNullOrEmpty(altDsName))
                         {
+                            m_altDataSource = null;
                             break;
                         }
 
@@ -283,6 +284,7 @@ namespace BraneTro.DataSource
                 return;
 
             var state = newState;
+            var connectAlt = false;
             switch (state)
             {
                 case DSConnectionState.Disconnected:
@@ -307,10 +309,10 @@ namespace BraneTro.DataSource
                             {
                                 // The main source is ready but the alternative one is not, so the
                                 // main source is reported as Reconecting until the alternative
-                                // connects in the background.
+                                // connects in the background, started once that state is written.
                                 state = DSConnectionState.Reconecting;
                                 AltDataSourceWasConnected = false;
-                                AppUtils.QueueUserWorkItem(ProcessAltConnect, TaskCreationOptions.LongRunning);
+                                connectAlt = true;
                             }
                             else
                             {
@@ -344,6 +346,8 @@ namespace BraneTro.DataSource
             }
 
             ((ConnectableHelper)m_tradeDataSource).ConnectionState = state;
+            if (connectAlt)
+                AppUtils.QueueUserWorkItem(ProcessAltConnect, TaskCreationOptions.LongRunning);
 
             // AfterAltSourceConnected is called only when both sources are ready at the end of
             // this handler.

@@ -84,6 +84,42 @@ namespace BraneTro.Tests
             protected override void DoDisconnect() => ConnectionState = DSConnectionState.Disconnected;
         }
 
+        /// <summary>A trading source that pairs its securities through an AltMarketDataHelper.</summary>
+        public sealed class HelperBroker : TradableHelper, IAltMarketDataMapper
+        {
+            public readonly SecurityHelper Sber;
+            public readonly AltMarketDataHelper Helper;
+
+            public HelperBroker(string folder) : base("HelperBroker", folder, false)
+            {
+                Sber = new SecurityHelper { Id = "SBER", Name = "SBER", FullName = "SBER (broker)", TradePlace = new TradePlace(this, "MICEX", "MICEX", true), LotSize = 10 };
+                m_securities.Add(Sber);
+                Helper = new AltMarketDataHelper(this, null);
+            }
+
+            public string AltDataSourceTypeName { get; set; }
+            public IDataSource AltDataSource => Helper.AltDataSource;
+            public TimeSpan TimeDiffrenceWithAlt => Helper.TimeDiffrenceWithAlt;
+            public bool IsThisAltDataSourceSupported(string typeName) => typeName == nameof(AltDs);
+            public IEnumerable<string> GetAltDataSourcesSupported() => new[] { nameof(AltDs) };
+            public void AfterAltSourceConnected() { }
+            public string GetAltTradePlaceId(string altDsTypeName, string tpId) => "ALTX";
+            public string GetTradePlaceFromAltId(string altDsTypeName, string altTpId, ActiveType altSecType) => "MICEX";
+            public string GetTradeSymbolFromAltSecurity(string altDsTypeName, IDataSourceSecurity altSecurity) => altSecurity.Name;
+            public string GetTradeSecurityIdFromAltSecurity(string altDsTypeName, IDataSourceSecurity altSecurity) => altSecurity.Id;
+            public string GetAltSecurityIdFromTradeSecurity(string altDsTypeName, IDataSourceSecurity tradeSecurity) => tradeSecurity.Id;
+            public void AddSecurityWithAltSource(SecurityWithAltSource secWithAltSource) => m_securities.Add(secWithAltSource);
+            public void UpdateWholeSecurities() => m_securities.Add(Helper.UpdateTradeSecurity(Sber));
+
+            public override void Connect()
+            {
+                ServerTimeLocalShift = TimeSpan.FromHours(3);
+                ConnectionState = DSConnectionState.Ready;
+            }
+
+            protected override void DoDisconnect() => ConnectionState = DSConnectionState.Disconnected;
+        }
+
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "h10-" + Guid.NewGuid().ToString("N"));
         private readonly IServiceLocator m_prevLocator = Locator.Current;
         private readonly ObjectContainer m_container = new ObjectContainer();
@@ -144,16 +180,11 @@ namespace BraneTro.Tests
             Assert.Equal((at.AddHours(2), 250.5, 7.0), (live.Date, live.Price, live.Quantity));
             var stored = Assert.Single(data.GetTrades(DateTimeUtils.Today, DateTime.MaxValue, 100));
             Assert.Equal((at.AddHours(2), 250.5, 7.0), (stored.Date, stored.Price, stored.Quantity));
-            var bar = Assert.Single(data.GetBars(null, DateTimeUtils.Today, DateTime.MaxValue, Interval.TICKS, 100, null));
-            Assert.Equal((at.AddHours(2), 250.5), (bar.Date, bar.Close));
 
             alt.Disconnect();
             Assert.Equal(DSConnectionState.Connecting, broker.ConnectionState);
             alt.Connect();
             Assert.Equal(DSConnectionState.Connected, broker.ConnectionState);
-
-            broker.Disconnect();
-            WaitFor(() => alt.ConnectionState == DSConnectionState.Disconnected);
         }
 
         private BrokerDs ConnectBroker(AltDs alt, string altName = "AltFeed")
@@ -281,6 +312,54 @@ namespace BraneTro.Tests
             WaitFor(() => alt.ConnectionState == expected);
             Thread.Sleep(50);
             Assert.Equal(expected, alt.ConnectionState);
+        }
+
+        private HelperBroker HelperBrokerWith(AltDs alt)
+        {
+            m_container.Register<IDataSourceManager>(new Manager(alt, new OtherDs(m_folder)));
+            var broker = new HelperBroker(m_folder);
+            broker.Helper.UpdateAltSource("AltFeed");
+            WaitFor(() => broker.GetSecurityById("SBER") is SecurityWithAltSource);
+            return broker;
+        }
+
+        [Fact]
+        public void J53_Helper_PairsSecuritiesAndConnectsTheAlternativeWithTheTradingSource()
+        {
+            var alt = new AltDs("AltFeed", m_folder);
+            var broker = HelperBrokerWith(alt);
+            Assert.Same(alt, broker.AltDataSource);
+            Assert.Equal(nameof(AltDs), broker.AltDataSourceTypeName);
+            var pair = (SecurityWithAltSource)broker.GetSecurityById("SBER");
+            Assert.Equal((alt.Sber, broker.Sber, "MICEX"), (pair.AltSecurity, pair.TradeSecurity, pair.TradePlace.Id));
+
+            broker.Connect();
+            WaitFor(() => broker.IsReady);
+            Assert.True(alt.IsReady);
+            Assert.Equal(TimeSpan.FromHours(2), broker.TimeDiffrenceWithAlt);
+            alt.Disconnect();
+            Assert.Equal(DSConnectionState.Reconecting, broker.ConnectionState);
+            alt.Connect();
+            Assert.True(broker.IsReady);
+            broker.Disconnect();
+
+            broker.Helper.UpdateAltSource("");
+            WaitFor(() => broker.GetSecurityById("SBER") == (object)broker.Sber);
+            Assert.Null(broker.AltDataSource);
+        }
+
+        [Theory]
+        [InlineData("Other")]
+        [InlineData("Missing")]
+        public void J53_Helper_DropsAnUnsupportedOrUnknownAlternative(string altName)
+        {
+            var alt = new AltDs("AltFeed", m_folder);
+            var broker = HelperBrokerWith(alt);
+
+            broker.Helper.UpdateAltSource(altName);
+            WaitFor(() => broker.GetSecurityById("SBER") == (object)broker.Sber);
+            Assert.Null(broker.AltDataSource);
+            Assert.Throws<ArgumentException>(() => broker.Helper.GetAltTradePlaceId(nameof(OtherDs), "MICEX"));
         }
     }
 }

@@ -83,5 +83,63 @@ namespace BraneTro.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        private static readonly TradePlace Micex = new TradePlace("DS", "MICEX", "MICEX", true);
+        private static readonly TradePlace Forts = new TradePlace("DS", "FORTS", "FORTS", true);
+
+        private static SecurityHelper Sec(string id, TradePlace place, ActiveType type, string fullName = null, IDataSourceSecurity baseSec = null, int expMonth = 0) =>
+            new SecurityHelper { Id = id, Name = id, FullName = fullName ?? id, TradePlace = place, ActiveType = type, BaseSecurity = baseSec, ExpirationDate = expMonth == 0 ? DateTime.MinValue : new DateTime(2030, expMonth, 15) };
+
+        private static SecurityCollection Sample()
+        {
+            var col = new SecurityCollection { DebugCheck = true };
+            col.Add(Sec("SBER", Micex, ActiveType.Share, "Sberbank"));
+            col.Add(Sec("SBERP", Micex, ActiveType.PreferredShare, "Sberbank pref"));
+            var si = Sec("Si", Forts, ActiveType.Futures, "USD/RUB", expMonth: 3);
+            col.Add(si);
+            col.Add(Sec("Si-C", Forts, ActiveType.OptionCall, "Si call", si, expMonth: 3));
+            col.Add(Sec("Si-P", Forts, ActiveType.OptionPut, "Si put", si, expMonth: 6));
+            col.Add(Sec("LONE-C", Forts, ActiveType.OptionCall)); // an option type without a base joins no chain
+            return col;
+        }
+
+        [Theory]
+        [InlineData("SB", ActiveType.All, null, false, "SBER,SBERP")]
+        [InlineData("sber", ActiveType.All, null, true, "SBER")]
+        [InlineData("SBERBANK", ActiveType.All, null, true, "SBER")]
+        [InlineData(null, ActiveType.Share | ActiveType.PreferredShare, null, false, "SBER,SBERP")]
+        [InlineData(null, ActiveType.OptionCall, "FORTS", false, "LONE-C,Si-C")]
+        [InlineData("si", ActiveType.All, "MICEX", false, "")]
+        public void J45_GetSecurities_ByTextTypeAndPlace(string filter, ActiveType type, string place, bool exact, string expected)
+        {
+            var found = Sample().GetSecurities(filter, type, place, exact).Select(x => x.Id);
+            Assert.Equal(expected, string.Join(",", found));
+        }
+
+        [Fact]
+        public void J45_RemoveReplaceExpirationsAndChains()
+        {
+            var col = Sample();
+            var si = col.GetSecurityById("Si");
+            Assert.Equal(new[] { new DateTime(2030, 3, 15) }, col.GetExpirations("FORTS", ActiveType.Futures));
+            Assert.Equal(new[] { new DateTime(2030, 3, 15), new DateTime(2030, 6, 15) }, col.GetExpirations(si).OrderBy(d => d));
+
+            var chain = Assert.Single(col.GetOptions("FORTS"));
+            Assert.Empty(col.GetOptions("MICEX"));
+            Assert.Equal(new[] { "Si-C", "Si-P" }, chain.Select(x => x.Id).OrderBy(x => x));
+            Assert.Equal(new[] { "Si-P" }, col.SelectOptionStrikes(x => x.ActiveType == ActiveType.OptionPut).Select(x => x.Id));
+
+            Assert.Same(col.GetSecurityById("SBER"), col.GetSecurityByFullName("Sberbank"));
+            Assert.NotNull(col.Remove("SBER"));
+            Assert.Null(col.Remove("SBER"));
+            Assert.Null(col.GetSecurityByFullName("Sberbank"));
+            col.ReplaceWithNew("SBER", "SBERP");
+            Assert.Equal("SBERP", col.GetSecurityById("SBER").Id);
+            Assert.Throws<KeyNotFoundException>(() => col.ReplaceWithNew("X", "NONE"));
+
+            Assert.Equal(1, col.ClearOptions());
+            Assert.Null(col.GetOption("Si"));
+            Assert.Equal(6, col.Count);
+        }
     }
 }

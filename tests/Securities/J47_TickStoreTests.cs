@@ -115,5 +115,81 @@ namespace BraneTro.Tests
             Assert.Equal(new[] { 12d, 13, 14 }, store.Data.GetTrades(today.AddDays(-1), today.AddDays(-1).AddHours(23)).Select(t => t.Price));
             Assert.Equal(new[] { 10d, 11, 12, 13, 14 }, store.Data.GetTrades(today.AddDays(-2), DateTime.MaxValue).Select(t => t.Price));
         }
+
+        [Fact]
+        public void J47_MakeNewTrade_DuplicateUpdateInsertClearOldAndFinInfoFill()
+        {
+            using var store = new Store();
+            var data = store.Data;
+            var t = DateTimeUtils.Today.AddMinutes(5);
+            store.Sec.FinInfo.Ask = 105;
+            store.Sec.FinInfo.OpenInterest = 7;
+            var first = data.MakeNewTrade((TradeNumber)10, t, 100, 1, true, false);
+            Assert.Equal((105d, 0d, 1d, 7d), (first.As<TradeInfo>().AskPrice, first.As<TradeInfo>().BidPrice, first.As<TradeInfo>().StepPrice, first.OpenInterest));
+            Assert.Same(first, data.MakeNewTrade((TradeNumber)10, t, 100, 1, true, false)); // same id, price and size: kept
+
+            var updated = data.MakeNewTrade(new TradeInfo { TradeNo = 10, Date = t, Price = 100.5, Quantity = 1, BidPrice = 99 }, true, false);
+            data.MakeNewTrade((TradeNumber)12, t.AddSeconds(2), 101, 1, null, false);
+            data.MakeNewTrade(new TradeInfo { TradeNo = 11, Date = t.AddSeconds(1), Price = 102, Quantity = 1 }, true, false); // an earlier id goes in front
+            data.MakeNewTrade(new TradeInfo { TradeNo = 9, Date = t.AddSeconds(-1), Price = 103, Quantity = 1 }, false, false); // by time without ids
+            Assert.Equal(new[] { 103d, 100.5, 102, 101 }, data.GetTrades(t.AddMinutes(-1), t.AddMinutes(1), 0).Select(x => x.Price));
+            Assert.Equal((105d, 99d), (updated.As<TradeInfo>().AskPrice, updated.As<TradeInfo>().BidPrice));
+
+            data.MakeNewTrade(new TradeInfo { TradeNo = 11, Date = t.AddSeconds(1), Price = 104, Quantity = 1 }, true, true); // clearOld drops the rest
+            Assert.Equal(new[] { 103d, 100.5, 104 }, data.GetTrades(t.AddMinutes(-1), t.AddMinutes(1), 0).Select(x => x.Price));
+        }
+
+        [Fact]
+        public void J47_Subscribers_LateFinInfoReplayQueueSnapshotDetachAndDisconnectClear()
+        {
+            using var store = new Store();
+            var data = store.Data;
+            var ops = new List<(QueueDataOperation Op, int Count)>();
+            NetQueueDelegate onQueue = (d, op, q) => ops.Add((op, q?.Count ?? -1));
+            FinInfo fin = null;
+            NewFinInfoDelegate onFin = (d, f) => fin = f;
+
+            data.FireFinInfoUpdated(); // nobody listens yet
+            store.Sec.InsertQueueLine(new QueueData(store.Sec, DateTime.Now, 100, 1, null), true, false);
+            data.Attach(onFin, null, onQueue);
+            Assert.Same(store.Sec.FinInfo, fin);
+            Assert.Equal(new[] { (QueueDataOperation.NewBuy, 1), (QueueDataOperation.NewSell, 0) }, ops);
+
+            var trades = 0;
+            BlockTradeDelegate onTrades = (d, op, t) => trades += t.Count();
+            data.Attach(null, onTrades, null);
+            Assert.True(data.HasTradesSubscribers);
+            data.Detach(onFin, onTrades, null);
+            Assert.False(data.HasTradesSubscribers || data.HasFinInfoSubscribers);
+            data.AddNewTrades(new[] { data.MakeNewTrade(DateTimeUtils.Today.AddMinutes(1), 1, 1, null) }, true);
+
+            ops.Clear();
+            store.Source.Disconnect();
+            Assert.Empty(store.Sec.BuyData);
+            Assert.Equal(new[] { (QueueDataOperation.Clear, -1) }, ops);
+            Assert.Equal(0, trades);
+        }
+
+        [Fact]
+        public void J47_GetBars_TickCountAndVolumeBars_QuickTodayThenWholeRangeInTheBackground()
+        {
+            using var store = new Store();
+            var today = DateTimeUtils.Today;
+            store.Data.MakeHistoryTrades(Day(today.AddDays(-1), 1, 10, 11, 12));
+            store.Source.Disconnect();
+            store.Source.Connect();
+            var data = store.Data;
+            foreach (var p in new[] { 20d, 21, 22, 23 })
+                data.MakeNewTrade(today.AddMinutes(p), p, 2, true);
+
+            Assert.Equal(new[] { 2d, 2 }, data.GetBars(null, today, DateTime.MaxValue, new Interval(2, DataIntervals.TICK), 10, null).Select(b => (double)b.TicksCount));
+            Assert.Equal(new[] { 4d, 4 }, data.GetBars(null, today, DateTime.MaxValue, new Interval(4, DataIntervals.VOLUME), 10, null).Select(b => b.Volume));
+
+            List<IDataBar> all = null;
+            var quick = data.GetBars(null, today.AddDays(-1), DateTime.MaxValue, Interval.TICKS, 100, (d, bars) => all = bars);
+            Assert.Equal(new[] { 20d, 21, 22, 23 }, quick.Select(b => b.Close));
+            Assert.True(WaitFor(() => all != null));
+            Assert.Equal(new[] { 10d, 11, 12, 20, 21, 22, 23 }, all.Select(b => b.Close));
+        }
     }
 }

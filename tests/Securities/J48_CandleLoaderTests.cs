@@ -135,5 +135,48 @@ namespace BraneTro.Tests
             loader.HandleCandle(Bars(day.AddHours(10), m5, 1)[0], true, true, false);
             Assert.Equal(day.AddHours(10), Assert.Single(loaded).Date);
         }
+
+        [Fact]
+        public void J48_HistoryIsPagedBackToTheStart_ThenConvertedAndReloadedAfterClearCache()
+        {
+            var day = DateTimeUtils.Today.AddDays(-1);
+            var m5 = new Interval(5, DataIntervals.MINUTE);
+            var loader = new Loader(Connected("SBER"), m5);
+            m_src.ConnectionState = DSConnectionState.Ready; // follow-up pages are asked only of a ready source
+            loader.Server.AddRange(Bars(day, m5, 200));
+            List<IDataBar> loaded = null;
+            loader.GetBars(day.AddHours(17), day, m5, null, (d, bars) => loaded = bars);
+            Assert.Equal(200, loaded.Count);
+            Assert.Equal((day.AddHours(6).AddMinutes(10), 22, false), (loader.Requests[1].To, loader.Requests[1].Count, loader.Requests[1].Reset));
+
+            var m15 = loader.GetBars(day.AddHours(1), day, new Interval(15, DataIntervals.MINUTE), null, null);
+            Assert.Equal(new[] { day, day.AddMinutes(15), day.AddMinutes(30), day.AddMinutes(45), day.AddMinutes(60) }, m15.Select(b => b.Date));
+            Assert.Equal((100d, 102.5, 30d), (m15[0].Open, m15[0].Close, m15[0].Volume));
+
+            loader.ClearCache(day.AddHours(16));
+            var requests = loader.Requests.Count;
+            Assert.Equal(192, loader.GetBars(day.AddHours(17), day, m5, null, null).Count); // the slice at once; the tail comes after
+            Assert.Equal((day.AddHours(17), true), (loader.Requests[requests].To, loader.Requests[requests].Reset));
+            Assert.Equal(200, loader.GetBars(day.AddHours(17), day, m5, null, null).Count);
+        }
+
+        [Fact]
+        public void J48_TicksLoader_RoundsTheIntervalAndBuildsCandlesFromCachedTrades()
+        {
+            var data = (SecDataWithTicksLoader)Connected("GAZP");
+            var day = DateTimeUtils.Today.AddDays(-1);
+            data.MakeHistoryTrades(new[] { 1, 20, 50, 80 }.Select(m => new TradeInfo { TradeNo = m, Date = day.AddMinutes(m), Price = m, Quantity = 1 }).ToList());
+            m_src.Disconnect();
+            m_src.Connect();
+
+            List<IDataBar> loaded = null;
+            data.GetBars(null, day, day.AddDays(1), new Interval(45, DataIntervals.MINUTE), 100, (d, bars) => loaded = bars);
+            Assert.True(J47_TickStoreTests.WaitFor(() => loaded != null));
+            Assert.Equal(new[] { (day, 1d, 20d), (day.AddMinutes(45), 50d, 80d) }, loaded.Select(b => (b.Date, b.Open, b.Close)));
+
+            data.ClearTempData(new Interval(15, DataIntervals.MINUTE), day.AddMinutes(30));
+            var cached = data.GetBars(null, day, day.AddDays(1), new Interval(15, DataIntervals.MINUTE), 100, null);
+            Assert.Equal(new[] { day, day.AddMinutes(15) }, cached.Select(b => b.Date));
+        }
     }
 }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BraneTro.DataSource;
+using BraneTro.Utils;
+using BraneTro.Utils.ioc;
 using Xunit;
 
 namespace BraneTro.Tests
@@ -92,11 +94,11 @@ namespace BraneTro.Tests
             }
         }
 
-        private static OrderInfo Order(ITradeSource ds, long id, IDataSourceSecurity sec, OrderStatus status) =>
+        private static OrderInfo Order(ITradeSource ds, long id, IDataSourceSecurity sec, OrderStatus status, int days = 1) =>
             new OrderInfo(new ExtendedOrderInfo { IsBuy = true, OrderPrice = 250, OrderType = OrderType.Limit })
             {
                 Id = id, Security = sec, Account = new Account(ds, "A1", "A1"), OrderType = OrderType.Limit, Quantity = 10,
-                RestQuantity = 0, Date = DateTime.Now, ExpirationDate = DateTime.Today.AddDays(1), Status = status,
+                RestQuantity = 0, Date = DateTime.Now, ExpirationDate = DateTime.Today.AddDays(days), Status = status,
             };
 
         private static TradeWithOwner Trade(ITradeSource ds, long id, long orderId, IDataSourceSecurity sec) =>
@@ -131,6 +133,61 @@ namespace BraneTro.Tests
             Assert.True(again.Initialize());
             Assert.Equal(new[] { "GAZP", "SBER" }, again.GetSecurities(null, ActiveType.All, null).Select(s => s.Id).OrderBy(id => id));
             Assert.Equal(0.001, again.GetSecurityById("GAZP").Tick, 10);
+        }
+
+        /// <summary>
+        /// The host's cache factory: one cache per source folder, kept in memory.
+        /// </summary>
+        public sealed class Caches : IDataSourceCacheFactory
+        {
+            private readonly Dictionary<string, IDataSourceCache> m_caches = new Dictionary<string, IDataSourceCache>();
+
+            public IDataSourceCache GetDataSourceCache(string dsName, string path)
+            {
+                lock (m_caches)
+                {
+                    if (!m_caches.TryGetValue(path, out var cache))
+                        m_caches.Add(path, cache = new BraneTro.DataSource.Entity.MemoryDataSourceCache());
+                    return cache;
+                }
+            }
+        }
+
+        [Fact]
+        public void J44_HostCache_OrdersAndTradesComeBack_ActiveOrdersPastTheirDayExpire()
+        {
+            var container = new ObjectContainer();
+            container.Register<IDataSourceCacheFactory>(new Caches());
+            Locator.SetLocatorProvider(() => container);
+            try
+            {
+                var ds = Connected(("SBER", 2));
+                var sber = ds.GetSecurityById("SBER");
+                ds.AddOrderInfo(Order(ds, 11, sber, OrderStatus.Active));
+                ds.AddOrderInfo(Order(ds, 12, sber, OrderStatus.Active, -1));
+                ds.AddTradeInfo(Trade(ds, 21, 11, sber));
+                var stored = 0;
+                ds.AttachTradeEvents(null, (s, items) => Interlocked.Add(ref stored, items.Count), null);
+                Eventually(() => Volatile.Read(ref stored) >= 1, "the trade");
+                ds.Disconnect();
+
+                var again = new Source(m_folder);
+                m_sources.Add(again);
+                Assert.True(again.Initialize());
+                var trades = new List<TradeWithOwner>();
+                again.AttachTradeEvents(null, (s, items) => trades.AddRange(items), null);
+
+                var orders = again.Orders.ToDictionary(o => o.Id.LongValue);
+                Assert.Equal(OrderStatus.Active, orders[11].Status);
+                Assert.Equal(OrderStatus.Expired, orders[12].Status);
+                Assert.Same(again.GetSecurityById("SBER"), orders[11].Security);
+                var trade = Assert.Single(trades);
+                Assert.Equal((21L, 11L, 250.0, "A1"), (trade.Id.LongValue, trade.OrderId.LongValue, trade.Price, trade.Account.Id));
+            }
+            finally
+            {
+                Locator.SetLocatorProvider(null);
+            }
         }
 
         [Fact]

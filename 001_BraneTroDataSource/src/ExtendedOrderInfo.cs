@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 
 namespace BraneTro.DataSource
 {
+    [DataContract(IsReference = true)]
     public class ExtendedOrderInfo : CommentInfoWithPortfolioId, IExtendedOrderInfo
     {
         [DataMember]

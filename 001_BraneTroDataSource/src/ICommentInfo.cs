@@ -12,6 +12,7 @@ using BraneTro.Utils;
 
 namespace BraneTro.DataSource
 {
+    [DataContract(IsReference = true)]
     public class CommentInfo : ICommentInfo
     {
         [DataMember]
@@ -86,6 +87,7 @@ namespace BraneTro.DataSource
         }
     }
 
+    [DataContract(IsReference = true)]
     public class CommentInfoWithPortfolioId : CommentInfo, ICommentInfoWithPortfolio
     {
         private long m_portfolioOrderId;

@@ -8,6 +8,7 @@ using System;
 
 namespace BraneTro.DataSource
 {
+    [Serializable]
     public struct TradeNumber : IComparable<TradeNumber>
     {
         /// <summary>

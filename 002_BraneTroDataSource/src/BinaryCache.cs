@@ -258,7 +258,8 @@ namespace BraneTro.DataSource
         ///<param name="data">Данные</param>
         ///<param name="version">Версия</param>
         ///<param name="secInfo">Заголовок (например, информация по бумаге)</param>
-        public void SaveCached(string prefix, string extension, IList<T> data, int version, IStorable secInfo = null)
+        ///<param name="minVersionWithHeader">Version from which readers expect the header flag</param>
+        public void SaveCached(string prefix, string extension, IList<T> data, int version, IStorable secInfo = null, int minVersionWithHeader = 99999)
         {
             var fileName = prefix;
             var f = GetFile(m_folder, fileName, extension);
@@ -279,15 +280,11 @@ namespace BraneTro.DataSource
                         using (var stream = new BinaryWriter(zippedStream))
                         {
                             stream.Write(version);
-                            // The true flag and the header are written only when secInfo is given,
-                            // and no flag at all is written otherwise. Because readers look for
-                            // the flag only at versions of at least minVersionWithHeader, the
-                            // version passed here must agree with whether a header is stored.
-                            if (secInfo != null)
-                            {
-                                stream.Write(true);
-                                secInfo.Store(stream);
-                            }
+                            // The flag is written when secInfo is given or when readers look for
+                            // it at this version (from minVersionWithHeader on, as LoadCached).
+                            if (secInfo != null || version >= minVersionWithHeader)
+                                stream.Write(secInfo != null);
+                            secInfo?.Store(stream);
                             stream.Write(data.Count);
                             data.ForEachToArray(obj => obj.Store(stream));
 

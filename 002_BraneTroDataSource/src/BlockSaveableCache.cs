@@ -31,8 +31,8 @@ namespace BraneTro.DataSource
         /// <summary>
         /// <see cref="SeparateSaveableCache{TKey,TValue}.SeparateSaveableCache" />
         /// </summary>
-        public BlockSaveableCache(string cacheName, string cacheDateFormat)
-            : base(cacheName, cacheDateFormat)
+        public BlockSaveableCache(string cacheName, string cacheDateFormat, string rootFolder)
+            : base(cacheName, cacheDateFormat, rootFolder)
         {
         }
 

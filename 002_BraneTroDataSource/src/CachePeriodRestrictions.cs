@@ -229,13 +229,12 @@ namespace BraneTro.DataSource
 
         #region ICloneable Members
         /// <summary>
-        /// MemberwiseClone makes a shallow copy, so the clone shares m_errors with its source and
-        /// validation results recorded through either one show in both objects' Error; the copy
-        /// constructor gives each copy its own set instead.
+        /// Through the copy constructor, so the clone has its own error set and no subscribers of
+        /// its source.
         /// </summary>
         public Object Clone()
         {
-            return this.MemberwiseClone();
+            return new CachePeriodRestrictions(this) { ShortValue = ShortValue };
         }
         #endregion ICloneable Members
     }

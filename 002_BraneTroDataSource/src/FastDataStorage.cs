@@ -134,6 +134,7 @@ namespace BraneTro.DataSource
 		{
 			lock (m_lock)
 			{
+				FillCache();
 				T data = null;
 				if (!(m_cache is IAlwaysUseBeginUpdate))
 				{

@@ -1,6 +1,6 @@
 /*
  * Keeps TValue items in memory as lists per key and reads stored lists from a binary cache in the
- * local data folder, one entry per key and date. Subclasses load data through LoadValuesForDate
+ * given root folder, one entry per key and date. Subclasses load data through LoadValuesForDate
  * and raise ValueAdded through OnValueAdded. m_values and the public members are guarded by
  * m_locker.
  */
@@ -29,12 +29,12 @@ namespace BraneTro.DataSource
         protected const int BaseCacheVersion = 1;
         protected readonly IDictionary<TKey, List<TValue>> m_values = new Dictionary<TKey, List<TValue>>();
 
-        private readonly BinaryCache<TValue> m_cache;
+        protected readonly BinaryCache<TValue> m_cache;
 
-        protected SeparateSaveableCache(string cacheName, string cacheDateFormat)
+        protected SeparateSaveableCache(string cacheName, string cacheDateFormat, string rootFolder)
         {
             m_cacheName = cacheName;
-            m_cache = new BinaryCache<TValue>(AppPath.LocalDataFolder, cacheName);
+            m_cache = new BinaryCache<TValue>(rootFolder, cacheName);
             m_cacheDateFormat = cacheDateFormat;
         }
 
@@ -70,12 +70,12 @@ namespace BraneTro.DataSource
                 // minVersionWithHeader go to LoadCached unchanged.
                 List<TValue> res = m_cache.LoadCached(key.ToString(), date.ToString(m_cacheDateFormat), headerLoader,
                                                       cacheVersion, minVersionWithHeader);
-                return res;
+                return res ?? new List<TValue>();
             }
             catch (Exception)
             {
-                // Any failure while reading yields an empty list, so an unreadable entry looks the
-                // same as a date with no data.
+                // Any failure while reading yields an empty list, as does a newer version or an
+                // unread header, so an unreadable entry looks the same as a date with no data.
                 return new List<TValue>();
             }
         }

@@ -36,10 +36,10 @@ namespace BraneTro.DataSource
             Name = sec.Name;
             FullName = sec.FullName;
             Currency = sec.Currency;
-            // A missing trade place becomes an empty string, because BinaryWriter.Write throws on
+            // A missing trade place becomes empty strings, because BinaryWriter.Write throws on
             // a null string.
             TradePlaceName = sec.TradePlace?.Name ?? string.Empty;
-            DSName = sec.DSName;
+            DSName = sec.DSName ?? string.Empty;
             LotSize = sec.LotSize;
             LotTick = sec.LotTick;
             Decimals = sec.Decimals;
@@ -142,7 +142,6 @@ namespace BraneTro.DataSource
         /// </summary>
         readonly IDictionary<string, TradeCacheSecurityInfo> m_secInfo = new Dictionary<string, TradeCacheSecurityInfo>();
 
-        private readonly BinaryCache<TradeInfo> m_cache;
         /// <summary>
         /// Recently loaded day lists keyed by security id and date, capped at fifty entries.
         /// </summary>
@@ -159,10 +158,9 @@ namespace BraneTro.DataSource
         private volatile bool m_isModified;
 
         public TradeInfoCache(string cacheName, string baseDataFolder, bool checkDuplicates = false)
-            : base(cacheName, "MM'.'dd'.'yyyy")
+            : base(cacheName, "MM'.'dd'.'yyyy", baseDataFolder)
         {
             m_checkDuplicates = checkDuplicates;
-            m_cache = new BinaryCache<TradeInfo>(baseDataFolder, cacheName);
             m_tradesCache = new ObjectsCache<string, List<TradeInfo>>
             {
                 MaxObjectsCount = 50
@@ -276,7 +274,7 @@ namespace BraneTro.DataSource
                     m_secInfo.TryGetValue(securityId, out var secInfo);
                     // Writes the day file under the date formatted with the cache date format,
                     // with the current version and the security header.
-                    m_cache.SaveCached(securityId, firstDate.ToString(m_cacheDateFormat), tradesToSave, CacheVersion, secInfo);
+                    m_cache.SaveCached(securityId, firstDate.ToString(m_cacheDateFormat), tradesToSave, CacheVersion, secInfo, MinVersionWithHeader);
                     // Drops the object-cache entry for that day, so a later load reads the new
                     // file.
                     m_tradesCache.Remove(GetCacheKey(securityId, firstDate));

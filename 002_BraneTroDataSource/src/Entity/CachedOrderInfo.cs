@@ -271,7 +271,7 @@ namespace BraneTro.DataSource.Entity
 			RestQuantity = isNanRestQuantity ? 0 : order.RestQuantity;
 
 			Status = order.Status;
-			Date = order.Date;
+			m_date = order.Date; // the field, as the setter asserts the range that is clamped below
 
 			// If the order has no security, the previously stored SecurityId is left unchanged.
 			if (order.Security != null)

@@ -113,7 +113,7 @@ namespace BraneTro.DataSource.Entity
 			var isNanQuantity = DoubleUtil.IsNaN(trade.Quantity);
 			Quantity = isNanQuantity ? 0 : trade.Quantity;
 			IsBuy = trade.IsBuy;
-			Date = trade.Date;
+			m_date = trade.Date; // the field, as the setter asserts the range that is clamped below
 			var isNanCommission = DoubleUtil.IsNaN(trade.Commission);
 			Commission = isNanCommission ? 0 : trade.Commission;
 			CommissionCurrency = trade.CommissionCurrency;

@@ -35,8 +35,8 @@ namespace BraneTro.DataSource
         public PositionHelper(BalanceInfo b, FinInfo fi) : this(fi.Security)
         {
             // A missing balance object or a null IncomeRest both give zero; the current position
-            // starts equal to this balance.
-            var income = b != null ? b.IncomeRest ?? 0 : 0;
+            // starts equal to this balance, turned from pieces into lots like the trades.
+            var income = b != null ? (b.IncomeRest ?? 0) / m_security.LotSize : 0;
 
             Income = Current = income;
             IncomePrice = fi.OpenPrice == null ? 0 : (double)fi.OpenPrice;

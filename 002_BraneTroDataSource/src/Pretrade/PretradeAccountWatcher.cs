@@ -384,17 +384,18 @@ namespace BraneTro.DataSource.Pretrade
 
                 var balance = m_ds.GetBalance(Account.Id, security);
                 // RealRest is the current position and IncomeRest the position at the session's
-                // start, both turned into lots; a missing balance counts as 0. Example: RealRest
-                // 30 with LotSize 10 is 3 lots.
+                // start, both turned into lots, as is the new order's quantity; a missing balance
+                // counts as 0. Example: RealRest 30 with LotSize 10 is 3 lots.
                 var incomeInLots = (balance?.RealRest ?? 0.0) / security.LotSize;
                 var incomingInLots = (balance?.IncomeRest ?? 0.0) / security.LotSize;
+                var orderInLots = quantity / security.LotSize;
 
                 // Maximum Position
                 if (filter.PositionMaxIntradayInMomentLong.IsEnabled & isBuy)
                 {
                     // Current long position plus the new order. Example: 3 lots held and a buy of
                     // 4 give 7, which a limit of 5 rejects.
-                    var volume = incomeInLots + quantity;
+                    var volume = incomeInLots + orderInLots;
                     var max = filter.PositionMaxIntradayInMomentLong.Value;
                     if (volume > max)
                     {
@@ -406,7 +407,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     // The position is negated, so a short counts as positive. Example: −3 lots and
                     // a sell of 2 give 5.
-                    var volume = -incomeInLots + quantity;
+                    var volume = -incomeInLots + orderInLots;
                     var max = filter.PositionMaxIntradayInMomentShort.Value;
                     if (volume > max)
                     {
@@ -420,7 +421,7 @@ namespace BraneTro.DataSource.Pretrade
                     var q = CalcVolume(ordsBuy);
                     // Opening position plus this session's buy volume (filled part of executed
                     // orders, full size of active ones) plus the new order.
-                    var volume = incomingInLots + q + quantity;
+                    var volume = incomingInLots + q + orderInLots;
                     var max = filter.PositionMaxIntradayAccumulateLong.Value;
                     if (volume > max)
                     {
@@ -433,7 +434,7 @@ namespace BraneTro.DataSource.Pretrade
                     var ordsSell = SelectOrders(filter).Where(ord => !ord.Info.IsBuy);
                     var q = CalcVolume(ordsSell);
                     // Negated opening position plus this session's sell volume plus the new order.
-                    var volume = -incomingInLots + q + quantity;
+                    var volume = -incomingInLots + q + orderInLots;
                     var max = filter.PositionMaxIntradayAccumulateShort.Value;
                     if (volume > max)
                     {
@@ -448,7 +449,7 @@ namespace BraneTro.DataSource.Pretrade
                     var q = CalcVolume(ordsBuy);
                     // Only this session's buy order volume and the new order count here; the held
                     // position does not.
-                    var volume = q + quantity;
+                    var volume = q + orderInLots;
                     var max = filter.SummaryVolumeBuy.Value;
                     if (volume > max)
                     {
@@ -460,7 +461,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     var ordsSell = SelectOrders(filter).Where(ord => !ord.Info.IsBuy);
                     var q = CalcVolume(ordsSell);
-                    var volume = q + quantity;
+                    var volume = q + orderInLots;
                     var max = filter.SummaryVolumeSell.Value;
                     if (volume > max)
                     {
@@ -474,7 +475,7 @@ namespace BraneTro.DataSource.Pretrade
                     var ordsAll = SelectOrders(filter);
                     // Volume of both sides this session plus the new order, whatever its side.
                     var q = CalcVolume(ordsAll);
-                    var volume = q + quantity;
+                    var volume = q + orderInLots;
                     var max = filter.SummaryVolume.Value;
                     if (volume > max)
                     {
@@ -487,9 +488,9 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     var orders = SelectOrders(filter).ToArray();
                     var buyVol = CalcVolume(orders.Where(ord => ord.Info.IsBuy));
-                    buyVol += isBuy ? quantity : 0.0;
+                    buyVol += isBuy ? orderInLots : 0.0;
                     var sellVol = CalcVolume(orders.Where(ord => !ord.Info.IsBuy));
-                    sellVol += !isBuy ? quantity : 0.0;
+                    sellVol += !isBuy ? orderInLots : 0.0;
                     // Absolute difference of the session's buy and sell volumes with the new order
                     // added to its side. Example: buys 10, sells 4 and a new sell of 3 give 3.
                     var volume = Math.Abs(buyVol - sellVol);
@@ -506,7 +507,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     if (filter.PositionVolumeLong.IsEnabled & isBuy)
                     {
-                        var volume = incomeInLots + quantity;
+                        var volume = incomeInLots + orderInLots;
                         var finInfo = m_finInfos[security];
                         // Lot value is the buy deposit, or the last or previous price when the
                         // deposit is zero, times LotSize and then the futures price if one is
@@ -527,7 +528,7 @@ namespace BraneTro.DataSource.Pretrade
 
                     if (filter.PositionVolumeShort.IsEnabled && !isBuy)
                     {
-                        var volume = -incomeInLots + quantity;
+                        var volume = -incomeInLots + orderInLots;
 
                         var finInfo = m_finInfos[security];
                         // The short side falls back only to LastPrice; with no last price the lot
@@ -548,7 +549,7 @@ namespace BraneTro.DataSource.Pretrade
                     {
                         // Same lot count as the in-moment long rule, but checked only when FinInfo
                         // for the security is known.
-                        var volume = incomeInLots + quantity;
+                        var volume = incomeInLots + orderInLots;
                         var max = filter.PositionCumulativeVolumeLong.Value;
                         if (volume > max)
                         {
@@ -560,7 +561,7 @@ namespace BraneTro.DataSource.Pretrade
                     {
                         // Same negated lot count as the in-moment short rule, checked only when
                         // FinInfo is known.
-                        var volume = -incomeInLots + quantity;
+                        var volume = -incomeInLots + orderInLots;
                         var max = filter.PositionCumulativeVolumeShort.Value;
                         if (volume > max)
                         {
@@ -636,13 +637,13 @@ namespace BraneTro.DataSource.Pretrade
                             ConnectFinInfo(info.Security);
                             var ph = GetPositionHelper(info.Security);
                             // A helper needs a FinInfo for the security; without one, positions
-                            // are marked stale and the loop stops, and the failed trade is already
-                            // in m_trades for the replay.
+                            // are marked stale, and this and the later trades are only stored for
+                            // the replay.
                             if (ph == null)
                             {
                                 LoggerManager.DebugFormat(s_log, "[PreTrade] Can't process trade {0}. No fin info for {1}", info.Id, info.Security);
                                 m_isInitialized = false;
-                                break;
+                                continue;
                             }
                             // Quantity is signed in lots: buys positive, sells negative.
                             ph.ProcessTrade(info.Date, info.Price, info.QuantityInLots * (info.IsBuy ? 1 : -1), info.Commission);
@@ -688,8 +689,8 @@ namespace BraneTro.DataSource.Pretrade
             {
                 var ph = GetPositionHelper(sec);
                 // A change in the session opening price is treated as a new session, and positions
-                // are rebuilt instead of updated.
-                if (DoubleUtil.AreDiff(ph.IncomePrice, info.OpenPrice))
+                // are rebuilt instead of updated; a missing open price counts as 0, as in PositionHelper.
+                if (DoubleUtil.AreDiffCheckZero(ph.IncomePrice, info.OpenPrice))
                 {
                     LoggerManager.DebugFormat(s_log, "[PreTrade] Restart new session for security {2} old incoming={0} new={1}", ph.IncomePrice, info.OpenPrice, info.Security);
                     ReinitializePositions();

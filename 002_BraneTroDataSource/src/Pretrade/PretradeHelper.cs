@@ -48,7 +48,8 @@ namespace BraneTro.DataSource.Pretrade
             get
             {
                 // While the plugin stays unavailable, the lookup repeats on each access; the
-                // settings handler is attached once, when the first non-null instance is stored.
+                // settings handler is attached once, when the first non-null instance is stored,
+                // and the accounts added before then get their watchers.
                 lock (m_lock)
                 {
                     if (m_ptm == null)
@@ -57,6 +58,7 @@ namespace BraneTro.DataSource.Pretrade
                         if (m_ptm != null)
                         {
                             m_ptm.PretradeSettingsChanged += OnPretradeSettingsChanged;
+                            Reinitialize();
                         }
                     }
                 }

@@ -42,7 +42,7 @@ namespace BraneTro.DataSource
 					m_connectionState = value;
 					LastConnectionStateChangeDateTime = DateTime.Now;
 
-					m_lostConnection = oldConnectionState == DSConnectionState.Ready
+					m_lostConnection |= oldConnectionState == DSConnectionState.Ready
 						&& value == DSConnectionState.ConnectionLost;
 				}
 
@@ -270,6 +270,7 @@ namespace BraneTro.DataSource
 			return
 				dsConnectionState != DSConnectionState.Disconnected &&
 				dsConnectionState != DSConnectionState.ConnectionLost &&
+				dsConnectionState != DSConnectionState.Failed &&
 				dsConnectionState != DSConnectionState.Connecting;
 		}
 

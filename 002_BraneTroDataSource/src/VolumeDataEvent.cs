@@ -1,6 +1,6 @@
 /*
- * Delivers each VolumeData synchronously to the first subscriber only, ignoring any others and
- * their thread option.
+ * Delivers each VolumeData synchronously to the first live subscriber only, ignoring any others
+ * and their thread option.
  */
 namespace BraneTro.DataSource
 {
@@ -10,10 +10,10 @@ namespace BraneTro.DataSource
     {
 		public override void Publish(VolumeData payload)
 		{
-			var feed = Subscriptions.FirstOrDefault();
+			var feed = Subscriptions.Select(s => s.Action).FirstOrDefault(a => a != null);
 			if (feed == null)
 				return;
-            feed.SimpleAction(payload);
+            feed(payload);
 		}
 	}
 }

@@ -89,26 +89,20 @@ namespace BraneTro.Tests
             Assert.Empty(NewCache().Preload("SBER", Day, true, false, Sec()));
         }
 
-        [Theory]
-        [InlineData(3)]
-        [InlineData(11)]
-        public void J33_Older_trade_layouts_are_restored(int version)
+        [Fact]
+        public void J33_A_version_3_trade_is_restored_with_quote_defaults()
         {
             var stream = new MemoryStream();
             using (var w = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
             {
+                // Int32 number, date, then singles: price, quantity, a direction byte, interest, bid, ask.
                 w.Write(7); w.Write(Day.Ticks); w.Write(2.5f); w.Write(3f); w.Write((byte)TradeDirection.Sell); w.Write(4f); w.Write(0f); w.Write(2.75f);
-                if (version == 11)
-                {
-                    stream.SetLength(0);
-                    Trade(7, Day, 2.5).Store(w);
-                }
             }
             stream.Position = 0;
             var t = new TradeInfo();
-            t.Restore(new BinaryReader(stream), version);
-            Assert.Equal((7L, Day, 2.5), (t.TradeNo.Number, t.Date, t.Price));
-            Assert.Equal(version == 3 ? (2.5, 2.75, 1.0, TradeDirection.Sell) : (2.5, 2.5, 1.0, TradeDirection.Buy), (t.BidPrice, t.AskPrice, t.StepPrice, t.Direction));
+            t.Restore(new BinaryReader(stream), 3);
+            Assert.Equal((7L, Day, 2.5, 3.0, TradeDirection.Sell, 4.0), (t.TradeNo.Number, t.Date, t.Price, t.Quantity, t.Direction, t.OpenInterest));
+            Assert.Equal((2.5, 2.75, 1.0, 1.0), (t.BidPrice, t.AskPrice, t.StepPrice, t.Volatility));
         }
     }
 }

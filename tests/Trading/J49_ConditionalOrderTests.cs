@@ -16,6 +16,8 @@ namespace BraneTro.Tests
         public void J49_NewOrder_routes_limit_to_broker_and_stop_through_condition_to_a_limit_order()
         {
             var ds = Connected();
+            // No key: the source reports a refused licence state; its trading path has no licence gate.
+            Assert.Equal(LicenseState.Undefined, ds.LicenseState);
             var sec = ds.Security("SBER");
             var acc = ds.Account("A1");
             var now = ds.ServerTime;
@@ -70,6 +72,23 @@ namespace BraneTro.Tests
             ds.CancelOrder(Find(ds, id));
             Eventually(() => Find(ds, id).Status == OrderStatus.Cancelled, "the fictitious order to be cancelled here");
             Assert.Empty(ds.Cancelled);
+        }
+
+        [Fact]
+        public void J49_Source_with_a_parent_takes_securities_and_trades_from_it_and_trades_itself()
+        {
+            var parent = Connected();
+            var sec = parent.Security("SBER");
+            var ds = Connected(parent);
+
+            Assert.Same(sec, ds.GetSecurityById("SBER"));
+            Assert.Same(parent.Feed(sec), ds.GetSecurityData(sec));
+            ds.NewOrder(sec, ds.Account("A1"), OrderType.Stop, true, 101, 0, 3, Comment(OrderType.Stop), ds.ServerTime.AddDays(1), OrderParameters.None);
+            Eventually(() => parent.Feed(sec).HasTradesSubscribers, "the order to be watched");
+            parent.Feed(sec).Trades(ds.ServerTime.AddMinutes(1), 101);
+
+            Assert.Equal(101, ds.Placed.Single().Info.OrderPrice);
+            Assert.Empty(parent.Placed);
         }
 
         [Theory]
@@ -141,7 +160,7 @@ namespace BraneTro.Tests
             {
                 var placed = ds.Placed.Last();
                 new Thread(() => ds.Accept(placed, 6001)).Start();
-                Thread.Sleep(50);
+                Thread.Sleep(20);
             };
             var id = ds.NewOrder(sec, ds.Account("A1"), OrderType.Stop, true, 101, 0, 3, Comment(OrderType.Stop), now.AddDays(1), OrderParameters.None);
             Eventually(() => ds.Feed(sec).HasTradesSubscribers, "the order to be watched");

@@ -210,8 +210,12 @@ namespace BraneTro.Tests
             Assert.Equal("A1: AbsoluteLossForDenyOrders.Header 1000 1100", Refusal(() => Order(ds, sec, acc, 1)));
 
             ds.Trade(acc, sec, 1, true, 50, 40, ds.ServerTime);
-            Eventually(() => { feed.Quote(f => f.LastPrice = 46); return Math.Abs(balance.PlCalc.Value + 100) < 1e-6; }, "the trade to count");
-            Assert.Equal(140 / 3.0, balance.BalancePrice.Value, 6);
+            // Quotes and trades come on different threads: wait for a quote after the trade.
+            Eventually(() =>
+            {
+                feed.Quote(f => f.LastPrice = 46);
+                return Math.Abs(balance.PlCalc.Value + 100) < 1e-6 && Math.Abs(balance.BalancePrice.Value - 140 / 3.0) < 1e-6;
+            }, "the trade to count");
             Assert.Equal(-100, ds.GetBalanceCurrency(acc.Id, sec).PlCalc.Value, 6);
         }
 
@@ -238,10 +242,9 @@ namespace BraneTro.Tests
             {
                 ds.Feed(late).Quote(f => f.LastPrice = 10);
                 ds.Feed(sec).Quote(f => f.LastPrice = 50);
-                return balance.PlCalc == -100;
+                return balance.PlCalc == -100 && balance.BalancePrice == 60;
             }, "the profit of the second trade");
 
-            Assert.Equal(60.0, balance.BalancePrice);
             Assert.Equal(-100, ds.GetBalanceCurrency(acc.Id, sec).PlCalc);
         }
 

@@ -49,9 +49,9 @@ namespace BraneTro.Tests
         /// <summary>
         /// An initialized and connected source.
         /// </summary>
-        private Broker Connected()
+        private Broker Connected(Broker parent = null)
         {
-            var ds = new Broker(m_folder);
+            var ds = new Broker(m_folder, parent);
             m_sources.Add(ds);
             Assert.True(ds.Initialize());
             ds.Connect();
@@ -85,7 +85,7 @@ namespace BraneTro.Tests
             /// </summary>
             public Action<TradeNumber> OnPlaced;
 
-            public Broker(string folder) : base("H9Broker", "H9", true, true, folder, null)
+            public Broker(string folder, Broker parent) : base(parent == null ? "H9Broker" : "H9Child", "H9", true, true, folder, parent)
             {
             }
 

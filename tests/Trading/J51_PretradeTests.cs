@@ -160,6 +160,17 @@ namespace BraneTro.Tests
         }
 
         [Fact]
+        public void J51_Without_a_plugin_manager_orders_pass_unchecked()
+        {
+            Locator.SetLocatorProvider(() => new BraneTro.Utils.ioc.ObjectContainer());
+            var ds = Connected();
+
+            var id = ds.NewOrder(ds.Security("SBER"), ds.Account("A1"), OrderType.Limit, true, 100, null, 10, Comment(OrderType.Limit), ds.ServerTime.AddDays(1), OrderParameters.None);
+
+            Assert.Equal(id, ds.Placed.Single().Id);
+        }
+
+        [Fact]
         public void J51_Watcher_cancels_active_orders_older_than_their_validity()
         {
             var ds = Connected();

@@ -153,8 +153,8 @@ namespace BraneTro.DataSource.Pretrade
 
         public static IPretradeManager GetInstance()
         {
-            var pm = Locator.Current.GetInstance<IPluginManager>();
-            return pm.GetPlugin<IPretradeManager>();
+            // Null while the host has no plug-in manager or no pretrade plug-in, as the callers expect.
+            return Locator.Current?.GetInstance<IPluginManager>()?.GetPlugin<IPretradeManager>();
         }
 
         internal static void MakePretradeError(string msg, string accId)

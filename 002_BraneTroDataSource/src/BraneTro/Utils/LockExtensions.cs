@@ -24,15 +24,11 @@ namespace BraneTro.Utils
 
         public static void InvokeOnWriteLock(this ReaderWriterLockSlim rwLock, Action action)
         {
-            rwLock.EnterWriteLock();
-            try
+            rwLock.InvokeOnWriteLock(() =>
             {
                 action();
-            }
-            finally
-            {
-                rwLock.ExitWriteLock();
-            }
+                return true;
+            });
         }
 
         public static TResult InvokeOnWriteLock<TResult>(this ReaderWriterLockSlim rwLock, Func<TResult> func)

@@ -138,9 +138,7 @@ namespace BraneTro.Tests
 
         private static void WaitFor(Func<bool> condition)
         {
-            for (var i = 0; i < 500 && !condition(); i++)
-                Thread.Sleep(10);
-            Assert.True(condition());
+            Assert.True(Wait.Until(condition));
         }
 
         [Fact]

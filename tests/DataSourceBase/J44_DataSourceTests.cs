@@ -86,12 +86,7 @@ namespace BraneTro.Tests
 
         private static void Eventually(Func<bool> condition, string what, int seconds = 5)
         {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
-                Thread.Sleep(10);
-            }
+            Assert.True(Wait.Until(condition, seconds * 1000), "timed out waiting for " + what);
         }
 
         private static OrderInfo Order(ITradeSource ds, long id, IDataSourceSecurity sec, OrderStatus status, int days = 1) =>

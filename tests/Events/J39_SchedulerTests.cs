@@ -62,18 +62,6 @@ namespace BraneTro.Tests
             return ws;
         }
 
-        private static bool Until(Func<bool> condition, int ms = 8000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.ElapsedMilliseconds > ms)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         [Fact]
         public void J39_Start_ConnectsASourceInsideItsWindow()
         {
@@ -82,7 +70,7 @@ namespace BraneTro.Tests
 
             scheduler.Start();
 
-            Assert.True(Until(() => source.IsReady));
+            Assert.True(Wait.Until(() => source.IsReady, 8000));
             Assert.Equal(1, source.Connects);
             Assert.True(scheduler.IsStarted);
         }
@@ -120,7 +108,7 @@ namespace BraneTro.Tests
                     }
                 }
 
-                Assert.True(Until(() => sources.Select((s, i) => s.ConnectionState == cases[i].To).All(ok => ok)),
+                Assert.True(Wait.Until(() => sources.Select((s, i) => s.ConnectionState == cases[i].To).All(ok => ok), 8000),
                     string.Join(", ", sources.Select(s => s.LicenseState + ":" + s.ConnectionState)));
                 Assert.Equal(cases.Select(c => c.To == DSConnectionState.Ready ? 1 : 0), sources.Select(s => s.Connects));
             }

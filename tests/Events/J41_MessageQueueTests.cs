@@ -12,18 +12,6 @@ namespace BraneTro.Tests
     {
         private static bool SameGroup(string a, string b) => a[0] == b[0];
 
-        private static bool Until(Func<bool> condition, int ms = 5000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.ElapsedMilliseconds > ms)
-                    return false;
-                Thread.Sleep(10);
-            }
-            return true;
-        }
-
         [Fact]
         public void J41_Queue_HandsRunsOfGroupableItemsToItsOwnThread()
         {
@@ -42,7 +30,7 @@ namespace BraneTro.Tests
             foreach (var item in new[] { "a1", "a2", "b1", "b2", "a3" })
                 queue.Enqueue(item);
 
-            Assert.True(Until(() => { lock (batches) return batches.Count == 3; }));
+            Assert.True(Wait.Until(() => { lock (batches) return batches.Count == 3; }));
             Assert.Equal(new[] { "a1,a2", "b1,b2", "a3" }, batches);
             Assert.Equal("J41", threadName);
             Assert.True(queue.IsEmpty);
@@ -63,7 +51,7 @@ namespace BraneTro.Tests
             for (var i = 0; i < 150; i++)
                 queue.Enqueue("y" + i);
 
-            Assert.True(Until(() => { lock (flags) return flags.Count == 2; }));
+            Assert.True(Wait.Until(() => { lock (flags) return flags.Count == 2; }));
             Assert.Equal(new[] { (1, true), (150, false) }, flags);
         }
 
@@ -101,10 +89,10 @@ namespace BraneTro.Tests
             }, true, "J41-3");
 
             queue.Enqueue("bad");
-            Assert.True(Until(() => queue.IsEmpty));
+            Assert.True(Wait.Until(() => queue.IsEmpty));
             queue.Enqueue("good");
 
-            Assert.True(Until(() => { lock (done) return done.Contains("good"); }));
+            Assert.True(Wait.Until(() => { lock (done) return done.Contains("good"); }));
         }
     }
 }

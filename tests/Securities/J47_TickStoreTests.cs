@@ -13,14 +13,6 @@ namespace BraneTro.Tests
     [Collection("Global")]
     public class J47_TickStoreTests
     {
-        internal static bool WaitFor(Func<bool> done, int ms = 5000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms)
-                Thread.Sleep(10);
-            return done();
-        }
-
         [Fact]
         public void J47_TicksLoaderOfTheDataSource_StoresTradesFiresEventsAndMakesBars()
         {
@@ -45,7 +37,7 @@ namespace BraneTro.Tests
                 var b = data.MakeNewTrade((TradeNumber)50, t0.AddSeconds(10), 101, 2, false, false);
                 var c = data.MakeNewTrade(new TradeInfo { TradeNo = 60, Date = t0.AddSeconds(20), Price = 102, Quantity = 3 }, true, false);
                 data.AddNewTrades(new[] { a, b, c }, true);
-                Assert.True(WaitFor(() => { lock (trades) return trades.Count == 3; }));
+                Assert.True(Wait.Until(() => { lock (trades) return trades.Count == 3; }));
                 Assert.Equal(TradeDirection.Buy, a.Direction);
                 Assert.Same(c, data.LastTrade);
 
@@ -61,7 +53,7 @@ namespace BraneTro.Tests
 
                 List<IDataBar> loaded = null;
                 var minutes = data.GetBars(null, DateTimeUtils.Today, DateTimeUtils.Today.AddDays(1), Interval.M1, 100, (d, bars) => loaded = bars);
-                Assert.True(WaitFor(() => loaded != null));
+                Assert.True(Wait.Until(() => loaded != null));
                 var bar = Assert.Single(loaded);
                 Assert.Equal((t0, 100d, 102d, 6d), (bar.Date, bar.Open, bar.Close, bar.Volume));
                 src.Disconnect();
@@ -188,7 +180,7 @@ namespace BraneTro.Tests
             List<IDataBar> all = null;
             var quick = data.GetBars(null, today.AddDays(-1), DateTime.MaxValue, Interval.TICKS, 100, (d, bars) => all = bars);
             Assert.Equal(new[] { 20d, 21, 22, 23 }, quick.Select(b => b.Close));
-            Assert.True(WaitFor(() => all != null));
+            Assert.True(Wait.Until(() => all != null));
             Assert.Equal(new[] { 10d, 11, 12, 20, 21, 22, 23 }, all.Select(b => b.Close));
         }
     }

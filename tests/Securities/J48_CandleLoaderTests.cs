@@ -171,7 +171,7 @@ namespace BraneTro.Tests
 
             List<IDataBar> loaded = null;
             data.GetBars(null, day, day.AddDays(1), new Interval(45, DataIntervals.MINUTE), 100, (d, bars) => loaded = bars);
-            Assert.True(J47_TickStoreTests.WaitFor(() => loaded != null));
+            Assert.True(Wait.Until(() => loaded != null));
             Assert.Equal(new[] { (day, 1d, 20d), (day.AddMinutes(45), 50d, 80d) }, loaded.Select(b => (b.Date, b.Open, b.Close)));
 
             data.ClearTempData(new Interval(15, DataIntervals.MINUTE), day.AddMinutes(30));

@@ -61,12 +61,7 @@ namespace BraneTro.Tests
 
         private static void Eventually(Func<bool> condition, string what)
         {
-            var until = DateTime.UtcNow.AddSeconds(5);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
-                Thread.Sleep(10);
-            }
+            Assert.True(Wait.Until(condition), "timed out waiting for " + what);
         }
 
         private static CommentInfoWithPortfolioId Comment(OrderType type, long portfolioId = 1) =>

@@ -2,8 +2,8 @@
  * Trading half and base of every data source. It keeps the source's orders (m_orders), trades
  * (m_trades), transactions and balances, and hands every change to the subscribers of
  * AttachTradeEvents and AttachAccountEvents. Orders, trades and transactions are stored in the
- * IDataSourceCache that the host's IDataSourceCacheFactory gives for the source and CacheFolder
- * (without a factory, in memory only); LoadCache reads them back. A transaction is opened by NewTransaction with
+ * IDataSourceCache that the host's IDataSourceCacheFactory gives for the source, or else in the XML
+ * cache in CacheFolder; LoadCache reads them back. A transaction is opened by NewTransaction with
  * an empty order id; while one is empty, the source parks (lags) the orders and trades it cannot
  * match, and UpdateTransaction, which sets the order id, lets them through. Operation outcomes go
  * through m_callbackHelper to the transaction subscribers, and orders are checked by
@@ -184,7 +184,7 @@ namespace BraneTro.DataSource
                 if (m_cache != null)
                     return;
                 m_cache = Locator.Current?.GetInstance<IDataSourceCacheFactory>()?.GetDataSourceCache(Name, CacheFolder)
-                          ?? new MemoryDataSourceCache();
+                          ?? new XmlDataSourceCache(CacheFolder);
                 m_ordersStorage = new FastDataStorage<CachedOrderInfo, TradeNumber>(m_cache.OrdersCache);
                 m_tradesStorage = new FastDataStorage<CachedTradeInfo, TradeNumber>(m_cache.TradesCache);
                 m_transactions = new TransactionOperations(m_cache.TransactionsCache);

@@ -131,53 +131,53 @@ namespace BraneTro.Tests
         }
 
         /// <summary>
-        /// The host's cache factory: one cache per source folder, kept in memory.
+        /// A host's cache factory: each source's cache in a folder of the host's own.
         /// </summary>
         public sealed class Caches : IDataSourceCacheFactory
         {
-            private readonly Dictionary<string, IDataSourceCache> m_caches = new Dictionary<string, IDataSourceCache>();
-
-            public IDataSourceCache GetDataSourceCache(string dsName, string path)
-            {
-                lock (m_caches)
-                {
-                    if (!m_caches.TryGetValue(path, out var cache))
-                        m_caches.Add(path, cache = new BraneTro.DataSource.Entity.MemoryDataSourceCache());
-                    return cache;
-                }
-            }
+            public IDataSourceCache GetDataSourceCache(string dsName, string path) =>
+                new BraneTro.DataSource.Entity.XmlDataSourceCache(Path.Combine(path, "host"));
         }
 
         [Fact]
-        public void J44_HostCache_OrdersAndTradesComeBack_ActiveOrdersPastTheirDayExpire()
+        public void J44_Restart_OrdersTradesAndTransactionComeBackFromTheFolder_ActiveOrdersPastTheirDayExpire()
         {
+            var ds = Connected(("SBER", 2));
+            var sber = ds.GetSecurityById("SBER");
+            long tx = ds.Send(new CommentInfo("sig"), null);
+            ds.UpdateTransaction(tx, 11L, null, false, true);
+            ds.AddOrderInfo(Order(ds, 11, sber, OrderStatus.Active));
+            ds.AddOrderInfo(Order(ds, 12, sber, OrderStatus.Active, -1));
+            ds.AddTradeInfo(Trade(ds, 21, 11, sber));
+            var stored = 0;
+            ds.AttachTradeEvents(null, (s, items) => Interlocked.Add(ref stored, items.Count), null);
+            Eventually(() => Volatile.Read(ref stored) >= 1, "the trade");
+            ds.Disconnect();
+
+            var again = new Source(m_folder);
+            m_sources.Add(again);
+            Assert.True(again.Initialize());
+            var trades = new List<TradeWithOwner>();
+            again.AttachTradeEvents(null, (s, items) => trades.AddRange(items), null);
+
+            var orders = again.Orders.ToDictionary(o => o.Id.LongValue);
+            Assert.Equal(OrderStatus.Active, orders[11].Status);
+            Assert.Equal(OrderStatus.Expired, orders[12].Status);
+            Assert.Same(again.GetSecurityById("SBER"), orders[11].Security);
+            Assert.Equal((250.0, "A1"), (orders[11].Info.OrderPrice, orders[11].Account.Id));
+            var trade = Assert.Single(trades);
+            Assert.Equal((21L, 11L, 250.0, "A1"), (trade.Id.LongValue, trade.OrderId.LongValue, trade.Price, trade.Account.Id));
+            Assert.Equal(tx, again.GetTransactionByOrder(11L).Id.LongValue);
+
             var container = new ObjectContainer();
             container.Register<IDataSourceCacheFactory>(new Caches());
             Locator.SetLocatorProvider(() => container);
             try
             {
-                var ds = Connected(("SBER", 2));
-                var sber = ds.GetSecurityById("SBER");
-                ds.AddOrderInfo(Order(ds, 11, sber, OrderStatus.Active));
-                ds.AddOrderInfo(Order(ds, 12, sber, OrderStatus.Active, -1));
-                ds.AddTradeInfo(Trade(ds, 21, 11, sber));
-                var stored = 0;
-                ds.AttachTradeEvents(null, (s, items) => Interlocked.Add(ref stored, items.Count), null);
-                Eventually(() => Volatile.Read(ref stored) >= 1, "the trade");
-                ds.Disconnect();
-
-                var again = new Source(m_folder);
-                m_sources.Add(again);
-                Assert.True(again.Initialize());
-                var trades = new List<TradeWithOwner>();
-                again.AttachTradeEvents(null, (s, items) => trades.AddRange(items), null);
-
-                var orders = again.Orders.ToDictionary(o => o.Id.LongValue);
-                Assert.Equal(OrderStatus.Active, orders[11].Status);
-                Assert.Equal(OrderStatus.Expired, orders[12].Status);
-                Assert.Same(again.GetSecurityById("SBER"), orders[11].Security);
-                var trade = Assert.Single(trades);
-                Assert.Equal((21L, 11L, 250.0, "A1"), (trade.Id.LongValue, trade.OrderId.LongValue, trade.Price, trade.Account.Id));
+                var hosted = new Source(m_folder);
+                m_sources.Add(hosted);
+                Assert.True(hosted.Initialize());
+                Assert.Empty(hosted.Orders);
             }
             finally
             {

@@ -48,7 +48,7 @@ namespace BraneTro.Tests
             Put(ops, 1L, 42L, DateTime.Today);
             Assert.Same(ops.Get(1L), ops.GetByOrderId(42L));
 
-            var orders = new FastDataStorage<CachedOrderInfo, TradeNumber>(new MemoryDataSourceCache().OrdersCache);
+            var orders = new FastDataStorage<CachedOrderInfo, TradeNumber>(new XmlDataSourceCache(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).OrdersCache);
             var o = orders.BeginUpdate(5L);
             Assert.Same(o, orders.BeginUpdate(5L));
             Assert.Same(o, orders.Remove(5L));
@@ -59,7 +59,7 @@ namespace BraneTro.Tests
         public void J36_ClearOldAndEmptyTransaction_keeps_recent_and_active_ones()
         {
             var today = DateTime.Today;
-            var ops = new TransactionOperations(new MemoryDataSourceCache().TransactionsCache);
+            var ops = new TransactionOperations(new CachedTransactions(new FileCacheDataProvider()));
             ops.SetDaysToMakeOld(3); // never below five days
             Put(ops, 1L, 11L, today.AddDays(-6));   // old, its order active: kept
             Put(ops, 2L, 12L, today.AddDays(-6));   // old, its order done: removed

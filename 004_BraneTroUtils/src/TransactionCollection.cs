@@ -80,11 +80,14 @@ namespace BraneTro.Utils
 
         public void BeginTransaction()
         {
-            // Every call, nested or not, empties both lists, so only changes made after the latest
-            // BeginTransaction are reported.
+            // Only the outermost call empties both lists, so a nested transaction (AddRange) keeps
+            // what the outer one recorded before it.
+            if (!m_trmonitor.Busy)
+            {
+                m_addItems.Clear();
+                m_removeItems.Clear();
+            }
             m_trmonitor.Enter();
-            m_addItems.Clear();
-            m_removeItems.Clear();
         }
 
         public void EndTransaction()

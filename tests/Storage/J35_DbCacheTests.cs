@@ -102,6 +102,15 @@ namespace BraneTro.Tests
         }
 
         [Fact]
+        public void J35_Each_context_maps_CommissionCurrency_by_its_own_old_flag()
+        {
+            var options = new DbContextOptionsBuilder<DatasourceDbCache>().UseSqlite("Data Source=" + m_file).Options;
+            foreach (var old in new[] { true, false, true })
+                using (var db = new DatasourceDbCache(options, old))
+                    Assert.Equal(old, db.Model.FindEntityType(typeof(CachedTradeInfo)).FindProperty("CommissionCurrency") == null);
+        }
+
+        [Fact]
         public void J35_Initialize_unlinks_old_transactions_of_orders_no_longer_cached()
         {
             var old = DateTime.Today.AddDays(-10);

@@ -40,8 +40,11 @@ namespace BraneTro.Tests
 
             var relatedId = ds.NewRelatedOrder(sec, acc, false, 95, 105, 0.5, 10, Comment(OrderType.Take, 3), now.AddDays(1), OrderParameters.None);
             Eventually(() => Find(ds, relatedId)?.Status == OrderStatus.Active, "the bracket to be acknowledged");
+            var messages = new List<string>();
+            ds.AttachTradeEvents(null, null, info => { lock (messages) messages.Add(info.Message); });
             ds.CancelOrder(Find(ds, relatedId));
             Eventually(() => Find(ds, relatedId).Status == OrderStatus.Cancelled, "the bracket to be cancelled locally");
+            Eventually(() => { lock (messages) return messages.Contains("Order " + relatedId + " cancelled"); }, "the cancel message naming the order");
 
             var limit = ds.Accept(ds.Placed[0], 5000);
             Eventually(() => Find(ds, 5000) != null, "the limit order");

@@ -39,20 +39,21 @@ namespace BraneTro.Tests
             };
 
             collection.BeginTransaction();
-            collection.BeginTransaction();
             collection.RemoveAt(0);
+            collection.BeginTransaction();
             collection[0] = "x";
             collection.EndTransaction();
             Assert.Empty(removed);
+            collection.AddRange(new[] { "y" });
             collection.EndTransaction();
 
             Assert.Equal(new[] { "a", "b" }, Assert.Single(removed));
-            Assert.Equal(new[] { "x" }, Assert.Single(added));
+            Assert.Equal(new[] { "x", "y" }, Assert.Single(added));
 
             collection.BeginTransaction();
             collection.Clear();
             collection.EndTransaction();
-            Assert.Equal(new[] { "x", "c" }, removed[1]);
+            Assert.Equal(new[] { "x", "c", "y" }, removed[1]);
         }
 
         [Fact]

@@ -9,6 +9,7 @@
 using System.Diagnostics.CodeAnalysis;
 
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 
 using BraneTro.Utils;
 
@@ -45,6 +46,21 @@ namespace BraneTro.DataSource.Entity
             m_transactionsCache = new DbFindCache<CachedTransactionInfo, CachedTransactionInfo>(this, Transactions, m_locker);
             m_ordersCache = new DbFindCache<CachedOrderInfo, CachedOrderInfo>(this, Orders, m_locker);
             m_tradesCache = new DbFindCache<CachedTradeInfo, CachedTradeInfo>(this, Trades, m_locker);
+        }
+
+        /// <summary>
+        /// EF Core builds the model once per cache key; the key includes the old mode so each
+        /// context is mapped by its own flag.
+        /// </summary>
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            optionsBuilder.ReplaceService<IModelCacheKeyFactory, ModelCacheKeyFactory>();
+        }
+
+        private sealed class ModelCacheKeyFactory : IModelCacheKeyFactory
+        {
+            public object Create(DbContext context, bool designTime) =>
+                (context.GetType(), (context as DatasourceDbCache)?.m_oldMode, designTime);
         }
 
         protected override void OnModelCreating(ModelBuilder mb)

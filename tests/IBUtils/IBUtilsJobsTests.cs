@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using BraneTro.IBDataSource;
 using IBGateway;
 using IBUtils;
@@ -71,6 +75,47 @@ namespace BraneTro.Tests
             Assert.Equal(new[] { "STK;AAPL;SMART", "STK;SHOP;SMART", "STK;SHOP;SMART" }, File.ReadAllLines(Path.Combine(folder, "STK.NA.csv")));
             Assert.Equal(new[] { "STK;SHOP;SMART" }, File.ReadAllLines(Path.Combine(folder, "STK.NYSE.csv")));
             Assert.Empty(File.ReadAllLines(Path.Combine(folder, "STK.EU.csv")));
+        }
+
+        [Fact]
+        public void J02_LoadTopContracts_WithoutGateway_ReturnsWithEmptyFiles()
+        {
+            m_gateway.Stop();
+            var folder = Path.Combine(m_dir, "top");
+
+            Assert.True(Task.Run(() => new LoadTopContracts().Run(folder)).Wait(TimeSpan.FromSeconds(20)));
+            Assert.Empty(File.ReadAllLines(Path.Combine(folder, "STK.NA.csv")));
+        }
+
+        [Fact]
+        public void J01_LoadContractDetails_LateEndOfTimedOutRequestDoesNotEndTheNext()
+        {
+            m_gateway.Stop();
+            var input = Directory.CreateDirectory(Path.Combine(m_dir, "in")).FullName;
+            File.WriteAllLines(Path.Combine(input, "a.csv"), new[] { "STK;SLOW;SMART", "STK;AAPL;SMART" });
+            var listener = new TcpListener(IPAddress.Loopback, 7496);
+            listener.Start();
+            var gateway = Task.Run(() =>
+            {
+                using var client = listener.AcceptTcpClient();
+                var reader = new StreamReader(client.GetStream());
+                var writer = new StreamWriter(client.GetStream()) { NewLine = "\n", AutoFlush = true };
+                var first = reader.ReadLine().Split('\t')[1];
+                var second = reader.ReadLine().Split('\t')[1];
+                writer.WriteLine("DETAILSEND\t" + first);
+                Thread.Sleep(500);
+                writer.WriteLine($"DETAILS\t{second}\tSTK\tAAPL\tSMART\tNASDAQ\tUSD\tAAPL\t0.01\t1\t\tAPPLE");
+                writer.WriteLine("DETAILSEND\t" + second);
+                reader.ReadLine();
+            });
+            var output = Path.Combine(m_dir, "out");
+
+            new LoadContractDetails().Run(input, output);
+            listener.Stop();
+
+            var cache = new IBSecurities();
+            cache.Load(output);
+            Assert.Equal(new[] { "AAPL:SMART:USD" }, cache.Select(x => x.Id));
         }
     }
 }

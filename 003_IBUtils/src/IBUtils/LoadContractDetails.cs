@@ -3,8 +3,8 @@
  * gathers the distinct lines from every file and parses them into contracts. It then sends one
  * details request at a time, waiting for that request's end or error signal before filtering its
  * replies. The kept replies are written through IBSecurities and saved to the result folder. The
- * ContractDetails handler and the loop share the messages list, and the loop picks each request's
- * replies out of it by request id.
+ * ContractDetails handler and the loop share the messages list under a lock, and the loop picks
+ * each request's replies out of it by request id.
  */
 using IBApi.Messages;
 using System;
@@ -46,15 +46,16 @@ namespace IBUtils
             var result = new List<ContractDetailsMessage>();
 
             var resetEvent = new AutoResetEvent(false);
+            var currentReqId = 0;
 
             var client = Create();
-            client.ContractDetails += messages.Add;
-            // Either the end of a details request or an error with a positive first argument
-            // releases the wait in the loop below.
-            client.ContractDetailsEnd += x => resetEvent.Set();
+            client.ContractDetails += x => { lock (messages) messages.Add(x); };
+            // Either the end of the current details request or an error with its id releases the
+            // wait in the loop below; a late signal of an earlier, timed-out request does not.
+            client.ContractDetailsEnd += x => { if (x == currentReqId) resetEvent.Set(); };
             client.Error += (x1, x2, x3, x4) =>
             {
-                if (x1 <= 0)
+                if (x1 <= 0 || x1 != currentReqId)
                     return;
 
                 resetEvent.Set();
@@ -72,7 +73,7 @@ namespace IBUtils
             // outstanding request.
             foreach (var line in parsedLines)
             {
-                var reqId = GetNextRequestId();
+                var reqId = currentReqId = GetNextRequestId();
                 client.ClientSocket.reqContractDetails(reqId, line.Contract);
                 // The wait lasts at most 5 seconds and does not check whether it was signalled. On
                 // a timeout the loop carries on with whatever replies have arrived, which may be
@@ -80,8 +81,10 @@ namespace IBUtils
                 resetEvent.WaitOne(5000);
 
                 // Replies for every request accumulate in one list, so this picks out only those
-                // for the current id.
-                var messgesAll = messages.Where(x => x.RequestId == reqId).ToList();
+                // for the current id, under the lock the reader thread adds them with.
+                List<ContractDetailsMessage> messgesAll;
+                lock (messages)
+                    messgesAll = messages.Where(x => x.RequestId == reqId).ToList();
                 var msgs = FilterMessages(messgesAll);
                 result.AddRange(msgs);
 

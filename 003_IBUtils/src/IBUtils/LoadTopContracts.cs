@@ -1,7 +1,8 @@
 /*
  * Runs a market scanner for a fixed list of instrument and location pairs, and writes the returned
  * contracts as one CSV file per location. Run subscribes to each scan in turn and blocks until the
- * ScannerDataEnd handler cancels that subscription and signals. It then writes the collected rows
+ * ScannerDataEnd handler cancels that subscription and signals, or an error with a positive id
+ * (a rejected scan, or no connection) signals. It then writes the collected rows
  * that carry the scan's request id. The output lines use the SecType;Symbol;Exchange layout that
  * the contract-details loader parses, with no currency field.
  */
@@ -66,6 +67,11 @@ namespace IBUtils
             m_client = Create();
             m_client.ScannerData += Client_ScannerData;
             m_client.ScannerDataEnd += Client_ScannerDataEnd;
+            m_client.Error += (x1, x2, x3, x4) =>
+            {
+                if (x1 > 0)
+                    _resetEvent.Set();
+            };
 
             Connect(m_client);
 
@@ -85,7 +91,8 @@ namespace IBUtils
                 var reqId = GetNextRequestId();
                 m_client.ClientSocket.reqScannerSubscription(reqId, req, string.Empty, string.Empty);
 
-                // This waits without a timeout, so Run stops here until the scan reports its end.
+                // This waits without a timeout, so Run stops here until the scan reports its end
+                // or an error.
                 _resetEvent.WaitOne();
 
                 // Each file is named after its location code, for example
@@ -97,6 +104,8 @@ namespace IBUtils
 
                 Thread.Sleep(100);
             }
+
+            m_client.ClientSocket.eDisconnect(true);
         }
 
         private void WriteFile(string fileName, IList<ScannerMessage> messages)

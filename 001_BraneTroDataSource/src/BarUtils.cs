@@ -1172,10 +1172,10 @@ namespace BraneTro.DataSource
 				}
 				else if (nbar.Date == cur)
 				{
-					// cur.Second is the aligned period start's second-of-minute, so for
-					// minute-aligned periods every merged bar counts; with rtSkipSeconds 0 none
-					// do. The bar that opened the period is not counted.
-					if (cur.Second < rtSkipSeconds)
+					// Only bars merged within the first rtSkipSeconds seconds after the period
+					// start count; with rtSkipSeconds 0 none do. The bar that opened the period is
+					// not counted.
+					if ((b.Date - cur).TotalSeconds < rtSkipSeconds)
 					{
 						sum += b.Close;
 						skippedCount++;
@@ -1557,8 +1557,8 @@ namespace BraneTro.DataSource
 				}
 
 				// Once sp reaches n there is no boundary left, and all remaining source bars get
-				// bars[n].
-				var n = bars.Count - j;
+				// bars[n]; with fewer merged bars than j, n is 0.
+				var n = Math.Max(0, bars.Count - j);
 				for (int k = 0, sp = 0; k < originalBars.Count;)
 				{
 					// A source bar earlier than the boundary start takes bars[sp]; otherwise sp

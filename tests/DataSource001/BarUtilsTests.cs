@@ -127,6 +127,8 @@ namespace BraneTro.Tests
             Assert.Equal(new[] { T0, T0.AddSeconds(30), T0.AddSeconds(60) }, bars.Select(b => b.Date));
             Assert.Equal(new[] { 5, 4, 1 }, bars.Select(b => b.TicksCount));
             Assert.Equal(52.5, bars[0].PotensialOpen);      // closes 51..54 merged into the first bar
+            var minute = BarUtils.CompressFromTicks(ticks, Interval.M1, 10);
+            Assert.Equal(51, minute[0].PotensialOpen);        // only the close at 10:00:07 is within 10 s
         }
 
         [Fact]
@@ -229,6 +231,9 @@ namespace BraneTro.Tests
             var rangeMap = BarUtils.Decompress(bars, range, rangeBars, new Interval(2, DataIntervals.PRICERANGE), rangeBars, DecompressMethod.Method2);
             Assert.Equal(new[] { 0, 0, 1, 2, 3, 3 }, rangeMap.Select(b => rangeBars.IndexOf(b)));
             Assert.Throws<NotSupportedException>(() => BarUtils.Decompress(bars, range, rangeBars, new Interval(2, DataIntervals.PRICERANGE), rangeBars, DecompressMethod.Method3));
+            var one = BarUtils.CompressToPriceRange(bars.Take(3).ToList(), new Interval(10, DataIntervals.PRICERANGE), range, 1);
+            var oneMap = BarUtils.Decompress(bars.Take(3).ToList(), range, one, new Interval(10, DataIntervals.PRICERANGE), one, DecompressMethod.Method1);
+            Assert.Equal(new[] { one[0], one[0], one[0] }, oneMap);
         }
 
         [Fact]

@@ -307,9 +307,8 @@ namespace BraneTro.DataSource
             if (string.IsNullOrWhiteSpace(s)) return false;
             if (s.Length < 2) return false;
             DataIntervals baseValue;
-            // Only the last character picks the unit, and the rest must parse as an int, so "15M"
-            // gives 15 minutes. "0M" or "-5M" passes int.TryParse, and then the constructor throws
-            // instead of returning false.
+            // Only the last character picks the unit, and the rest must parse as a positive int,
+            // so "15M" gives 15 minutes and "0M" or "-5M" gives false.
             var suffix = s[s.Length - 1];
             switch (suffix)
             {
@@ -336,7 +335,7 @@ namespace BraneTro.DataSource
             }
             int resValue;
             var value = s.Substring(0, s.Length - 1);
-            if (int.TryParse(value, out resValue)) {
+            if (int.TryParse(value, out resValue) && resValue > 0) {
                 res = new Interval(resValue, baseValue);
                 return true;
             }

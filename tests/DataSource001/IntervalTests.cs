@@ -29,6 +29,8 @@ namespace BraneTro.Tests
         [InlineData("1MO", false)]
         [InlineData("M", false)]
         [InlineData("xM", false)]
+        [InlineData("0M", false)]
+        [InlineData("-5S", false)]
         public void J24_TryParse_reads_what_ToString_writes_except_weeks_and_months(string text, bool parsed)
         {
             Assert.Equal(parsed, Interval.TryParse(text, out var interval));

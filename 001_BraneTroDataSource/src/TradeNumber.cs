@@ -71,10 +71,10 @@ namespace BraneTro.DataSource
         public string String { get { return m_value; } }
 
         /// <summary>
-        /// For String numbers this is the absolute value of the string's hash code. It depends on
-        /// the runtime's string hashing and is not unique.
+        /// For String numbers this is the absolute value of the string's hash code (0 for null
+        /// text). It depends on the runtime's string hashing and is not unique.
         /// </summary>
-        public long LongValue { get { return m_type == TradeNumberType.Long ? m_number : Math.Abs(m_value.GetHashCode()); } }
+        public long LongValue { get { return m_type == TradeNumberType.Long ? m_number : Math.Abs(m_value?.GetHashCode() ?? 0); } }
 
         public string Value { get { return m_type == TradeNumberType.Long ? m_number.ToString() : m_value; } }
 
@@ -99,11 +99,11 @@ namespace BraneTro.DataSource
         }
 
         /// <summary>
-        /// The hash follows the active field, so it agrees with operator ==.
+        /// The hash follows the active field, so it agrees with operator ==; null text hashes to 0.
         /// </summary>
         public override int GetHashCode()
         {
-            return m_type == TradeNumberType.Long ? m_number.GetHashCode() : m_value.GetHashCode();
+            return m_type == TradeNumberType.Long ? m_number.GetHashCode() : m_value?.GetHashCode() ?? 0;
         }
 
         public override bool Equals(object obj)

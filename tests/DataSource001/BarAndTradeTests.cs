@@ -155,6 +155,8 @@ namespace BraneTro.Tests
             Assert.NotEqual(new TradeNumber(123), fromText);
             Assert.Equal(123L, (long)new TradeNumber("123", true));
             Assert.True(TradeNumber.Default.IsEmpty && new TradeNumber("", false).IsEmpty && default(TradeNumber) == TradeNumber.Default);
+            var noText = new TradeNumber(null, false);
+            Assert.True(noText.IsEmpty && new HashSet<TradeNumber> { noText }.Contains(noText) && noText.LongValue == 0);
         }
 
         [Fact]

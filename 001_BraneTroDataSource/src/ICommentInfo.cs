@@ -142,8 +142,9 @@ namespace BraneTro.DataSource
         }
 
         /// <summary>
-        /// Empty or null text leaves every field at its default. A failed number parse leaves the
-        /// id at 0 and slippage null; slippage is parsed with FormatUtils.DefaultFormatProvider.
+        /// Empty or null text, or text with fewer fields than its format, leaves every field at its
+        /// default. A failed number parse leaves the id at 0 and slippage null; slippage is parsed
+        /// with FormatUtils.DefaultFormatProvider.
         /// </summary>
         public CommentInfoWithPortfolioId(string comment)
         {
@@ -161,6 +162,8 @@ namespace BraneTro.DataSource
                 // into id, trade name, an unused field, slippage and signal. Example:
                 // "$x42#T#y#0.5#S" gives id 42, TradeName T, slippage 0.5, Signal S.
                 var split = comment.Substring(2).Split('#');
+                if (split.Length < 5)
+                    return;
                 Contract.Assert(split.Length == 5);
                 long.TryParse(split[0], out m_portfolioOrderId);
                 TradeName = split[1];
@@ -175,6 +178,8 @@ namespace BraneTro.DataSource
                 // the trade name is the signal's text before its first dot. Example:
                 // "42#y#0.5#T.Buy" gives id 42, slippage 0.5, TradeName T, Signal T.Buy.
                 var split = comment.Split('#');
+                if (split.Length < 4)
+                    return;
                 Contract.Assert(split.Length == 4);
 
                 long.TryParse(split[0], out m_portfolioOrderId);

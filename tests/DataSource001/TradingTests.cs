@@ -156,6 +156,7 @@ namespace BraneTro.Tests
             Assert.Equal((42L, "T", "S", (double?)0.5), (comment.PortfolioOrderId, comment.TradeName, comment.Signal, comment.Slippage));
             Assert.Equal("42 | T.S |ot=Limit|sp=0.5 | n", comment.GetCommentString());
             Assert.True(new CommentInfo("S") { TradeName = "T" }.Equals("$x0#T#y##S"));
+            Assert.False(new CommentInfo("Plain").Equals("Plain"));
         }
 
         [Theory]

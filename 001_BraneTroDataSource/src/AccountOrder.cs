@@ -10,7 +10,7 @@ namespace BraneTro.DataSource
 		/// <summary>
 		/// Falls back to an empty string when no account is attached, so reading it never throws.
 		/// </summary>
-		public string AccountName => Account != null ? Account.Id : string.Empty;
+		public string AccountName => Account != null ? Account.Name : string.Empty;
 
 		public int Quantity { get; set; }
 

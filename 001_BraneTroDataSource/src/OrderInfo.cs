@@ -113,7 +113,7 @@ namespace BraneTro.DataSource
 
         public override string ToString()
         {
-            return string.Format("{0}:{1}:{2}:{3}:{4}{5}:{6}", Id, Status, Info.IsBuy, Info.OrderPrice, Quantity, RestQuantity, CommonOrderInfoUtils.GetCommentString(Info));
+            return string.Format("{0}:{1}:{2}:{3}:{4}:{5}:{6}", Id, Status, Info.IsBuy, Info.OrderPrice, Quantity, RestQuantity, CommonOrderInfoUtils.GetCommentString(Info));
         }
     }
 

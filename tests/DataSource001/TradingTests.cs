@@ -213,7 +213,7 @@ namespace BraneTro.Tests
             Assert.NotEqual(account, new Account(new NamedTradeSource("Other"), "123"));
             Assert.Equal((Account.AccountType.STUB, ""), (Account.MakeAccountStub(source, null).Type, Account.MakeAccountStub(source, null).Name));
             Assert.Equal("Main:123(Broker)", account.VisualName);
-            Assert.Equal("123", new AccountOrder { Account = account }.AccountName);
+            Assert.Equal("Main", new AccountOrder { Account = account }.AccountName);
         }
 
         [Fact]

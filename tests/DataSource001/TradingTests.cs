@@ -156,6 +156,7 @@ namespace BraneTro.Tests
             Assert.Equal((42L, "T", "S", (double?)0.5), (comment.PortfolioOrderId, comment.TradeName, comment.Signal, comment.Slippage));
             Assert.Equal("42 | T.S |ot=Limit|sp=0.5 | n", comment.GetCommentString());
             Assert.True(new CommentInfo("S") { TradeName = "T" }.Equals("$x0#T#y##S"));
+            Assert.False(new CommentInfo("Plain").Equals("Plain"));
         }
 
         [Theory]
@@ -212,7 +213,7 @@ namespace BraneTro.Tests
             Assert.NotEqual(account, new Account(new NamedTradeSource("Other"), "123"));
             Assert.Equal((Account.AccountType.STUB, ""), (Account.MakeAccountStub(source, null).Type, Account.MakeAccountStub(source, null).Name));
             Assert.Equal("Main:123(Broker)", account.VisualName);
-            Assert.Equal("123", new AccountOrder { Account = account }.AccountName);
+            Assert.Equal("Main", new AccountOrder { Account = account }.AccountName);
         }
 
         [Fact]

@@ -121,8 +121,11 @@ namespace BraneTro.DataSource
 
         public void Dispose()
         {
-            // The timer is disposed first, then transaction events are detached, and only then are
-            // trade subscriptions dropped and all maps emptied under the write lock.
+            // The queue's worker is stopped first, so orders still queued are dropped rather than
+            // watched after the maps are emptied. The timer is disposed next, then transaction
+            // events are detached, and only then are trade subscriptions dropped and all maps
+            // emptied under the write lock.
+            m_queue.Dispose();
             m_transactionsTimer.Dispose();
             m_helper.DetachTradeEvents(null, null, TransactionUpdated);
             m_locker.InvokeOnWriteLock(() =>
@@ -260,11 +263,21 @@ namespace BraneTro.DataSource
         private void TransactionUpdateTimer(object obj)
         {
             // Runs every queued report in the order it was enqueued; the loop keeps going until
-            // the queue is seen empty.
-            while (!m_transactionsQueue.IsEmpty)
+            // the queue is seen empty. A tick that comes while an earlier one is still draining
+            // returns at once, so reports never overlap.
+            if (!Monitor.TryEnter(m_transactionsQueue))
+                return;
+            try
             {
-                if (m_transactionsQueue.TryDequeue(out var action))
-                    action();
+                while (!m_transactionsQueue.IsEmpty)
+                {
+                    if (m_transactionsQueue.TryDequeue(out var action))
+                        action();
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_transactionsQueue);
             }
         }
 
@@ -412,6 +425,7 @@ namespace BraneTro.DataSource
                     if (TestHistoryStorage.IsTesting) throw;
                     LoggerManager.Error(s_log, "[{0}.Cond.ProcMatched] Can't execute condition order. Error {1}",
                         m_helper.Name, e.Message);
+                    RemoveOrder(info);
                     info.Status = OrderStatus.Failed;
                     m_addOrderDlg(info);
                 }

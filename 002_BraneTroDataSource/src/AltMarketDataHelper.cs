@@ -371,10 +371,10 @@ namespace BraneTro.DataSource
                 AppUtils.QueueUserWorkItem(() =>
                 {
                     // Waits 15 seconds, then reconnects the alternative source unless the main
-                    // source has been disconnected meanwhile.
+                    // source has been disconnected meanwhile or the alternative was dropped.
                     System.Threading.Thread.Sleep(15_000);
                     if (!((IConnectable)m_tradeDataSource).IsDisconnectedState)
-                        ((IConnectable)m_altDataSource).Connect();
+                        (m_altDataSource as IConnectable)?.Connect();
                 }, TaskCreationOptions.LongRunning);
             }
 

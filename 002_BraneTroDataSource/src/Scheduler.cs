@@ -150,6 +150,7 @@ namespace BraneTro.DataSource
 			{
 				if (m_handling)
 					return;
+				m_handling = true;
 			}
 
 			if (!IsStarted)
@@ -157,7 +158,6 @@ namespace BraneTro.DataSource
 				IsStarted = true;
 				s_log.Debug("Scheduler for {0} started", m_dsname);
 			}
-			m_handling = true;
 			try
 			{
 				// Расписание для источника данных.

@@ -240,10 +240,12 @@ namespace BraneTro.DataSource
                     {
                         // Wait releases the lock. A wake-up caused by Enqueue collects nothing in
                         // this iteration: the empty batch is skipped by ProcessData, and the next
-                        // loop pass does the collecting.
+                        // loop pass does the collecting. The flag is read again under the lock: a
+                        // Dispose that ran after the loop head has already sent its only pulse.
                         if (m_queue.Count == 0)
                         {
-                            Monitor.Wait(m_locker);
+                            if (!m_isDisposed)
+                                Monitor.Wait(m_locker);
                             if (m_isDisposed)
                             {
                                 return;

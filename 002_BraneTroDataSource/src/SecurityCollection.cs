@@ -2,10 +2,9 @@
  * Keeps a data source's instruments keyed by Id and groups options into chains keyed by their base
  * instrument's Id, with lookups by Id, by full name and by text filter. Add stores an instrument
  * and then calls Update, which files an option into its chain and creates the chain on first use.
- * Most methods lock the shared Locker and return materialized arrays or lists, so callers can use
- * the result after the lock is released. GetSecurityById, GetOption and the full-name lookup read
- * without that lock. The full-name index is built lazily on first use from the instruments present
- * at that moment; Add files later instruments into it.
+ * Every lookup and change locks the shared Locker, and most return materialized arrays or lists,
+ * so callers can use the result after the lock is released. The full-name index is built lazily
+ * on first use from the instruments present at that moment; Add files later instruments into it.
  */
 using System;
 using System.Collections;
@@ -66,7 +65,9 @@ namespace BraneTro.DataSource
                 Contract.Assert(security.TradePlace != null, "Security TradePlace is null");
 
                 // An instrument whose Id is already present replaces the earlier one instead of
-                // failing.
+                // failing; the earlier one's full name leaves the index.
+                if (m_securitiesByFullName != null && m_securities.TryGetValue(security.Id, out IDataSourceSecurity old) && !string.IsNullOrEmpty(old.FullName))
+                    m_securitiesByFullName.Remove(old.FullName);
                 m_securities[security.Id] = security;
                 if (m_securitiesByFullName != null && !string.IsNullOrEmpty(security.FullName))
                     m_securitiesByFullName[security.FullName] = security;
@@ -83,7 +84,8 @@ namespace BraneTro.DataSource
                 if (m_securities.TryGetValue(id, out IDataSourceSecurity security))
                 {
                     m_securities.Remove(id);
-                    m_securitiesByFullName?.Remove(security.FullName);
+                    if (!string.IsNullOrEmpty(security.FullName))
+                        m_securitiesByFullName?.Remove(security.FullName);
                 }
 
                 return security;
@@ -134,24 +136,28 @@ namespace BraneTro.DataSource
             // The Id is trimmed before lookup, so " ABC " finds "ABC"; null or empty input gives
             // null.
             if (!string.IsNullOrEmpty(id))
-                m_securities.TryGetValue(id.Trim(), out security);
+                lock (m_locker)
+                    m_securities.TryGetValue(id.Trim(), out security);
             return security;
         }
 
         public IDataSourceSecurity GetSecurityByFullName(string name)
         {
             // The match is exact and case-sensitive, unlike the text filter in GetSecurities.
-            CheckFullNameIndex();
-            IDataSourceSecurity security = null;
-            if(!string.IsNullOrEmpty(name))
-                m_securitiesByFullName.TryGetValue(name, out security);
-            return security;
+            lock (m_locker)
+            {
+                CheckFullNameIndex();
+                IDataSourceSecurity security = null;
+                if(!string.IsNullOrEmpty(name))
+                    m_securitiesByFullName.TryGetValue(name, out security);
+                return security;
+            }
         }
 
         private void CheckFullNameIndex()
         {
-            // Returns at once when the index already exists; otherwise the index is built under
-            // the lock.
+            // Called under the lock. Returns at once when the index already exists; otherwise the
+            // index is built.
             if (m_securitiesByFullName != null)
                 return;
             lock (m_locker)
@@ -299,7 +305,8 @@ namespace BraneTro.DataSource
             OptionSecurity optSec = null;
             // The key is the base instrument's Id; null or empty input returns null.
             if (!string.IsNullOrEmpty(baseActiveName))
-                m_options.TryGetValue(baseActiveName, out optSec);
+                lock (m_locker)
+                    m_options.TryGetValue(baseActiveName, out optSec);
             return optSec;
         }
 

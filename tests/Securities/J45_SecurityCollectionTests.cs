@@ -141,5 +141,19 @@ namespace BraneTro.Tests
             Assert.Null(col.GetOption("Si"));
             Assert.Equal(6, col.Count);
         }
+
+        [Fact]
+        public void J45_FullNameIndex_DropsAReplacedNameAndRemovesANamelessInstrument()
+        {
+            var col = Sample();
+            Assert.NotNull(col.GetSecurityByFullName("Sberbank"));
+            var renamed = Sec("SBER", Micex, ActiveType.Share, "Sberbank new");
+            col.Add(renamed);
+            Assert.Null(col.GetSecurityByFullName("Sberbank"));
+            Assert.Same(renamed, col.GetSecurityByFullName("Sberbank new"));
+
+            col.Add(new SecurityHelper { Id = "NONAME", FullName = null, TradePlace = Micex, ActiveType = ActiveType.Share });
+            Assert.NotNull(col.Remove("NONAME"));
+        }
     }
 }

@@ -497,15 +497,11 @@ namespace BraneTro.DataSource
                     else
                     {
                         Debug.Assert(tickList[pos].Date.DayOfYear == tradesList[0].Date.DayOfYear);
-                        // The end of the overlap is the first cached trade after pos whose id
+                        // The end of the overlap is the first cached trade from pos on whose id
                         // reaches the batch's last id.
                         var lastTrade = tradesList[tradesList.Count - 1];
                         var id = lastTrade.TradeNo;
-                        var pos2 = -1;
-
-                        // When pos is the last element, nothing follows it and pos2 stays -1.
-                        if (pos + 1 < tickList.Count)
-                            pos2 = tickList.FindIndex(pos + 1, tr => tr.TradeNo >= id);
+                        var pos2 = tickList.FindIndex(pos, tr => tr.TradeNo >= id);
 
                         // No cached trade reaches the last id, so everything from pos to the end
                         // is replaced by the batch.
@@ -519,11 +515,12 @@ namespace BraneTro.DataSource
                             // A cached trade with a larger id lies outside the batch and is kept;
                             // an exact id match is removed. Example: cached [10,11,13,14] with
                             // batch [11,12] gives pos 1 and pos2 2, stepped back to 1, and the
-                            // result is [10,11,12,13,14].
+                            // result is [10,11,12,13,14]. With batch [12,13] against cached
+                            // [10,20], pos2 steps back below pos and nothing is removed.
                             if (id.LongValue < tickList[pos2].TradeNo.LongValue)
                                 pos2--;
-                            Debug.Assert(pos2 >= pos);
-                            Debug.Assert(tickList[pos2].Date.DayOfYear == lastTrade.Date.DayOfYear);
+                            Debug.Assert(pos2 >= pos - 1);
+                            Debug.Assert(pos2 < pos || tickList[pos2].Date.DayOfYear == lastTrade.Date.DayOfYear);
                             tickList.RemoveRange(pos, pos2 - pos + 1);
                             tickList.InsertRange(pos, tradesList);
                         }
@@ -760,16 +757,19 @@ namespace BraneTro.DataSource
             var today = GetAllTradesForSecurity();
             // Today's list is used only when it starts before endTime. Its first trade's date then
             // becomes the anchor for the backward scan.
-            if (today != null && today.Count > 0 && today[0].Date < endTime)
+            if (today != null)
             {
-                curDay = today[0].Date;
                 lock (today)
                 {
-                    var trades = today.Where(t => t.Date >= startTime && t.Date <= endTime).ToArray();
-                    if (trades.Length > 0)
+                    if (today.Count > 0 && today[0].Date < endTime)
                     {
-                        totalCount += trades.Length;
-                        tlist.Add(curDay, trades);
+                        curDay = today[0].Date;
+                        var trades = today.Where(t => t.Date >= startTime && t.Date <= endTime).ToArray();
+                        if (trades.Length > 0)
+                        {
+                            totalCount += trades.Length;
+                            tlist.Add(curDay, trades);
+                        }
                     }
                 }
             }

@@ -109,6 +109,20 @@ namespace BraneTro.Tests
         }
 
         [Fact]
+        public void J47_MakeHistoryTrades_KeepsCachedTradesWithIdsAboveTheBatch()
+        {
+            using var store = new Store();
+            var t = DateTimeUtils.Today.AddHours(10);
+            List<TradeInfo> Batch(params long[] ids) => ids.Select(id => new TradeInfo { TradeNo = id, Date = t.AddMinutes(id), Price = id, Quantity = 1 }).ToList();
+            store.Data.MakeHistoryTrades(Batch(20, 30));
+            store.Data.MakeHistoryTrades(Batch(12, 13)); // below the first cached trade
+            store.Data.MakeHistoryTrades(Batch(14, 15)); // below a cached trade in the middle
+            store.Data.MakeHistoryTrades(Batch(25, 26)); // below the last cached trade
+            store.Data.MakeHistoryTrades(Batch(13, 14)); // an overlap is still replaced
+            Assert.Equal(new[] { 12d, 13, 14, 15, 20, 25, 26, 30 }, store.Data.GetTrades(t, t.AddHours(1), 0).Select(x => x.Price));
+        }
+
+        [Fact]
         public void J47_MakeNewTrade_DuplicateUpdateInsertClearOldAndFinInfoFill()
         {
             using var store = new Store();

@@ -598,10 +598,10 @@ namespace BraneTro.DataSource
           }
 
           if (bars != null)
-            BarUtils.CheckDataForInterval(m_interval, 0, bars);
+            BarUtils.CheckDataForInterval(preferredInterval, 0, bars);
 
           if (oldBars != null)
-            BarUtils.CheckDataForInterval(m_interval, 0, oldBars);
+            BarUtils.CheckDataForInterval(preferredInterval, 0, oldBars);
 
           // Trims the caller's old bars that overlap the new slice. For example, old bars ending
           // at 10:10 against a slice starting at 10:05 lose the 10:05 and 10:10 bars, so
@@ -617,7 +617,7 @@ namespace BraneTro.DataSource
 
           // fill already prepared cache and construct bars by data from cache
           List<IDataBar> combinedBars = SecDataHelper.CopyOldBars(oldBars, bars, new List<IDataBar>());
-          BarUtils.CheckDataForInterval(m_interval, 0, combinedBars);
+          BarUtils.CheckDataForInterval(preferredInterval, 0, combinedBars);
           bars = combinedBars;
 
           return bars;

@@ -47,8 +47,8 @@ namespace BraneTro.DataSource.Entity
             lock (m_cacheLock)
             {
                 LoadCache();
-                // Returns the dictionary's own value collection, not a copy.
-                return m_cache.Values;
+                // Returns a copy, so callers can enumerate it while the cache changes.
+                return new List<TDb>(m_cache.Values);
             }
         }
 
@@ -144,7 +144,9 @@ namespace BraneTro.DataSource.Entity
             lock (m_dbLock)
             {
                 m_cache = new Dictionary<TradeNumber, TDb>();
-                FillCacheFromDb();
+                // A failed load leaves no partial cache behind, so the next call loads again.
+                try { FillCacheFromDb(); }
+                catch { m_cache = null; throw; }
             }
         }
 

@@ -82,8 +82,9 @@ namespace BraneTro.Utils.Cache
 
         /// <summary>
         /// Returns the existing interim value, or else makes one with the maker. The maker runs
-        /// outside the lock, so building a value does not hold up other callers. Without a maker,
-        /// or when the maker returns null, a missing key yields null and the modified flag stays as
+        /// outside the lock, so building a value does not hold up other callers; when another
+        /// caller has added the key meanwhile, its value is returned instead. Without a maker, or
+        /// when the maker returns null, a missing key yields null and the modified flag stays as
         /// it was.
         /// </summary>
         public TInterimValue BeginUpdate(TKey key)
@@ -104,7 +105,8 @@ namespace BraneTro.Utils.Cache
                 {
                     lock (m_locker)
                     {
-                        m_interimCache.Add(key, obj);
+                        if (!m_interimCache.TryAdd(key, obj))
+                            obj = m_interimCache[key];
                         m_bModified = true;
                     }
                 }
@@ -120,7 +122,8 @@ namespace BraneTro.Utils.Cache
 
         public virtual void Clear()
         {
-            m_interimCache.Clear();
+            lock (m_locker)
+                m_interimCache.Clear();
         }
 
         public int Count => Cache.Count;
@@ -239,8 +242,8 @@ namespace BraneTro.Utils.Cache
         /// <summary>
         /// Copies basePath+pref1 over basePath+pref2, deleting the old target first because CopyTo
         /// without overwrite throws if the target exists. With onlyIfNewDay, if both files were
-        /// written on day 40 of the year, the target is left alone; if the dates are day 40 and day
-        /// 39, the target is replaced. Nothing happens when the source file is missing.
+        /// written on the same date, the target is left alone; if the dates differ, even by a
+        /// whole year, the target is replaced. Nothing happens when the source file is missing.
         /// </summary>
         protected static void MoveFile(string basePath, string pref1, string pref2, bool onlyIfNewDay)
         {
@@ -250,7 +253,7 @@ namespace BraneTro.Utils.Cache
             {
                 if (file2.Exists)
                 {
-                    if (onlyIfNewDay && file1.LastWriteTime.DayOfYear == file2.LastWriteTime.DayOfYear)
+                    if (onlyIfNewDay && file1.LastWriteTime.Date == file2.LastWriteTime.Date)
                     {
                         return;
                     }
@@ -272,9 +275,9 @@ namespace BraneTro.Utils.Cache
             var ns = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
             Debug.Assert(ns != null);
 
-            // Builds the path the same way as Load, but checks only the plain .xml extension.
+            // Builds the paths the same way as Load and checks both the .xml.gz and .xml files.
             var pathName = Path.Combine(cachePath, ns.Name + ".xml");
-            return File.Exists(pathName);
+            return File.Exists(pathName) || File.Exists(Path.Combine(cachePath, ns.Name + XmlGz));
         }
         #endregion
 

@@ -18,7 +18,8 @@ namespace BraneTro.Utils.Cache
 
         public void Remove(TKey key)
         {
-            m_interimCache.Remove(key);
+            lock (m_locker)
+                m_interimCache.Remove(key);
         }
 
         public override void EndUpdate(TKey key, TValue obj)

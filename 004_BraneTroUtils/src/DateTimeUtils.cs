@@ -41,8 +41,15 @@ namespace BraneTro.Utils
             }
             catch (Exception)
             {
-                // On hosts without the Windows id, the IANA id is tried.
-                s_moscowTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Moscow");
+                // On hosts without the Windows id, the IANA id is tried; without that one too, the
+                // zone stays null for the scan below.
+                try
+                {
+                    s_moscowTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Moscow");
+                }
+                catch (Exception)
+                {
+                }
             }
 
             if (s_moscowTimeZone == null)

@@ -39,6 +39,12 @@ namespace BraneTro.Utils
     private readonly object m_contextesSyncObj = new object();
 
     /// <summary>
+    /// Serializes Lock callers, so only one of them at a time reads and replaces the active Locker;
+    /// a Locker's Dispose does not take it.
+    /// </summary>
+    private readonly object m_lockSyncObj = new object();
+
+    /// <summary>
     /// Read once at construction, so a logger set on the facade later is not seen by this instance;
     /// it may be null, and every use checks for that.
     /// </summary>
@@ -117,24 +123,27 @@ namespace BraneTro.Utils
     /// </summary>
     public IDisposable Lock()
     {
-      Locker locker = m_modificationLocker;
-      if (locker != null)
+      lock (m_lockSyncObj)
       {
-        Monitor.Enter(locker);
-        Contract.Assert(m_modificationLocker == null);
-      }
-
-      try
-      {
-        return new Locker(this);
-      }
-      finally
-      {
-        // The previous locker's monitor is released whether or not the new Locker's construction
-        // throws.
+        Locker locker = m_modificationLocker;
         if (locker != null)
         {
-          Monitor.Exit(locker);
+          Monitor.Enter(locker);
+          Contract.Assert(m_modificationLocker == null);
+        }
+
+        try
+        {
+          return new Locker(this);
+        }
+        finally
+        {
+          // The previous locker's monitor is released whether or not the new Locker's construction
+          // throws.
+          if (locker != null)
+          {
+            Monitor.Exit(locker);
+          }
         }
       }
     }

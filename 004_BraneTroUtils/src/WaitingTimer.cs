@@ -52,14 +52,12 @@ namespace BraneTro.Utils
                 {
                     return;
                 }
+                // Set under the same lock as the test, so a second tick cannot pass the test too.
+                m_isUpdating = true;
             }
 
             try
             {
-                lock (m_lockerUpdating)
-                {
-                    m_isUpdating = true;
-                }
                 // If a handler throws, the finally block still runs, so the flag is cleared and
                 // waiters are released before the exception propagates to the timer.
                 ProcessUpdate?.Invoke();

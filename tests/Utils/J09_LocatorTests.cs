@@ -70,7 +70,7 @@ namespace BraneTro.Tests
 
             Assert.Null(container.Resolve<IClock>());
             Assert.Null(container.GetInstance<IClock>());
-            Assert.Throws<TypeNotRegisteredException>(() => container.GetService(typeof(IClock)));
+            Assert.Null(container.GetService(typeof(IClock)));
             Assert.Throws<TypeNotRegisteredException>(() => container.Resolve<IClock>(true));
             // The feed's longest constructor needs the unregistered clock.
             Assert.Throws<TypeNotRegisteredException>(() => container.Resolve<IFeed>());

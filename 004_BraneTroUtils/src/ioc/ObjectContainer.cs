@@ -166,11 +166,11 @@ namespace BraneTro.Utils.ioc {
         }
 
         /// <summary>
-        /// Unlike GetInstance(Type), which returns null for an unregistered type, this throws
-        /// TypeNotRegisteredException.
+        /// Like GetInstance(Type), returns null for an unregistered type, as the IServiceProvider
+        /// contract requires.
         /// </summary>
         public Object GetService(Type serviceType) {
-            return ResolveObject(serviceType, true);
+            return ResolveObject(serviceType, false);
         }
         #endregion
     }

@@ -3,8 +3,8 @@
  * is accepted. The constructor fixes the type and builds the first sort through SetSort. Each
  * later SetSort call replaces the compiled delegate, and Compare only invokes it. GenerateCompare
  * builds an expression tree that casts both arguments to the type, reads the property from each
- * and calls the property type's own CompareTo (for a nullable one, that of its value). It
- * compiles that tree once, so sorting does no per-call reflection.
+ * and calls the property type's own CompareTo (for a nullable one, that of its value); a null
+ * sorts before any value. It compiles that tree once, so sorting does no per-call reflection.
  */
 using System;
 using System.Collections;
@@ -104,15 +104,21 @@ namespace BraneTro.Utils
             Expression value = direction == ListSortDirection.Ascending
                                    ? Expression.Call(keyX, compare, keyY)
                                    : Expression.Call(keyY, compare, keyX);
-            if (IsNullable(propertyType))
+            if (IsNullable(propertyType) || !propertyType.IsValueType)
             {
-                var hasValuePropX = propertyType.GetProperty("HasValue");
-                BinaryExpression bothHasValue = Expression.And(
-                    Expression.Property(propX, hasValuePropX),
-                    Expression.Property(propY, hasValuePropX));
+                // A nullable's HasValue, for a reference type a non-null value; CompareTo is
+                // called only when both sides have one.
+                Expression hasValueX = IsNullable(propertyType) ? Expression.Property(propX, "HasValue") : (Expression)Expression.ReferenceNotEqual(propX, Expression.Constant(null));
+                Expression hasValueY = IsNullable(propertyType) ? Expression.Property(propY, "HasValue") : (Expression)Expression.ReferenceNotEqual(propY, Expression.Constant(null));
+                BinaryExpression bothHasValue = Expression.And(hasValueX, hasValueY);
 
-                // A null on either side compares as equal.
-                value = Expression.Condition(bothHasValue, value, Expression.Constant(0));
+                // Otherwise the two flags are compared in the same direction, so a null sorts
+                // before any value when ascending, and two nulls are equal.
+                var compareFlags = typeof(bool).GetMethod("CompareTo", new[] { typeof(bool) });
+                Expression nullOrder = direction == ListSortDirection.Ascending
+                                           ? Expression.Call(hasValueX, compareFlags, hasValueY)
+                                           : Expression.Call(hasValueY, compareFlags, hasValueX);
+                value = Expression.Condition(bothHasValue, value, nullOrder);
             }
             Expression<Func<object, object, int>> func =
                 Expression.Lambda<Func<object, object, int>>(value, parameterExperssionX, parameterExperssionY);

@@ -31,6 +31,7 @@ namespace BraneTro.Tests
         {
             public int Number { get; set; }
             public int? Optional { get; set; }
+            public string Name { get; set; }
         }
 
         [Fact]
@@ -66,10 +67,24 @@ namespace BraneTro.Tests
             comparer.SetSort("Optional", ListSortDirection.Descending);
             rows.Sort(comparer);
             Assert.Equal(new int?[] { 3, 2, 1 }, rows.Cast<Row>().Select(r => r.Optional));
-            Assert.Equal(0, comparer.Compare(new Row(), new Row { Optional = 5 }));
+            Assert.Equal(1, comparer.Compare(new Row(), new Row { Optional = 5 }));
 
             Assert.Throws<ArgumentException>(() => comparer.SetSort("Missing", ListSortDirection.Ascending));
             Assert.Equal(1, comparer.Compare(new Row { Optional = 1 }, new Row { Optional = 2 }));
+        }
+
+        [Fact]
+        public void J14_ExpressionComparer_SortsNullsBeforeValues()
+        {
+            var rows = new ArrayList { new Row { Name = "b", Optional = 3 }, new Row(), new Row { Name = "a", Optional = 1 } };
+            var comparer = new ExpressionComparer(typeof(Row), "Name", ListSortDirection.Ascending);
+
+            rows.Sort(comparer);
+            Assert.Equal(new[] { null, "a", "b" }, rows.Cast<Row>().Select(r => r.Name));
+
+            comparer.SetSort("Optional", ListSortDirection.Descending);
+            rows.Sort(comparer);
+            Assert.Equal(new int?[] { 3, 1, null }, rows.Cast<Row>().Select(r => r.Optional));
         }
 
         [Fact]

@@ -14,9 +14,9 @@ namespace BraneTro.Utils
       var type = typeof(T);
       string name = value.ToString();
       // A value with no field of its own, such as a combined flags value or an undefined number,
-      // gives a null field here, and GetCustomAttribute then throws ArgumentNullException.
+      // gives a null field here and so no attribute, and its name is returned.
       var fi = type.GetField(name);
-      var attr = (DescriptionAttribute)fi.GetCustomAttribute(typeof(DescriptionAttribute));
+      var attr = (DescriptionAttribute)fi?.GetCustomAttribute(typeof(DescriptionAttribute));
 
       return attr != null
         ? attr.Description
@@ -33,7 +33,7 @@ namespace BraneTro.Utils
       var type = typeof(T);
       string name = value.ToString();
       var fi = type.GetField(name);
-      var attr = (DescriptionAttribute)fi.GetCustomAttribute(typeof(DescriptionAttribute));
+      var attr = (DescriptionAttribute)fi?.GetCustomAttribute(typeof(DescriptionAttribute));
 
       return attr != null
         ? attr.Description

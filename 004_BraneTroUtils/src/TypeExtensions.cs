@@ -92,7 +92,7 @@ namespace BraneTro.Utils
             },
             { typeof(short), new List<Type>
                 {
-                    typeof(byte)
+                    typeof(sbyte), typeof(byte)
                 }
             }
         };

@@ -53,6 +53,8 @@ namespace BraneTro.Tests
             Assert.Equal("Sell", Side.Sell.GetDescription());
             Assert.Equal("Buy side", ((Side?)Side.Buy).GetNullableDescription());
             Assert.Equal(string.Empty, ((Side?)null).GetNullableDescription());
+            Assert.Equal("5", ((Side)5).GetDescription());
+            Assert.Equal("5", ((Side?)(Side)5).GetNullableDescription());
         }
 
         [Fact]

@@ -7,6 +7,7 @@
  * writes an element as compact text.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -17,6 +18,12 @@ namespace BraneTro.Utils
 {
     public static class XmlHelper
     {
+        /// <summary>
+        /// DesializeObject's serializers by type: XmlSerializer caches none built with a root
+        /// override, and each one generates an assembly that is never unloaded.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Type, XmlSerializer> s_rootSerializers = new ConcurrentDictionary<Type, XmlSerializer>();
+
         public static bool ToBoolean(string value)
         {
             bool result;
@@ -221,7 +228,7 @@ namespace BraneTro.Utils
             // The root element name is forced to the type's Name, overriding any XmlRoot attribute
             // on T, and IsNullable lets an xsi:nil root deserialize to null.
             var xRoot = new XmlRootAttribute { ElementName = type.Name, IsNullable = true };
-            var serializer = new XmlSerializer(type, xRoot);
+            var serializer = s_rootSerializers.GetOrAdd(type, t => new XmlSerializer(t, xRoot));
             var sr = new StringReader(str);
             var result = serializer.Deserialize(sr) as T;
             return result;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using BraneTro.Utils;
@@ -26,6 +27,21 @@ namespace BraneTro.Tests
             Assert.Equal("feed", XmlHelper.DesializeObject<Settings>(settings.SerializeAsString()).Name);
             Assert.Equal("<a b=\"1\"><c /></a>", new XElement("a", new XAttribute("b", 1), new XElement("c")).AsString());
             Assert.Null(((object)null).SerializeAsXElement());
+        }
+
+        public class Tally
+        {
+            public int N { get; set; }
+        }
+
+        [Fact]
+        public void J15_DesializeObject_GeneratesOneSerializerPerType()
+        {
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(3, XmlHelper.DesializeObject<Tally>("<Tally><N>3</N></Tally>").N);
+
+            Assert.Equal(1, AppDomain.CurrentDomain.GetAssemblies().Count(a => a.FullName.StartsWith("Microsoft.GeneratedCode")
+                && a.GetTypes().Any(t => t.Name == "XmlSerializationReaderTally")));
         }
 
         [Fact]

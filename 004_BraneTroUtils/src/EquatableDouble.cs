@@ -38,9 +38,9 @@ namespace BraneTro.Utils
 
 
     /// <summary>
-    /// Формат
+    /// Формат; the converter reads it too.
     /// </summary>
-    private readonly string m_format;
+    internal readonly string m_format;
 
     /// <summary>
     /// Initializes a new instance of <see cref="EquatableDouble"/> struct.
@@ -252,7 +252,7 @@ namespace BraneTro.Utils
       var d = value as string;
       if (d != null)
       {
-        return new EquatableDouble(Convert.ToDouble(d));
+        return new EquatableDouble(Convert.ToDouble(d, culture));
       }
       return base.ConvertFrom(context, culture, value);
     }
@@ -270,9 +270,11 @@ namespace BraneTro.Utils
     {
       if (destinationType == typeof(string))
       {
-        // Goes through the struct's ToString, so the stored format or the G/G5 rule applies;
-        // 12345678 prints as 1.2346E+07 under G5 and reads back as 12346000.
-        return ((EquatableDouble)value).ToString();
+        // The stored format if one was given, else the round-trip form, in the given culture as
+        // ConvertFrom reads it; the struct's G5 above ten million would read 12345678 back as
+        // 12346000.
+        var d = (EquatableDouble)value;
+        return d.ToString(d.m_format ?? "R", culture);
       }
       return base.ConvertTo(context, culture, value, destinationType);
     }

@@ -72,8 +72,12 @@ namespace BraneTro.Tests
 
                 Assert.Equal("2.5", converter.ConvertToString(new EquatableDouble(2.5)));
                 Assert.Equal("2.50", converter.ConvertToString(new EquatableDouble(2.5, 2)));
-                Assert.Equal("1.2346E+07", converter.ConvertToString(new EquatableDouble(12345678)));
+                Assert.Equal("12345678", converter.ConvertToString(new EquatableDouble(12345678)));
                 Assert.Equal(new EquatableDouble(2.5), converter.ConvertFromString("2.5"));
+
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("2.5", converter.ConvertTo(null, CultureInfo.InvariantCulture, new EquatableDouble(2.5), typeof(string)));
+                Assert.Equal(2.5, ((EquatableDouble)converter.ConvertFrom(null, CultureInfo.InvariantCulture, "2.5")).Value);
             }
             finally
             {

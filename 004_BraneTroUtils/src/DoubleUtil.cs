@@ -194,10 +194,8 @@ namespace BraneTro.Utils
     /// <returns>bool - the result of the LessThanOrClose comparison.</returns>
     public static bool LessThanOrClose(double value1, double value2)
     {
-      // Uses DBL_EPSILON as a fixed absolute tolerance through NearlyEqual, whereas
-      // GreaterThanOrClose(double, double) uses the size-scaled AreClose, so the two overloads
-      // have bands of different width.
-      return LessThanOrClose(value1, value2, DBL_EPSILON);
+      // The size-scaled AreClose, as in GreaterThanOrClose(double, double).
+      return (value1 < value2) || AreClose(value1, value2);
     }
 
     /// <summary>

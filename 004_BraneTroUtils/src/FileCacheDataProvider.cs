@@ -43,8 +43,9 @@ namespace BraneTro.Utils
         public Stream GetReader(string path)
         {
             // FileMode.Open throws FileNotFoundException for a missing file, so IsCacheExist comes
-            // first. The caller owns and must dispose the stream.
-            return new FileStream(path, FileMode.Open);
+            // first. Opened for reading only, so other readers and read-only files are no obstacle.
+            // The caller owns and must dispose the stream.
+            return new FileStream(path, FileMode.Open, FileAccess.Read);
         }
 
         /// <summary>
@@ -104,13 +105,13 @@ namespace BraneTro.Utils
             var directoryInfo = fileInfo.Directory;
             Debug.Assert(directoryInfo != null);
             Debug.Assert(directoryInfo.Parent != null);
-            Debug.Assert(directoryInfo.Parent.Parent != null);
 
             // Runs only when the file's own folder is missing and creates from the grandparent
-            // inward, e.g. a, then a\b, then a\b\c for a\b\c\file.
+            // inward, e.g. a, then a\b, then a\b\c for a\b\c\file; a folder right under a drive
+            // root has no grandparent.
             if (!directoryInfo.Exists)
             {
-                directoryInfo.Parent.Parent.Create();
+                directoryInfo.Parent.Parent?.Create();
                 directoryInfo.Parent.Create();
                 directoryInfo.Create();
             }

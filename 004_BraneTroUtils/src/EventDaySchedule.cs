@@ -258,9 +258,9 @@ namespace BraneTro.Utils
     {
       if (IsCompositeEnabled)
       {
-        // Only Start is shown, whichever slot is enabled: its ticks become a time on 1 January
-        // 0001, printed in the current culture's short time pattern.
-        var dateTime = new DateTime(Start.Ticks);
+        // The first enabled slot is shown: its ticks become a time on 1 January 0001, printed in
+        // the current culture's short time pattern.
+        var dateTime = new DateTime((IsEnabled ? Start : IsEnabled2 ? Start2 : Start3).Ticks);
         return $"{dateTime:t}";
       }
 

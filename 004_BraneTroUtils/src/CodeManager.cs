@@ -62,7 +62,8 @@ namespace BraneTro.Utils
         /// </summary>
         public AssemblyName AssemblyName
         {
-            get {return new AssemblyName(this.AssemblyFileName + ", Version=0.0.0.0, Culture=neutral, PublicKeyToken=null");}
+            // Named by the file base, without the folder and extension of AssemblyFileName.
+            get {return new AssemblyName(FileBase + ", Version=0.0.0.0, Culture=neutral, PublicKeyToken=null");}
         }
 
         /// <summary>

@@ -43,6 +43,7 @@ namespace BraneTro.Tests
                 Assert.StartsWith("j10-", manager.FileBase);
                 Assert.NotEqual(manager.FileBase, new CodeManager("j10").FileBase);
                 Assert.Equal(Path.Combine(AppPath.TempFolder, manager.FileBase + ".cs"), manager.CodeName);
+                Assert.Equal(manager.FileBase, manager.AssemblyName.Name);
                 Assert.True(manager.RebuildRequired(new DateTime[0], false));
 
                 File.Copy(typeof(CodeManager).Assembly.Location, manager.AssemblyFileName);

@@ -143,9 +143,9 @@ namespace BraneTro.Utils
 
             if (destination.Exists)
             {
-                // Only the day-of-year numbers of the two last-write times are compared. When they
-                // match and the caller asked for it, the existing destination is kept.
-                if (onlyIfNewDay && source.LastWriteTime.DayOfYear == destination.LastWriteTime.DayOfYear)
+                // The dates of the two last-write times are compared. When they match and the
+                // caller asked for it, the existing destination is kept.
+                if (onlyIfNewDay && source.LastWriteTime.Date == destination.LastWriteTime.Date)
                 {
                     return;
                 }

@@ -68,21 +68,22 @@ namespace BraneTro.DataSource
 				double? balancePrice = null;
 				// A long rest is priced at the bid and a short one at the ask, falling back to
 				// last then close. For example, with rest -5, no ask and last 10, the price is 10.
+				// Without FinInfo or any of these prices the price is 0.
 				double realRest = m_balance.RealRest ?? 0;
 				if (DoubleUtil.IsZero(realRest))
 				{
-					balancePrice = info.LastPrice ?? (info.ClosePrice ?? 0);
+					balancePrice = info?.LastPrice ?? (info?.ClosePrice ?? 0);
 				}
 				else if (realRest < 0)
 				{
-					balancePrice = info.Ask ?? (info.LastPrice ?? (info.ClosePrice ?? 0));
+					balancePrice = info?.Ask ?? (info?.LastPrice ?? (info?.ClosePrice ?? 0));
 				}
 				else if (realRest > 0)
 				{
-					balancePrice = info.Bid ?? (info.LastPrice ?? (info.ClosePrice ?? 0));
+					balancePrice = info?.Bid ?? (info?.LastPrice ?? (info?.ClosePrice ?? 0));
 				}
-				// Inverting turns a rate of 0.8 into 1.25.
-				if (balancePrice != null && InvPrice)
+				// Inverting turns a rate of 0.8 into 1.25; a price of 0 stays 0.
+				if (balancePrice != null && InvPrice && !DoubleUtil.IsZero(balancePrice.Value))
 					balancePrice = 1 / balancePrice.Value;
 
 				if (!DoubleUtil.IsZero(realRest))
@@ -178,7 +179,7 @@ namespace BraneTro.DataSource
 
 		public bool IsDisposed()
 		{
-			return m_isDeposited;
+			return DisposeState > DisposeState.Disposing;
 		}
 
 		public bool IsBalanceUpdated { get; set; }

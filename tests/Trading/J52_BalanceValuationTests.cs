@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using BraneTro.DataSource;
 using Xunit;
@@ -55,6 +56,41 @@ namespace BraneTro.Tests
             Assert.Equal(assessed, row.AssessedPrice.Value, 10);
             Assert.Equal(value, row.Balance.Value, 10);
             Assert.Equal(realRest != 0, raised.Contains(row));
+        }
+
+        [Fact]
+        public void J52_Without_fin_info_or_prices_the_price_is_0_and_IsDisposed_tells_disposal()
+        {
+            var ds = Connected();
+            var sec = ds.Security("SBER");
+            var acc = ds.Account("A1");
+            var bare = new BalanceInfoHelper(acc, sec, new NoFinInfo(sec), ds) { RealRest = 5 };
+            var feed = ds.Feed(sec);
+            var inverted = new BalanceInfoHelper(acc, sec, feed, ds, true) { RealRest = 5 };
+            feed.Quote(f => f.Bid = null);
+            inverted.UpdateBalance();
+
+            Assert.Equal(0.0, bare.AssessedPrice);
+            Assert.Equal(0.0, inverted.AssessedPrice);
+            Assert.Null(inverted.Balance);
+            feed.Quote(f => (f.Bid, f.SellDeposit) = (2, 40));
+            Assert.Equal(0.5, inverted.AssessedPrice);
+            Assert.False(inverted.IsDisposed());
+            bare.Dispose();
+            Assert.True(bare.IsDisposed());
+        }
+
+        private sealed class NoFinInfo : ISecurityData
+        {
+            public NoFinInfo(IDataSourceSecurity sec) => Security = sec;
+            public IDataSourceSecurity Security { get; }
+            public FinInfo FinInfo => null;
+            public IDataSource DataSource => null;
+            public void Attach(NewFinInfoDelegate finInfo, BlockTradeDelegate tradeInfo = null, NetQueueDelegate queueInfo = null) { }
+            public void Detach(NewFinInfoDelegate finInfo, BlockTradeDelegate tradeInfo = null, NetQueueDelegate queueInfo = null) { }
+            public List<IDataBar> GetBars(List<IDataBar> oldBars, DateTime startTime, DateTime endTime, Interval preferedInterval, int maxBarsCount, NetBarsDelegate asyncLoadHandler) => null;
+            public IEnumerable<ITrade> GetTrades(DateTime startTime, DateTime endTime, int maxTradesCount) => null;
+            public void ClearTempData(Interval interval, DateTime dateReload) { }
         }
     }
 }

@@ -1055,11 +1055,12 @@ namespace BraneTro.DataSource
             /// <returns></returns>
             private IEnumerable<ITrade> ProcessTrades(IEnumerable<ITrade> trades)
             {
-                // With a zero offset the incoming sequence is returned unchanged.
+                // With a zero offset the incoming sequence is returned unchanged. Otherwise each
+                // trade is copied as a Trade of this wrapper's security and shifted.
                 bool useShift = IsNotZeroAltTimeDiff;
                 if (useShift)
                 {
-                    var result = trades.Select(trade => new Trade { TradeNo = trade.TradeNo, Date = trade.Date, Price = trade.Price, Quantity = trade.Quantity, OpenInterest = trade.OpenInterest, Direction = trade.Direction }).ToArray();
+                    var result = trades.Select(trade => new Trade { TradeNo = trade.TradeNo, Date = trade.Date, Price = trade.Price, Quantity = trade.Quantity, OpenInterest = trade.OpenInterest, Direction = trade.Direction, Security = m_security }).ToArray();
                     result.ForEach(trade => trade.Date += m_dataSource.TimeDiffrenceWithAlt);
                     trades = result;
                 }

@@ -178,6 +178,8 @@ namespace BraneTro.Tests
             Assert.Equal((at.AddHours(2), 250.5, 7.0), (live.Date, live.Price, live.Quantity));
             var stored = Assert.Single(data.GetTrades(DateTimeUtils.Today, DateTime.MaxValue, 100));
             Assert.Equal((at.AddHours(2), 250.5, 7.0), (stored.Date, stored.Price, stored.Quantity));
+            Assert.Same(sec, ((Trade)live).Security);
+            Assert.Same(sec, ((Trade)stored).Security);
 
             alt.Disconnect();
             Assert.Equal(DSConnectionState.Connecting, broker.ConnectionState);

@@ -136,13 +136,13 @@ namespace BraneTro.DataSource
             var newCurrent = prevCurrent + qty;
             // A flip example: Current 5 and qty -8 become a close of -5 and then an open of -3 at
             // the same price. A trade that ends exactly at zero also takes this path, with a
-            // zero-quantity second step.
+            // zero-quantity second step. The commission is counted once, with the close.
             if (!DoubleUtil.IsZero(prevCurrent) && !(newCurrent * prevCurrent > 0))
             {
                 // сделка привела к перевороту позиции
                 // в  таком случае закроем позицию, после этого переоткроем на новую сумму
                 ProcessTradeInternal(date, price, -prevCurrent, commission);
-                ProcessTradeInternal(date, price, qty + prevCurrent, commission);
+                ProcessTradeInternal(date, price, qty + prevCurrent, 0);
             }
             else
             {
@@ -179,8 +179,8 @@ namespace BraneTro.DataSource
 
             Current += qty;
 
-            // Sums signed quantities, so opposite trades on the same day offset each other.
-            Turnover += qty;
+            // Sums traded quantities whatever their side, so opposite trades on the same day add up.
+            Turnover += Math.Abs(qty);
 
             Commission += commission;
             DailyCommission += commission;

@@ -272,6 +272,8 @@ namespace BraneTro.Tests
                 ph.ProcessTrade(new DateTime(2024, 3, 1, 10, 0, i), trades[i + 1], trades[i], 0.1);
 
             Assert.Equal((current, balancePrice, profit), (ph.Current, ph.BalancePrice, ph.Profit));
+            Assert.Equal((0.2, 0.2), (Math.Round(ph.Commission, 10), Math.Round(ph.DailyCommission, 10)));
+            Assert.Equal(Math.Abs(trades[0]) + Math.Abs(trades[2]), ph.Turnover);
             Assert.Equal(profit * 20, ph.GetCurrentProfit(new FinInfo { Security = sec, LastPrice = balancePrice, StepPrice = 10 }), 6);
         }
     }

@@ -9,6 +9,7 @@
  * stop the timer.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using System.Linq;
@@ -69,10 +70,10 @@ namespace BraneTro.DataSource.Pretrade
         /// </summary>
         private readonly Dictionary<IDataSourceSecurity, PretradeFilter[]> m_filtersCache = new Dictionary<IDataSourceSecurity, PretradeFilter[]>();
         /// <summary>
-        /// Latest FinInfo per security, written by NewFinInfoHandler; the money rules, position
-        /// helpers and profit sums read it.
+        /// Latest FinInfo per security, written by NewFinInfoHandler on the data threads; the money
+        /// rules, position helpers and profit sums read it on others, so it is a concurrent one.
         /// </summary>
-        private readonly Dictionary<IDataSourceSecurity, FinInfo> m_finInfos = new Dictionary<IDataSourceSecurity, FinInfo>();
+        private readonly ConcurrentDictionary<IDataSourceSecurity, FinInfo> m_finInfos = new ConcurrentDictionary<IDataSourceSecurity, FinInfo>();
         /// <summary>
         /// Maps each EstimatedFutures entry of the filter tree to its security so FixLotPrice can
         /// find that security's price.

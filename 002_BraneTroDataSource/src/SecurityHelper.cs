@@ -77,15 +77,16 @@ namespace BraneTro.DataSource
         private void CheckData()
         {
             // Double-checked creation: the outer test avoids the lock once FinInfo exists, and the
-            // inner test keeps two threads from both creating it.
+            // inner test keeps two threads from both creating it. The book sides are created
+            // before FinInfo is published, so an unlocked reader never finds them missing.
             if (m_finInfo == null)
             {
                 lock (Locker)
                 {
                     if (m_finInfo == null)
                     {
-                        m_finInfo = new FinInfo { Security = this };
                         ClearQueue();
+                        m_finInfo = new FinInfo { Security = this };
                     }
                 }
             }

@@ -378,9 +378,10 @@ namespace BraneTro.DataSource
 
         public List<TradeInfo> LoadValuesForDate(string securityId, DateTime date)
         {
+            List<TradeInfo> trades;
             lock (m_locker)
             {
-                if (m_values.TryGetValue(securityId, out var trades))
+                if (m_values.TryGetValue(securityId, out trades))
                 {
                     // A held list that is empty or starts before the requested day is written to
                     // disk first, so the file read below includes its trades.
@@ -390,8 +391,13 @@ namespace BraneTro.DataSource
                     }
                 }
             }
-            // The read happens outside the lock.
-            return LoadTrades(securityId, date);
+            // The read happens outside the lock. A day list that is the held list itself, which
+            // flushes and new trades change in place, is handed out as a copy taken under its lock.
+            var loaded = LoadTrades(securityId, date);
+            if (!ReferenceEquals(loaded, trades))
+                return loaded;
+            lock (loaded)
+                return new List<TradeInfo>(loaded);
         }
 
         private List<TradeInfo> LoadTrades(string securityId, DateTime date)

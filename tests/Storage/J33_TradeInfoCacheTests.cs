@@ -74,6 +74,24 @@ namespace BraneTro.Tests
         }
 
         [Fact]
+        public void J33_A_day_loaded_from_the_held_list_keeps_its_trades_when_a_flush_splits_that_list()
+        {
+            var today = DateTime.Today;
+            var first = NewCache();
+            first.Preload("SBER", today, false, false, Sec()).Add(Trade(1, today.AddHours(10), 1));
+            first.MarkAsModified();
+            first.FlushAndClear(true);
+            var cache = NewCache();
+            cache.Preload("SBER", today, false, false, Sec()).Add(Trade(2, today.AddDays(1).AddHours(10), 2));
+
+            var day = cache.LoadValuesForDate("SBER", today);
+            cache.MarkAsModified();
+            cache.FlushAndClear(false);
+
+            Assert.Equal(new[] { 1L, 2L }, day.Select(t => t.TradeNo.Number));
+        }
+
+        [Fact]
         public void J33_Nothing_is_written_until_marked_as_modified()
         {
             var cache = NewCache();

@@ -83,12 +83,13 @@ namespace BraneTro.DataSource
             {
                 FillCache();
                 // The operation stored under id moves to the key orderId and gets that OrderId; an
-                // id that is not an order key is ignored.
+                // id that is not an order key is ignored. A transaction already under orderId
+                // stays there when it is the newer one, as in AddToCache.
                 if (m_byOrderCache.TryGetValue(id, out var operation))
                 {
                     m_byOrderCache.Remove(id);
                     operation.OrderId = orderId;
-                    m_byOrderCache.Add(orderId, operation); // Some collision here
+                    AddToCache(operation);
                 }
             }
         }
@@ -171,7 +172,8 @@ namespace BraneTro.DataSource
             lock (m_lock)
             {
                 // The transaction is taken from the cache first so its order id is known for
-                // cleaning both indexes; base.Remove runs even when nothing was found.
+                // cleaning both indexes; base.Remove runs even when nothing was found. The order
+                // index entry goes only when it is this transaction, not a newer one of the order.
                 var operation = m_cache.Remove(key);
                 if (operation != null)
                 {
@@ -179,7 +181,7 @@ namespace BraneTro.DataSource
                     {
                         m_emptyList.Remove(key);
                     }
-                    if (m_byOrderCache != null && !operation.OrderId.IsEmpty && m_byOrderCache.ContainsKey(operation.OrderId))
+                    if (m_byOrderCache != null && !operation.OrderId.IsEmpty && m_byOrderCache.TryGetValue(operation.OrderId, out var indexed) && indexed.Id == key)
                     {
                         m_byOrderCache.Remove(operation.OrderId);
                     }

@@ -42,6 +42,20 @@ namespace BraneTro.Tests
         }
 
         [Fact]
+        public void J36_The_order_index_keeps_the_newer_transaction_when_an_older_one_moves_onto_its_order_or_leaves()
+        {
+            var ops = new TransactionOperations(new CachedTransactions(new FileCacheDataProvider()));
+            Put(ops, 1L, 42L, DateTime.Today);
+            Put(ops, 2L, 41L, DateTime.Today.AddDays(-1));
+
+            ops.ChangeOrderId(41L, 42L);
+            Assert.Null(ops.GetByOrderId(41L));
+            Assert.Equal((TradeNumber)1L, ops.GetByOrderId(42L).Id);
+            ops.Remove(2L);
+            Assert.Equal((TradeNumber)1L, ops.GetByOrderId(42L).Id);
+        }
+
+        [Fact]
         public void J36_BeginUpdate_works_before_anything_filled_the_index()
         {
             var ops = new TransactionOperations(new CachedTransactions(new FileCacheDataProvider()));

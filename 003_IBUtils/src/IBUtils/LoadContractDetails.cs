@@ -53,9 +53,9 @@ namespace IBUtils
             // Either the end of the current details request or an error with its id releases the
             // wait in the loop below; a late signal of an earlier, timed-out request does not.
             client.ContractDetailsEnd += x => { if (x == currentReqId) resetEvent.Set(); };
-            client.Error += (x1, x2, x3, x4) =>
+            client.Error += (id, errorCode, errorMsg, exception) =>
             {
-                if (x1 <= 0 || x1 != currentReqId)
+                if (id <= 0 || id != currentReqId)
                     return;
 
                 resetEvent.Set();
@@ -82,10 +82,10 @@ namespace IBUtils
 
                 // Replies for every request accumulate in one list, so this picks out only those
                 // for the current id, under the lock the reader thread adds them with.
-                List<ContractDetailsMessage> messgesAll;
+                List<ContractDetailsMessage> messagesAll;
                 lock (messages)
-                    messgesAll = messages.Where(x => x.RequestId == reqId).ToList();
-                var msgs = FilterMessages(messgesAll);
+                    messagesAll = messages.Where(x => x.RequestId == reqId).ToList();
+                var msgs = FilterMessages(messagesAll);
                 result.AddRange(msgs);
 
                 Console.WriteLine($"Loaded: '{line.Line}': {msgs.Count}");

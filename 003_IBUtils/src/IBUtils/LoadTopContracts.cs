@@ -67,9 +67,9 @@ namespace IBUtils
             m_client = Create();
             m_client.ScannerData += Client_ScannerData;
             m_client.ScannerDataEnd += Client_ScannerDataEnd;
-            m_client.Error += (x1, x2, x3, x4) =>
+            m_client.Error += (id, errorCode, errorMsg, exception) =>
             {
-                if (x1 > 0)
+                if (id > 0)
                     _resetEvent.Set();
             };
 

@@ -33,7 +33,7 @@ namespace IBUtils
 			reader.Start();
 			// The pump is a background thread, so it does not keep the process running after Main
 			// returns.
-			var thread = new System.Threading.Thread(() =>
+			var thread = new Thread(() =>
 			{
 				while (client.ClientSocket.IsConnected())
 				{
@@ -52,12 +52,12 @@ namespace IBUtils
 			return Interlocked.Increment(ref reqId);
 		}
 
-		private void Client_Error(int arg1, int arg2, string arg3, Exception arg4)
+		private void Client_Error(int id, int errorCode, string errorMsg, Exception exception)
 		{
-			if (arg1 < 1)
+			if (id < 1)
 				return;
 
-			Console.WriteLine($"{arg2}: {arg3}");
+			Console.WriteLine($"{errorCode}: {errorMsg}");
 		}
 	}
 }

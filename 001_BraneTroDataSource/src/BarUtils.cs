@@ -152,8 +152,7 @@ namespace BraneTro.DataSource
 
 			// Mean of all intraday gaps, rounded to the nearest tick: gaps of 60 s and 120 s give
 			// 90 s. An empty list, or one where every day has a single bar, gives TimeSpan.Zero.
-			var res = count > 0 ? TimeSpan.FromTicks((long)Math.Round(allInterval.Ticks / (double)count)) : TimeSpan.Zero;
-			return res;
+			return count > 0 ? TimeSpan.FromTicks((long)Math.Round(allInterval.Ticks / (double)count)) : TimeSpan.Zero;
 		}
 
 		/// <summary>
@@ -183,7 +182,7 @@ namespace BraneTro.DataSource
 		{
 			// Allowed target bases for this overload; TICK targets are rejected here, and the
 			// source interval is inferred from the bars themselves.
-			DataIntervals[] invalidBase =
+			DataIntervals[] validBases =
 			{
 				DataIntervals.MONTHS,
 				DataIntervals.WEEKS,
@@ -192,9 +191,9 @@ namespace BraneTro.DataSource
 				DataIntervals.SECONDS
 			};
 
-			if (!invalidBase.Contains(interval.Base))
+			if (!validBases.Contains(interval.Base))
 			{
-				throw new InvalidOutputDataIntervalException(interval.Base, invalidBase);
+				throw new InvalidOutputDataIntervalException(interval.Base, validBases);
 			}
 
 			// только тайм-фрейм, короче только сжатие в уменьшение интервала
@@ -986,10 +985,10 @@ namespace BraneTro.DataSource
 					// The grid start relative to January of the bar's year may be negative, and
 					// AddMonths then moves into the previous year.
 					var numberIntervalAddYear = numberInterval - ((bar.Date.Year - 1) * 12);
-					var aligmentDate = new DateTime(bar.Date.Year, 1, 1).AddMonths(numberIntervalAddYear + shift);
+					var alignmentDate = new DateTime(bar.Date.Year, 1, 1).AddMonths(numberIntervalAddYear + shift);
 					// The period start's ticks are the grouping key; UpdateBar closes the open bar
 					// when the key changes.
-					UpdateBar(bar, aligmentDate.Date.Ticks, i, ref nbar, newBars);
+					UpdateBar(bar, alignmentDate.Date.Ticks, i, ref nbar, newBars);
 				}
 
 				if (nbar != null)
@@ -1082,8 +1081,7 @@ namespace BraneTro.DataSource
 			// tick source interval.
 			if (interval.Base == DataIntervals.WEEKS || interval.Base == DataIntervals.MONTHS)
 			{
-				var l = CompressFromBars(bars, interval, Interval.TICKS, shift, adjustment, asjShift);
-				return l;
+				return CompressFromBars(bars, interval, Interval.TICKS, shift, adjustment, asjShift);
 			}
 
 			// Момент в тиках

@@ -50,7 +50,7 @@ namespace BraneTro.DataSource
         /// <summary>
         /// Shift used for TICK intervals: one millisecond whatever the count.
         /// </summary>
-        private static readonly TimeSpan s_secondTicks = TimeSpan.FromMilliseconds(1.0);
+        private static readonly TimeSpan s_tickShift = TimeSpan.FromMilliseconds(1.0);
 
         public static readonly Interval TICKS = new Interval(1, DataIntervals.TICK);
 
@@ -155,7 +155,7 @@ namespace BraneTro.DataSource
         /// </summary>
         public bool Equals(Interval obj)
         {
-            if (obj == (Interval)null) return false;
+            if (obj == null) return false;
             if (obj.Value == Value && Equals(obj.Base, Base)) return true;
             if (obj.Base.IsSecondsOrMore() && Base.IsSecondsOrMore() && obj.ToSeconds() == ToSeconds()) {
                 return true;
@@ -199,7 +199,7 @@ namespace BraneTro.DataSource
             switch (Base)
             {
                 case DataIntervals.TICK:
-                    return s_secondTicks;
+                    return s_tickShift;
                 case DataIntervals.SECONDS:
                     return TimeSpan.FromSeconds(v);
                 case DataIntervals.MINUTE:
@@ -250,8 +250,7 @@ namespace BraneTro.DataSource
 
         public DateTime AlignTradeDate(DateTime dt)
         {
-            var res = AlignDate(dt);
-            return res;
+            return AlignDate(dt);
         }
 
         /// <summary>

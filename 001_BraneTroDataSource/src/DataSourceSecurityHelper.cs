@@ -19,10 +19,10 @@ namespace BraneTro.DataSource
         /// </summary>
         public static double RoundPrice(this IDataSourceSecurity sec, double price)
         {
-            var s = sec.GetTick(price);
-            if (s > 0)
+            var tick = sec.GetTick(price);
+            if (tick > 0)
             {
-                price = Math.Round(price / s) * s;
+                price = Math.Round(price / tick) * tick;
             }
             return sec.Decimals >= 0 ? Math.Round(price, sec.Decimals) : price;
         }
@@ -90,10 +90,10 @@ namespace BraneTro.DataSource
                 res = Math.Round(price / sec.Tick);
             }
 
-            var z = (ulong)res;
-            while (z > Int32.MaxValue)
-                z /= 10;
-            return (int)z;
+            var id = (ulong)res;
+            while (id > Int32.MaxValue)
+                id /= 10;
+            return (int)id;
         }
 
         /// <summary>
@@ -128,10 +128,10 @@ namespace BraneTro.DataSource
             if (!(obj is IDataSourceSecurity))
                 return false;
 
-            var obj2 = (IDataSourceSecurity)obj;
-            return sec.Id == obj2.Id
-                   && TradePlaceId(sec) == TradePlaceId(obj2)
-                   && sec.DSName == obj2.DSName;
+            var other = (IDataSourceSecurity)obj;
+            return sec.Id == other.Id
+                   && TradePlaceId(sec) == TradePlaceId(other)
+                   && sec.DSName == other.DSName;
         }
 
         /// <summary>

@@ -303,8 +303,7 @@ namespace BraneTro.DataSource
         public override int GetHashCode()
         {
             var dsNameHash = string.IsNullOrEmpty(DSName) ? -1 : DSName.GetHashCode();
-            var result = (Id?.GetHashCode() ^ dsNameHash) ?? 0;
-            return result;
+            return (Id?.GetHashCode() ^ dsNameHash) ?? 0;
         }
         #endregion
 
@@ -344,13 +343,13 @@ namespace BraneTro.DataSource
         public static Security MakeSecurityStub(string id, IDataSource ds)
         {
             id = id ?? string.Empty;
-            var dsName = "unknown";
+            var placeId = "unknown";
 
             // The [DataSource]:SecID:PlaceID
             var p = id.LastIndexOf(':');
             if (p != -1 && p < id.Length - 1)
             {
-                dsName = id.Substring(p + 1);
+                placeId = id.Substring(p + 1);
             }
 
             return new Security
@@ -358,7 +357,7 @@ namespace BraneTro.DataSource
                 Id = id,
                 Name = id,
                 FullName = id,
-                TradePlace = new TradePlace(ds, dsName, dsName, false),
+                TradePlace = new TradePlace(ds, placeId, placeId, false),
                 ActiveType = ActiveType.Unknown
             };
         }

@@ -228,9 +228,9 @@ namespace BraneTro.DataSource
         public override bool Equals(object other)
         {
             var result = false;
-            var o1 = other as FinInfo;
-            if (o1 != null)
-                result = Equals(o1);
+            var otherInfo = other as FinInfo;
+            if (otherInfo != null)
+                result = Equals(otherInfo);
             return result;
         }
 

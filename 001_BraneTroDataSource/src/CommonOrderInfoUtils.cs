@@ -157,10 +157,10 @@ namespace BraneTro.DataSource
             info.TradeName = info.Signal = info.Note = null;
             info.ContainerId = 0;
 
-            var infoWithPorfolio = info as ICommentInfoWithPortfolio;
-            if (infoWithPorfolio != null)
+            var infoWithPortfolio = info as ICommentInfoWithPortfolio;
+            if (infoWithPortfolio != null)
             {
-                infoWithPorfolio.PortfolioOrderId = 0;
+                infoWithPortfolio.PortfolioOrderId = 0;
             }
 
         }

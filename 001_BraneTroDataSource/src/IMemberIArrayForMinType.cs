@@ -49,9 +49,9 @@ namespace BraneTro.DataSource
 		/// <summary>
 		/// The wrapped list; every read and write goes straight to it.
 		/// </summary>
-		System.Collections.Generic.IList<T> _list;
+		IList<T> _list;
 
-		public ListWrapperIArray(System.Collections.Generic.IList<T> list)
+		public ListWrapperIArray(IList<T> list)
 		{
 			// The list is stored, not copied, so changes made through either reference are visible
 			// through both.

@@ -207,8 +207,7 @@ namespace BraneTro.DataSource
         /// </summary>
         public override string ToString()
         {
-            string result = $"OrderType:{OrderType}; ContainerId:{ContainerId}; PortfolioOrderId:{PortfolioOrderId}; TradeName:{TradeName ?? "NULL"}";
-            return result;
+            return $"OrderType:{OrderType}; ContainerId:{ContainerId}; PortfolioOrderId:{PortfolioOrderId}; TradeName:{TradeName ?? "NULL"}";
         }
     }
 }

@@ -63,8 +63,7 @@ namespace BraneTro.DataSource
         /// </summary>
         public override string ToString()
         {
-            string result = string.Format(CultureInfo.InvariantCulture, "OrderType:{0}; ContainerId:{1}; PortfolioOrderId:{2}; IsBuy:{3}; OrderPrice:{4}; TradeName:{5}", OrderType, ContainerId, PortfolioOrderId, IsBuy, OrderPrice, TradeName ?? "NULL");
-            return result;
+            return string.Format(CultureInfo.InvariantCulture, "OrderType:{0}; ContainerId:{1}; PortfolioOrderId:{2}; IsBuy:{3}; OrderPrice:{4}; TradeName:{5}", OrderType, ContainerId, PortfolioOrderId, IsBuy, OrderPrice, TradeName ?? "NULL");
         }
     }
 }

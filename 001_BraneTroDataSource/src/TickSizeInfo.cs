@@ -37,8 +37,7 @@ namespace BraneTro.DataSource
         /// </summary>
         public override string ToString()
         {
-            var res = $"LastPrice:{Price}; Tick:{Tick}; Decimals:{Decimals}";
-            return res;
+            return $"LastPrice:{Price}; Tick:{Tick}; Decimals:{Decimals}";
         }
     }
 }

@@ -37,9 +37,8 @@ namespace BraneTro.DataSource
 		{
 			// A null source or message prints as NULL. The comment is formatted with its own
 			// ToString, and string.Format prints a null comment as empty text.
-			var str = string.Format("[DS:{0}] TransID:{1}; OrderID:{2}; Msg:'{3}' Comment:{4}",
+			return string.Format("[DS:{0}] TransID:{1}; OrderID:{2}; Msg:'{3}' Comment:{4}",
 				DataSource != null ? DataSource.Name : "NULL", TransactionId, OrderId, Message ?? "NULL", Comment);
-			return str;
 		}
 	}
 }

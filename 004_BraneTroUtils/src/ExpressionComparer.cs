@@ -78,13 +78,13 @@ namespace BraneTro.Utils
         /// </returns>
         private Func<object, object, int> GenerateCompare(string propertyName, ListSortDirection? direction)
         {
-            ParameterExpression parameterExperssionX = Expression.Parameter(typeof(object), "x");
-            ParameterExpression parameterExperssionY = Expression.Parameter(typeof(object), "y");
+            ParameterExpression parameterExpressionX = Expression.Parameter(typeof(object), "x");
+            ParameterExpression parameterExpressionY = Expression.Parameter(typeof(object), "y");
 
             // At compare time an argument of an unrelated type throws InvalidCastException. A null
             // argument fails when its property is read or when it is unboxed to a value type.
-            UnaryExpression parameterCastX = Expression.Convert(parameterExperssionX, m_type);
-            UnaryExpression parameterCastY = Expression.Convert(parameterExperssionY, m_type);
+            UnaryExpression parameterCastX = Expression.Convert(parameterExpressionX, m_type);
+            UnaryExpression parameterCastY = Expression.Convert(parameterExpressionY, m_type);
 
             // Expression.Property throws ArgumentException when m_type has no property of this
             // name, so a misspelled name fails when the sort is set rather than during sorting.
@@ -121,7 +121,7 @@ namespace BraneTro.Utils
                 value = Expression.Condition(bothHasValue, value, nullOrder);
             }
             Expression<Func<object, object, int>> func =
-                Expression.Lambda<Func<object, object, int>>(value, parameterExperssionX, parameterExperssionY);
+                Expression.Lambda<Func<object, object, int>>(value, parameterExpressionX, parameterExpressionY);
             return func.Compile();
         }
 

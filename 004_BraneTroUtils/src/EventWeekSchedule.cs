@@ -44,7 +44,7 @@ namespace BraneTro.Utils
           new EventDaySchedule(5, false, m_startTime),
           new EventDaySchedule(6, true, m_startTime)
         };
-      SubcribePropertyChanged();
+      SubscribePropertyChanged();
     }
     /// <summary>Конструктор копирования</summary>
     public EventWeekSchedule(EventWeekSchedule ws)
@@ -60,10 +60,10 @@ namespace BraneTro.Utils
       }
       // Subscribes to the new day objects, not the source's, so the copy raises its own Days
       // notifications.
-      SubcribePropertyChanged();
+      SubscribePropertyChanged();
     }
 
-    private void SubcribePropertyChanged()
+    private void SubscribePropertyChanged()
     {
       foreach (var day in m_day)
       {
@@ -148,7 +148,7 @@ namespace BraneTro.Utils
     #endregion // Public methods
 
     #region Helper methods
-    private int GetHearestScheduleIndex()
+    private int GetNearestScheduleIndex()
     {
       // Today's entry counts only if a slot is still ahead; otherwise steps forward a day at a
       // time to the first entry with an enabled slot, without checking times. Example: on a
@@ -327,13 +327,13 @@ namespace BraneTro.Utils
       if (IsEnabled)
       {
         // -1 only when no day has an enabled slot.
-        int hest = GetHearestScheduleIndex();
-        if (hest != -1)
+        int nearestIndex = GetNearestScheduleIndex();
+        if (nearestIndex != -1)
         {
-          var scheduleForDate = m_day[hest];
+          var scheduleForDate = m_day[nearestIndex];
           // Today's entry shows the slot still ahead, not the day's earliest one, which has passed.
           TimeSpan curTime = DateTime.Now - DateTime.Today;
-          bool isToday = hest == DateTime.Now.DayOfWeek.GetDayOfWeekIndex() && scheduleForDate.GetNearestStart(curTime) != TimeSpan.MinValue;
+          bool isToday = nearestIndex == DateTime.Now.DayOfWeek.GetDayOfWeekIndex() && scheduleForDate.GetNearestStart(curTime) != TimeSpan.MinValue;
           return DayScheduleToString(scheduleForDate, isToday ? curTime : (TimeSpan?)null);
         }
 

@@ -36,7 +36,7 @@ namespace BraneTro.Utils
     /// Guards the counter and the state checks in Attach and Dispose; ProcessDispose runs while it
     /// is held.
     /// </summary>
-    private readonly object m_contextesSyncObj = new object();
+    private readonly object m_contextsSyncObj = new object();
 
     /// <summary>
     /// Serializes Lock callers, so only one of them at a time reads and replaces the active Locker;
@@ -158,11 +158,11 @@ namespace BraneTro.Utils
     /// </summary>
     public virtual void Attach()
     {
-      lock (m_contextesSyncObj)
+      lock (m_contextsSyncObj)
       {
         if (DisposeState != DisposeState.None)
         {
-          LogContextes("Attach");
+          LogContexts("Attach");
         }
 
         Contract.Assert(DisposeState == DisposeState.None);
@@ -178,11 +178,11 @@ namespace BraneTro.Utils
     public virtual void Dispose()
     {
       // Вход в Dispose может быть из любого места программы
-      lock (m_contextesSyncObj)
+      lock (m_contextsSyncObj)
       {
         if (DisposeState != DisposeState.None)
         {
-          LogContextes("Dispose");
+          LogContexts("Dispose");
         }
 
         Contract.Assert(DisposeState == DisposeState.None);
@@ -217,7 +217,7 @@ namespace BraneTro.Utils
       // Logging here depends on IsCritical and on ApplicationState.IsShutdowning being false.
       if (IsCritical && !ApplicationState.IsShutdowning)
       {
-        LogContextes("~DisposeHelper");
+        LogContexts("~DisposeHelper");
       }
 
       // A dispose has already started or finished, so the finalizer does nothing more.
@@ -253,7 +253,7 @@ namespace BraneTro.Utils
     /// <summary>
     /// Дамп лога добавления и удаления использования объекта в случае ошибки.
     /// </summary>
-    private void LogContextes(string methodName)
+    private void LogContexts(string methodName)
     {
       // Выдадим сообщение ошибки
       var errorMessage = "========" +

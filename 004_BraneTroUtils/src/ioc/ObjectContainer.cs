@@ -91,18 +91,18 @@ namespace BraneTro.Utils.ioc {
             // Matching is by exact Type equality: a registration under a base class or another
             // interface of the same concrete type does not match. Among several entries for one
             // type, the first is used.
-            RegisteredObject foundType = m_registeredObjects.FirstOrDefault(o => o.TypeToResolve == typeToResolve);
+            RegisteredObject registeredObject = m_registeredObjects.FirstOrDefault(o => o.TypeToResolve == typeToResolve);
 
             // Only the top-level call chooses needThrow: constructor dependencies are always
             // resolved with true. So a missing dependency throws even when the outer resolve asked
             // for null.
-            if (foundType == null) {
+            if (registeredObject == null) {
                 if (needThrow)
                     throw new TypeNotRegisteredException(String.Format("The type {0} has not been registered", typeToResolve.Name));
                 else return null;
             }
 
-            return GetInstance(foundType);
+            return GetInstance(registeredObject);
         }
 
         /// <summary>

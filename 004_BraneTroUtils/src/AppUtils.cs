@@ -50,11 +50,11 @@ namespace BraneTro.Utils
 
         public static void ClearTempFolder()
         {
-            var row = new DirectoryInfo(AppPath.TempFolder);
+            var tempFolder = new DirectoryInfo(AppPath.TempFolder);
             // A missing temp folder means there is nothing to clean.
-            if (!row.Exists) return;
+            if (!tempFolder.Exists) return;
             // Only top-level files are removed; subfolders stay.
-            var files = row.GetFiles();
+            var files = tempFolder.GetFiles();
             foreach (var f in files)
             {
                 try
@@ -97,17 +97,17 @@ namespace BraneTro.Utils
 
         public static string GetFormattedVersion(this Assembly assembly)
         {
-            var formattedDate = string.Empty;
+            var formattedVersion = string.Empty;
             try
             {
                 var version = assembly.GetName().Version;
-                formattedDate = string.Format("{0}.{1}.0.0", version.Major, version.Minor);
+                formattedVersion = string.Format("{0}.{1}.0.0", version.Major, version.Minor);
             }
             catch
             {
             }
             // Any failure while reading the version leaves the empty string.
-            return formattedDate;
+            return formattedVersion;
         }
 
         public static AppThemes CurrentTheme { get; private set; }

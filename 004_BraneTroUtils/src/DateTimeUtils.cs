@@ -164,13 +164,13 @@ namespace BraneTro.Utils
             if (kind == DateTimeKind.Utc) timeZone = TimeZoneInfo.Utc;
             else throw new NotImplementedException("Появилась ещё какая-то таймзона? Kind:" + kind);
 
-            var utc1 = timeZone.GetUtcOffset(now);
+            var sourceOffset = timeZone.GetUtcOffset(now);
             // Subtracting the source offset gives UTC: 12:00 local at UTC+5 becomes 07:00.
-            var utc = now - utc1;
+            var utc = now - sourceOffset;
 
-            var target = s_moscowTimeZone.GetUtcOffset(utc);
+            var moscowOffset = s_moscowTimeZone.GetUtcOffset(utc);
             // Adds Moscow's offset at that instant: 07:00 plus 3 hours gives 10:00.
-            var moscow = utc + target;
+            var moscow = utc + moscowOffset;
             return moscow;
         }
 

@@ -249,10 +249,10 @@ namespace BraneTro.Utils
 
     public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
     {
-      var d = value as string;
-      if (d != null)
+      var text = value as string;
+      if (text != null)
       {
-        return new EquatableDouble(Convert.ToDouble(d, culture));
+        return new EquatableDouble(Convert.ToDouble(text, culture));
       }
       return base.ConvertFrom(context, culture, value);
     }

@@ -198,16 +198,14 @@ namespace BraneTro.Utils
             var xmlSerializer = new XmlSerializer(type);
             // Reads straight from the element tree without turning it into text first.
             var xmlReader = root.CreateReader();
-            var obj = xmlSerializer.Deserialize(xmlReader) as T;
-            return obj;
+            return xmlSerializer.Deserialize(xmlReader) as T;
         }
 
         public static object LoadObject(XElement root, Type type)
         {
             var xmlSerializer = new XmlSerializer(type);
             var xmlReader = root.CreateReader();
-            var obj = xmlSerializer.Deserialize(xmlReader);
-            return obj;
+            return xmlSerializer.Deserialize(xmlReader);
         }
 
         public static T FromXElement<T>(this XElement xElement)
@@ -230,8 +228,7 @@ namespace BraneTro.Utils
             var xRoot = new XmlRootAttribute { ElementName = type.Name, IsNullable = true };
             var serializer = s_rootSerializers.GetOrAdd(type, t => new XmlSerializer(t, xRoot));
             var sr = new StringReader(str);
-            var result = serializer.Deserialize(sr) as T;
-            return result;
+            return serializer.Deserialize(sr) as T;
         }
         #endregion
 

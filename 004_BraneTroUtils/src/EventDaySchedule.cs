@@ -191,8 +191,7 @@ namespace BraneTro.Utils
     {
       // The copy constructor copies every field, the day index included, but not the subscribers
       // of PropertyChanged.
-      object result = new EventDaySchedule(this);
-      return result;
+      return new EventDaySchedule(this);
     }
     #endregion // ICloneable Members
 

@@ -186,8 +186,7 @@ namespace BraneTro.Utils
     public object Clone()
     {
       // Goes through the copy constructor, so every day is copied into a new object.
-      var result = new EventWeekSchedule(this);
-      return result;
+      return new EventWeekSchedule(this);
     }
     #endregion // ICloneable Members
 

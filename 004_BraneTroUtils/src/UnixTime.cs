@@ -27,9 +27,8 @@ namespace BraneTro.Utils
             // clamps to 0.
             if (d < s_unixEpoch)
                 return 0;
-            var d2 = MakeUtcTime(d);
-            var result = (uint)(d2 - s_unixEpoch).TotalSeconds;
-            return result;
+            var utcTime = MakeUtcTime(d);
+            return (uint)(utcTime - s_unixEpoch).TotalSeconds;
         }
 
         public static DateTime MakeUtcTime(DateTime d)

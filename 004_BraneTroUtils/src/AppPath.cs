@@ -222,8 +222,7 @@ namespace BraneTro.Utils
         internal static Assembly GetAssembly()
         {
             // Tries the entry assembly first, then the calling assembly, then the executing one.
-            var result = Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly() ?? Assembly.GetExecutingAssembly();
-            return result;
+            return Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly() ?? Assembly.GetExecutingAssembly();
         }
 
         private static void CheckAndCreateDirectory(string path)

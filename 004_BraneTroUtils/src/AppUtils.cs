@@ -239,8 +239,7 @@ namespace BraneTro.Utils
                 // MD5 is computed over the UTF-8 bytes, and the first four hash bytes are read as
                 // an int in the machine's byte order. Equal input always gives equal output.
                 var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
-                int i = BitConverter.ToInt32(hash, 0);
-                return i;
+                return BitConverter.ToInt32(hash, 0);
             }
         }
 

@@ -452,8 +452,7 @@ namespace BraneTro.Utils
       int j = s.Length - 1;
       while (s[j] == '0')
         j--;
-      int count = j - i;
-      return count;
+      return j - i;
     }
 
     /// <summary>

@@ -208,10 +208,9 @@ namespace BraneTro.Utils
     /// <returns>A String that represents the current EquatableDouble.</returns>
     public override string ToString()
     {
-      double d = m_value;
       // The N format wins if one was given, then G5 for values above 10,000,000, else G, all in
       // the current culture; the G5 test uses the signed value, so -2e7 prints with G.
-      return d.ToString(!String.IsNullOrEmpty(m_format) ? m_format : m_value > 10000000 ? "G5" : "G");
+      return m_value.ToString(!String.IsNullOrEmpty(m_format) ? m_format : m_value > 10000000 ? "G5" : "G");
     }
 
     /// <summary>

@@ -548,8 +548,7 @@ namespace BraneTro.Utils
             // string.Format here has no provider, so the decimal separator follows the current
             // thread culture, not DefaultCulture. Number and suffix are joined without a space,
             // e.g. "0.0bytes" for zero.
-            var retValue = string.Format("{0:n1}{1}", dValue, s_sizeSuffixes[i]);
-            return retValue;
+            return string.Format("{0:n1}{1}", dValue, s_sizeSuffixes[i]);
         }
     }
 }

@@ -192,9 +192,7 @@ namespace BraneTro.Utils
 	        // length check.
 	        var counts = listOfLists.Select(item => item.Count).Distinct().ToArray();
 
-	        var result = new AlignedAndInvertedListOfLists<T>(listOfLists, counts);
-
-            return result;
+	        return new AlignedAndInvertedListOfLists<T>(listOfLists, counts);
         }
 
 	    /// <summary>

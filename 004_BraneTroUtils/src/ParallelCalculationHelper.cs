@@ -35,8 +35,7 @@ namespace BraneTro.Utils
         {
             lock (m_loadingTicks)
             {
-                var result = action();
-                return result;
+                return action();
             }
         }
 

@@ -199,8 +199,7 @@ namespace BraneTro.Utils
             // searched.
             var methods = from.GetMethods(BindingFlags.Public | BindingFlags.Static)
                               .Where(m => m.ReturnType == to && (m.Name == "op_Implicit" || m.Name == "op_Explicit"));
-            var methodsResult = methods.Any();
-            return methodsResult;
+            return methods.Any();
         }
     }
 }

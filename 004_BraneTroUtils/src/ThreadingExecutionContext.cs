@@ -45,7 +45,7 @@ namespace BraneTro.Utils
         {
             while (true)
             {
-                m_eventWaitHandle.WaitOne(-1);
+                m_eventWaitHandle.WaitOne(Timeout.Infinite);
                 IList<Action> actions;
                 lock (m_actions)
                 {

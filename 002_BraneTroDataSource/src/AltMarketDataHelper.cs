@@ -106,15 +106,12 @@ namespace BraneTro.DataSource
 
         public bool IsThisAltDataSourceSupported(string typeName)
         {
-            var fn = m_tradeDataSource.IsThisAltDataSourceSupported(typeName);
-            return fn;
+            return m_tradeDataSource.IsThisAltDataSourceSupported(typeName);
         }
 
         public IEnumerable<string> GetAltDataSourcesSupported()
         {
-            var fn = m_tradeDataSource.GetAltDataSourcesSupported();
-
-            return fn;
+            return m_tradeDataSource.GetAltDataSourcesSupported();
         }
 
         /// <summary>
@@ -125,45 +122,35 @@ namespace BraneTro.DataSource
         {
             CheckAltDataSourceName(altDsTypeName);
 
-            var fn = m_tradeDataSource.GetAltTradePlaceId(altDsTypeName, tpId);
-
-            return fn;
+            return m_tradeDataSource.GetAltTradePlaceId(altDsTypeName, tpId);
         }
 
         public string GetTradePlaceFromAltId(string altDsTypeName, string altTpId, ActiveType altSecType)
         {
             CheckAltDataSourceName(altDsTypeName);
 
-            var fn = m_tradeDataSource.GetTradePlaceFromAltId(altDsTypeName, altTpId, altSecType);
-
-            return fn;
+            return m_tradeDataSource.GetTradePlaceFromAltId(altDsTypeName, altTpId, altSecType);
         }
 
         public string GetTradeSymbolFromAltSecurity(string altDsTypeName, IDataSourceSecurity altSecurity)
         {
             CheckAltDataSourceName(altDsTypeName);
 
-            var fn = m_tradeDataSource.GetTradeSymbolFromAltSecurity(altDsTypeName, altSecurity);
-
-            return fn;
+            return m_tradeDataSource.GetTradeSymbolFromAltSecurity(altDsTypeName, altSecurity);
         }
 
         public string GetAltSecurityIdFromTradeSecurity(string altDsTypeName, IDataSourceSecurity tradeSecurity)
         {
             CheckAltDataSourceName(altDsTypeName);
 
-            var fn = m_tradeDataSource.GetAltSecurityIdFromTradeSecurity(altDsTypeName, tradeSecurity);
-
-            return fn;
+            return m_tradeDataSource.GetAltSecurityIdFromTradeSecurity(altDsTypeName, tradeSecurity);
         }
 
         public string GetTradeSecurityIdFromAltSecurity(string altDsTypeName, IDataSourceSecurity altSecurity)
         {
             CheckAltDataSourceName(altDsTypeName);
 
-            var fn = m_tradeDataSource.GetTradeSecurityIdFromAltSecurity(altDsTypeName, altSecurity);
-
-            return fn;
+            return m_tradeDataSource.GetTradeSecurityIdFromAltSecurity(altDsTypeName, altSecurity);
         }
 
         #endregion // IDataSourceWithAltMarketData
@@ -372,7 +359,7 @@ namespace BraneTro.DataSource
                 {
                     // Waits 15 seconds, then reconnects the alternative source unless the main
                     // source has been disconnected meanwhile or the alternative was dropped.
-                    System.Threading.Thread.Sleep(15_000);
+                    Thread.Sleep(15_000);
                     if (!((IConnectable)m_tradeDataSource).IsDisconnectedState)
                         (m_altDataSource as IConnectable)?.Connect();
                 }, TaskCreationOptions.LongRunning);

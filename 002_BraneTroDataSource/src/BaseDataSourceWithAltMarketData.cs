@@ -129,7 +129,7 @@ namespace BraneTro.DataSource
                     // The connector itself may implement IAltSourceTradeSubscriber. If so, it also
                     // receives the order, trade, operation and account events of an alternative
                     // source that is a portfolio source.
-                    var ds2 = this as IAltSourceTradeSubscriber;
+                    var tradeSubscriber = this as IAltSourceTradeSubscriber;
 
                     // Unhooks the old source's handlers before the reference is dropped, so the
                     // old source no longer calls back into this connector.
@@ -138,10 +138,10 @@ namespace BraneTro.DataSource
                         ((IConnectable)m_altDataSource).ConnectionStateChanged -= AltDataSourceOnConnectionStateChanged;
 
                         //В рамках EXT-1101 доделка подключения торговли к БФ с ФБ
-                        if (ds2 != null && m_altDataSource is IPortfolioSource)
+                        if (tradeSubscriber != null && m_altDataSource is IPortfolioSource)
                         {
-                            ((IPortfolioSource)m_altDataSource).DetachTradeEvents(ds2.AltSourceOrderCreated, ds2.AltSourceNewTrade, ds2.AltSourceOperationInfo);
-                            ((IPortfolioSource)m_altDataSource).DetachAccountEvents(ds2.AltSourceAccountAdded, ds2.AltSourceBalance);
+                            ((IPortfolioSource)m_altDataSource).DetachTradeEvents(tradeSubscriber.AltSourceOrderCreated, tradeSubscriber.AltSourceNewTrade, tradeSubscriber.AltSourceOperationInfo);
+                            ((IPortfolioSource)m_altDataSource).DetachAccountEvents(tradeSubscriber.AltSourceAccountAdded, tradeSubscriber.AltSourceBalance);
                         }
                     }
 
@@ -153,7 +153,7 @@ namespace BraneTro.DataSource
                     {
                         // The Result call blocks this worker until the manager finishes. A result
                         // that is not an IDataSource becomes null.
-                        m_altDataSource = BraneTro.Utils.Locator.Current.GetInstance<IDataSourceManager>().GetAsync(altDsName).Result as IDataSource;
+                        m_altDataSource = Locator.Current.GetInstance<IDataSourceManager>().GetAsync(altDsName).Result as IDataSource;
 
                         // только тот провайдер, который нужен
                         if (m_altDataSource != null && !IsThisAltDataSourceSupported(AltDataSourceTypeName))
@@ -168,10 +168,10 @@ namespace BraneTro.DataSource
                             ((IConnectable)m_altDataSource).ConnectionStateChanged += AltDataSourceOnConnectionStateChanged;
 
                             //В рамках EXT-1101 доделка подключения торговли к БФ с ФБ
-                            if (ds2 != null && m_altDataSource is IPortfolioSource)
+                            if (tradeSubscriber != null && m_altDataSource is IPortfolioSource)
                             {
-                                ((IPortfolioSource)m_altDataSource).AttachTradeEvents(ds2.AltSourceOrderCreated, ds2.AltSourceNewTrade, ds2.AltSourceOperationInfo);
-                                ((IPortfolioSource)m_altDataSource).AttachAccountEvents(ds2.AltSourceAccountAdded, ds2.AltSourceBalance);
+                                ((IPortfolioSource)m_altDataSource).AttachTradeEvents(tradeSubscriber.AltSourceOrderCreated, tradeSubscriber.AltSourceNewTrade, tradeSubscriber.AltSourceOperationInfo);
+                                ((IPortfolioSource)m_altDataSource).AttachAccountEvents(tradeSubscriber.AltSourceAccountAdded, tradeSubscriber.AltSourceBalance);
                             }
                         }
                     }
@@ -454,13 +454,13 @@ namespace BraneTro.DataSource
             lock (m_secDatas)
             {
                 ISecurityData secData = null;
-                IConnectableSecurityData secData2 = null;
-                // A cached entry that is not an AltSecurityData is kept in secData2, so it can
+                IConnectableSecurityData cachedData = null;
+                // A cached entry that is not an AltSecurityData is kept in cachedData, so it can
                 // become the main data inside the new wrapper.
                 if (m_secDatas.ContainsKey(security.Id))
                 {
                     secData = m_secDatas[security.Id];
-                    secData2 = (IConnectableSecurityData)secData;
+                    cachedData = (IConnectableSecurityData)secData;
                 }
 
                 // With makeAltAlways false, any cached entry is returned, even one that is not
@@ -473,7 +473,6 @@ namespace BraneTro.DataSource
                 if (secData is AltSecurityData)
                     return secData;
 
-                IDataSource altDs2 = altDs;
                 // A security that is not a SecurityWithAltSource has no alternative counterpart.
                 var found = GetSecurityById(security.Id);
                 Contract.Assert(found != null, "Unknown security!");
@@ -481,14 +480,14 @@ namespace BraneTro.DataSource
 
                 if (sec?.AltSecurity != null)
                 {
-                    secData = altDs2.GetSecurityData(sec.AltSecurity);
+                    secData = altDs.GetSecurityData(sec.AltSecurity);
                     if (secData != null)
                     {
                         // The alternative data serves bars and trades. The earlier main data, if
                         // any, becomes MainData, which then supplies fin-info and the order book.
                         var cs = new AltSecurityData((IConnectableSecurityData)secData, sec, this);
-                        if (secData2 != null)
-                            cs.MainData = secData2;
+                        if (cachedData != null)
+                            cs.MainData = cachedData;
                         secData = cs;
                         m_secDatas[sec.Id] = secData;
                     }
@@ -560,10 +559,10 @@ namespace BraneTro.DataSource
                 return sec;
 
             var dsWithMarketData = GetAltDataSource();
-            var tradeSec = (ISecuritiesInfo)dsWithMarketData;
+            var altSecInfo = (ISecuritiesInfo)dsWithMarketData;
             // A source that is not an ISecuritiesInfo becomes null after the cast, so the lookup
             // is skipped and null is returned.
-            var altSec = tradeSec?.GetSecurityById(id);
+            var altSec = altSecInfo?.GetSecurityById(id);
             if (altSec != null)
             {
                 string tpId = GetTradePlaceFromAltId(AltDataSourceTypeName, altSec.TradePlace.Id, altSec.ActiveType);
@@ -629,8 +628,7 @@ namespace BraneTro.DataSource
                 }, exactMatch);
 
                 // Returned lazily, so the linking happens while the caller enumerates.
-                var result = ProcessAltSecurities(securities, tradePlace);
-                return result;
+                return ProcessAltSecurities(securities, tradePlace);
             }
             return base.GetSecurities(filter, activeType, placeId, newInfos, exactMatch);
         }
@@ -695,10 +693,10 @@ namespace BraneTro.DataSource
                 return;
             }
 
-            var altDs2 = (ISecuritiesInfo)altDs;
+            var altSecInfo = (ISecuritiesInfo)altDs;
 
             string altId = GetAltSecurityIdFromTradeSecurity(AltDataSourceTypeName, tradeSec);
-            var altSec = altDs2.GetSecurityById(altId);
+            var altSec = altSecInfo.GetSecurityById(altId);
 
             // An existing wrapper is looked up by the alternative id when there is a counterpart,
             // and by the broker id otherwise.
@@ -721,10 +719,10 @@ namespace BraneTro.DataSource
                 return m_securities.GetSecurityById(tradeSecCandidate.Id);
             }
 
-            var altDs2 = (ISecuritiesInfo)altDs;
+            var altSecInfo = (ISecuritiesInfo)altDs;
 
             string altId = GetAltSecurityIdFromTradeSecurity(AltDataSourceTypeName, tradeSecCandidate);
-            var altSec = altDs2.GetSecurityById(altId);
+            var altSec = altSecInfo.GetSecurityById(altId);
 
             return CastToTradeSecurity(GetSecurityById(altSec == null ? tradeSecCandidate.Id : altId));
         }
@@ -859,7 +857,7 @@ namespace BraneTro.DataSource
                 {
                     Contract.Assert(value != null, "Плохо, что (value == null)");
                     Contract.Assert(value is IAltDataSubscriber, "Плохо, что (value is not IAltDataSubscriber)");
-                    m_tradeData = (IAltDataSubscriber)value;
+                    m_tradeData = value;
                 }
             }
 
@@ -914,7 +912,7 @@ namespace BraneTro.DataSource
                 // fin-info handler only adds that handler locally.
                 var hadFinInfoSubs = HasFinInfoSubscribers;
                 var hadQueueSubs = HasQueueSubscribers;
-                var hasTradesSubs = HasTradesSubscribers;
+                var hadTradesSubs = HasTradesSubscribers;
 
                 if (finInfo != null)
                 {
@@ -949,7 +947,7 @@ namespace BraneTro.DataSource
 
                 // Trades arrive from two places, the alternative data and TradeData, and both go
                 // through BlockTrade.
-                if (!hasTradesSubs && tradeInfo != null)
+                if (!hadTradesSubs && tradeInfo != null)
                 {
                     m_altData.Attach(null, BlockTrade, null);
                     m_tradeData?.Attach(null, BlockTrade, null);

@@ -448,11 +448,11 @@ namespace BraneTro.DataSource
           var connectable = (IConnectable)m_secData.DataSource;
 
           // newRequestNeeded registers a callback task, reset asks for data from scratch, resend
-          // actually sends a command, and i_count is the requested bar count.
+          // actually sends a command, and requestCount is the requested bar count.
           var newRequestNeeded = false;
           var reset = false;
           var resend = false;
-          int i_count = 0;
+          int requestCount = 0;
 
           List<IDataBar> bars;
 
@@ -465,7 +465,7 @@ namespace BraneTro.DataSource
             if (m_data.Count == 0)
             {
               newRequestNeeded = reset = resend = true;
-              i_count = m_maxBarsRequested;
+              requestCount = m_maxBarsRequested;
               SetNeedDate(startTime);
             }
             else if (m_data.Last().Date < endTime && m_minRequestedDate < endTime)
@@ -476,7 +476,7 @@ namespace BraneTro.DataSource
               reset = resend = newRequestNeeded;
               // The count comes from the gap after the last cached bar; for example, a 120-minute
               // gap with 5-minute bars asks for 24.
-              i_count = CalcRequestedCandlesCount((endTime - m_data.Last().Date).TotalMinutes);
+              requestCount = CalcRequestedCandlesCount((endTime - m_data.Last().Date).TotalMinutes);
             }
             else if (m_data[0].Date > m_minAllowedDate && m_data[0].Date > startTime)
             {
@@ -583,7 +583,7 @@ namespace BraneTro.DataSource
             // The count never exceeds m_maxBarsRequested, whatever the gap calculation gave.
             SendHistoricDataCommand(endTime,                // requestable
                                     m_needDate,                              // Дата начала check-interval (без истории. даже если за этой датой нет данных)
-                                    Math.Min(m_maxBarsRequested, i_count), reset);
+                                    Math.Min(m_maxBarsRequested, requestCount), reset);
           }
 
           if (bars != null)
@@ -693,32 +693,32 @@ namespace BraneTro.DataSource
         /// </summary>
         private static int GetPosition(List<DataBar> data, DateTime date, bool findLast)
         {
-            int count;
+            int position;
 
             if (data[0].Date > date)
             {
-                count = 0;
+                position = 0;
             }
             else if (data[data.Count - 1].Date < date)
             {
-                count = data.Count;
+                position = data.Count;
             }
             else
             {
               if (findLast)
               {
-                count = data.FindLastIndex(bar => bar.Date <= date);
-                Debug.Assert(count >= 0);
-                ++count;
+                position = data.FindLastIndex(bar => bar.Date <= date);
+                Debug.Assert(position >= 0);
+                ++position;
               }
               else
               {
-                count = data.FindIndex(bar => bar.Date >= date);
-                Debug.Assert(count >= 0);
+                position = data.FindIndex(bar => bar.Date >= date);
+                Debug.Assert(position >= 0);
               }
             }
 
-            return count;
+            return position;
         }
 
         /// <summary>
@@ -935,10 +935,10 @@ namespace BraneTro.DataSource
                 if (!endIsReached && hasMoreData && (!neededData || inputBars[0].Date > m_needDate))
                 {
                     double minutes = neededData ? (inputBars[0].Date - m_needDate).TotalMinutes : 1000;
-                    int count2 = CalcRequestedCandlesCount(minutes);
+                    int requestCount = CalcRequestedCandlesCount(minutes);
                     if (IsReadyForLoadFromServer)
                     {
-                        if (m_data.Count > 0 && count2 > 0)
+                        if (m_data.Count > 0 && requestCount > 0)
                         {
                             var requestableEndDate = m_data[0].Date;
                             // The next request normally ends at the batch's first bar; it ends at
@@ -950,7 +950,7 @@ namespace BraneTro.DataSource
                             var requestableEndTime = requestableEndDate.Add(-Interval.Shift); // Мы не можем относительно реального таймфрейма указать дату единственно правильным образом, ввиду отсутствия точного знания ситуации на рынке. И хотя мы не можем заказать определённый бар, мы устанавливаем age, делая ближе/раньше. Игнорирование дефекта age на 1 или даже 10 мин на нескольких барах погоды не делает. А дальше мы обнаружим дефект и закажем точный.
                             // Мы же смещаем всегда ближе/дальше, чтобы периодически не неработало почти на ровном месте.
                             if (m_requestedStartTime < requestableEndTime)
-                                SendHistoricDataCommand(requestableEndTime, m_requestedStartTime, Math.Min(m_maxBarsRequested, count2), false);
+                                SendHistoricDataCommand(requestableEndTime, m_requestedStartTime, Math.Min(m_maxBarsRequested, requestCount), false);
                         }
                     }
                 }
@@ -1077,16 +1077,16 @@ namespace BraneTro.DataSource
 
             if (end - begin > 0)
             {
-                bool NeedConvertion = loader.Interval != PreferredInterval;
+                bool needConversion = loader.Interval != PreferredInterval;
                 // это с точностью до одного бара
                 List<IDataBar> bars;
                 lock (loader.m_cacheLock)
                 {
-                    int end2, begin2 = GetPositions(loader.m_data, StartTime, EndTime, out end2);
-                    bars = new List<IDataBar>(loader.m_data.GetRange(begin2, end2 - begin2));
+                    int cacheEnd, cacheBegin = GetPositions(loader.m_data, StartTime, EndTime, out cacheEnd);
+                    bars = new List<IDataBar>(loader.m_data.GetRange(cacheBegin, cacheEnd - cacheBegin));
                 }
 
-                if (NeedConvertion)
+                if (needConversion)
                 {
                     var tradeSource = loader.DataSource as ITradeSource;
                     var now = ((IConnectable)loader.DataSource).ServerTime;
@@ -1096,9 +1096,9 @@ namespace BraneTro.DataSource
                         // Before conversion, bars dated after the server's current time, aligned
                         // to the preferred interval, are dropped; a server time of
                         // DateTime.MinValue skips this step.
-                        var now2 = PreferredInterval.AlignDate(now);
+                        var alignedNow = PreferredInterval.AlignDate(now);
                         // remove all bars which newer then now
-                        bars = bars.Where(b => now2 >= b.Date).ToList();
+                        bars = bars.Where(b => alignedNow >= b.Date).ToList();
                         if (bars.Count != barsCounts)
                             s_log.WarnFormat("[{0}] Remove {1} ({2}) bars for server time {3} for {4}", loader.DataSourceName, barsCounts - bars.Count, PreferredInterval, now, loader.m_secData.Security);
                     }

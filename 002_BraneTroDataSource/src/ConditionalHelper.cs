@@ -294,22 +294,22 @@ namespace BraneTro.DataSource
                 // The transaction id is matched against InternalId, which ProcessMatchedOrders
                 // sets to the id of the limit order it placed. That id is written only after
                 // m_helper.NewOrder returns, so an update can come in before it is set.
-                var curForvs = m_locker.InvokeOnReadLock(() => m_orders.Values.Where(order => order.Status == OrderStatus.Forwarding && order.InternalId == trId).ToList());
-                Debug.Assert((curForvs.Count <= 1));
+                var forwardedOrders = m_locker.InvokeOnReadLock(() => m_orders.Values.Where(order => order.Status == OrderStatus.Forwarding && order.InternalId == trId).ToList());
+                Debug.Assert((forwardedOrders.Count <= 1));
                 DsUtils.DebugFormatOnly(s_log, "[{0}.Cond.TransUpd] TransID {1} was updated. There are {2} orders with InternalId={3} at status Forwarding.",
-                    m_helper.Name, trId, curForvs.Count, trId);
-                foreach (var curForv in curForvs)
+                    m_helper.Name, trId, forwardedOrders.Count, trId);
+                foreach (var forwardedOrder in forwardedOrders)
                 {
                     // The clone carries the result status and time; the original instance is only
                     // removed from the watch maps.
-                    var orderInfo = (OrderInfo)curForv.Clone();
+                    var orderInfo = (OrderInfo)forwardedOrder.Clone();
                     orderInfo.Status = info.IsSuccess ? OrderStatus.TransSuccessfull : OrderStatus.Failed;
                     orderInfo.Date = m_helper.ServerTime;
                     cloned.Add(orderInfo);
-                    RemoveOrder(curForv);
+                    RemoveOrder(forwardedOrder);
                 }
 
-                if (curForvs.Count > 0) break;
+                if (forwardedOrders.Count > 0) break;
                 // Reached only when no Forwarding order matched the id yet.
                 Thread.Sleep(100);
             }
@@ -382,10 +382,10 @@ namespace BraneTro.DataSource
             // Placement and reporting run after the write lock is released, so no host call is
             // made while it is held.
             ProcessMatchedOrders(matched);
-            foreach (var expi in expired)
+            foreach (var expiredOrder in expired)
             {
-                LoggerManager.Debug(s_log, "[{0}.Cond.NewTrades] Order {1} is expired.", m_helper.Name, expi.Id);
-                m_addOrderDlg(expi);
+                LoggerManager.Debug(s_log, "[{0}.Cond.NewTrades] Order {1} is expired.", m_helper.Name, expiredOrder.Id);
+                m_addOrderDlg(expiredOrder);
             }
         }
 

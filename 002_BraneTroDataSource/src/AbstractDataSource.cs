@@ -99,7 +99,6 @@ namespace BraneTro.DataSource
             if (!base.Initialize())
                 return false;
 
-            object setup = Settings;
             m_allTrades = new TradeInfoCache(m_cacheName + "Trades", BaseDataFolder);
             // Each queue calls its handler on its own named worker, for example "Foo-Orders", at
             // AboveNormal priority.
@@ -388,8 +387,7 @@ namespace BraneTro.DataSource
                 };
 
                 monies.Add(currency);
-                res = currency;
-                return res;
+                return currency;
             }
         }
 

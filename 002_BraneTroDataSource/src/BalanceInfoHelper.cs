@@ -231,7 +231,7 @@ namespace BraneTro.DataSource
 		public void UpdateBalance()
 		{
             // Returns early once disposal has started.
-            if (DisposeState != 0)
+            if (DisposeState != DisposeState.None)
                 return;
 
             Turnover = (Bought ?? 0) + (Sold ?? 0);

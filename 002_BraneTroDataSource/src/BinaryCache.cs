@@ -68,8 +68,7 @@ namespace BraneTro.DataSource
         {
             prefix = AppUtils.MakeCorrectFileName(prefix);
             var newPath = Path.Combine(folder, prefix + "." + extension + ".bin.gz");
-            var newFile = new FileInfo(newPath);
-            return newFile;
+            return new FileInfo(newPath);
         }
 
         /// <summary>
@@ -80,8 +79,7 @@ namespace BraneTro.DataSource
         {
             prefix = AppUtils.MakeCorrectFileName(prefix);
             var path = Path.Combine(folder, prefix + "." + extension + ".bin");
-            var file = new FileInfo(path);
-            return file;
+            return new FileInfo(path);
         }
 
         /// <summary>
@@ -261,8 +259,7 @@ namespace BraneTro.DataSource
         ///<param name="minVersionWithHeader">Version from which readers expect the header flag</param>
         public void SaveCached(string prefix, string extension, IList<T> data, int version, IStorable secInfo = null, int minVersionWithHeader = 99999)
         {
-            var fileName = prefix;
-            var f = GetFile(m_folder, fileName, extension);
+            var f = GetFile(m_folder, prefix, extension);
 
             // Runs under the write lock, so no load on this instance reads the file while it is
             // being replaced; outside test runs, a failure is only logged and the method returns

@@ -15,8 +15,7 @@ namespace BraneTro.DataSource
 			var desc = ds.GetDataSourceDescription();
 			if (desc != null && !String.IsNullOrEmpty(desc.Name))
 				return desc.Name;
-			string id = ds.GetProviderId();
-			return !String.IsNullOrEmpty(id) ? id : id;
+			return ds.GetProviderId();
 		}
 
 		/// <summary>
@@ -46,8 +45,7 @@ namespace BraneTro.DataSource
 			if (ds == null)
 				throw new ArgumentNullException(nameof(ds));
 
-			var attr = ds.GetType().GetAttribute<DataSourceDescription>();
-			return attr;
+			return ds.GetType().GetAttribute<DataSourceDescription>();
 		}
 
 		public static ProviderDescriptionAttribute GetProviderDescription(this IDataSource ds)
@@ -55,8 +53,7 @@ namespace BraneTro.DataSource
 			if (ds == null)
 				throw new ArgumentNullException(nameof(ds));
 
-			var attr = ds.GetType().GetAttribute<ProviderDescriptionAttribute>();
-			return attr;
+			return ds.GetType().GetAttribute<ProviderDescriptionAttribute>();
 		}
 
 		public static bool IsCryptoDataSource(this IDataSource ds)

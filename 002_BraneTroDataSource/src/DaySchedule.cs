@@ -135,8 +135,7 @@ namespace BraneTro.DataSource
 		public object Clone()
 		{
 			// Shallow copy: the clone shares the same parent WeekSchedule.
-			var ds = (DaySchedule)MemberwiseClone();
-			return ds;
+			return MemberwiseClone();
 		}
 
 		public override string ToString()

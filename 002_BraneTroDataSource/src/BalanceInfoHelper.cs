@@ -123,8 +123,8 @@ namespace BraneTro.DataSource
 					return null;
 
 				// For example, assessed 105, balance price 100 and rest -2 give -10.
-				var qual = m_balance.AssessedPrice - m_balance.BalancePrice;
-				return qual * realRest;
+				var priceDiff = m_balance.AssessedPrice - m_balance.BalancePrice;
+				return priceDiff * realRest;
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace BraneTro.DataSource
 			// Источник данных, которым расписатель занимается.
 			m_cds = (IConnectable)ds;
 			// Расписание для источника данных.
-			UpdateSubcribe(null, m_schedule);
+			UpdateSubscribe(null, m_schedule);
 		}
 
 		public void Dispose()
@@ -287,7 +287,7 @@ namespace BraneTro.DataSource
 			// null stops the timer for good, until a schedule is set again.
 			set
 			{
-				UpdateSubcribe(m_schedule, value);
+				UpdateSubscribe(m_schedule, value);
 				m_schedule = value;
 				if (m_schedule != null)
 				{
@@ -298,7 +298,7 @@ namespace BraneTro.DataSource
 			}
 		}
 
-		private void UpdateSubcribe(WeekSchedule oldSchedule, WeekSchedule newSchedule)
+		private void UpdateSubscribe(WeekSchedule oldSchedule, WeekSchedule newSchedule)
 		{
 			if (oldSchedule != null)
 			{

@@ -56,7 +56,7 @@ namespace BraneTro.DataSource
 				new DaySchedule(this, 5, date0.AddDays(5)) { IsEnabled = false, Start = startTime, Stop = stopTime },
 				new DaySchedule(this, 6, date0.AddDays(6)) { IsEnabled = false, Start = startTime, Stop = stopTime }
 			};
-			SubcribePropertyChanged();
+			SubscribePropertyChanged();
 		}
 
 		/// <summary>
@@ -79,10 +79,10 @@ namespace BraneTro.DataSource
 				};
 				m_day[i] = ds;
 			}
-			SubcribePropertyChanged();
+			SubscribePropertyChanged();
 		}
 
-		private void SubcribePropertyChanged()
+		private void SubscribePropertyChanged()
 		{
 			foreach (var daySchedule in m_day)
 			{
@@ -137,7 +137,7 @@ namespace BraneTro.DataSource
 		{
 			get
 			{
-				int index = GetHearestScheduleIndex();
+				int index = GetNearestScheduleIndex();
 				if (index != -1)
 				{
 					var day = m_day[index];
@@ -153,7 +153,7 @@ namespace BraneTro.DataSource
 		/// It always ends within seven steps, because IsDefined guarantees an enabled day. Example:
 		/// on Wednesday at 22:00, with Wednesday 10:00–18:00 and Friday enabled, the result is 4.
 		/// </summary>
-		private int GetHearestScheduleIndex()
+		private int GetNearestScheduleIndex()
 		{
 			if (IsDefined)
 			{

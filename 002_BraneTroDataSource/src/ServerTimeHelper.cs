@@ -45,13 +45,13 @@ namespace BraneTro.DataSource
 		{
 			try
 			{
-				TimeZoneInfo serverTime = GetStandardTime();
+				TimeZoneInfo serverZone = GetStandardTime();
 				TimeZoneInfo local = TimeZoneInfo.Local;
 				DateTime today = DateTime.SpecifyKind(DateTimeUtils.Today, DateTimeKind.Unspecified);
 
 				// Both offsets are taken for today's date, so each zone's rule in force today
 				// applies; for example, a server at +3h and local time at +1h give a shift of +2h.
-				TimeSpan serverOffset = serverTime.GetUtcOffset(today);
+				TimeSpan serverOffset = serverZone.GetUtcOffset(today);
 				TimeSpan localOffset = local.GetUtcOffset(today);
 				m_timeDiff = serverOffset - localOffset;
 				ServerTimeLocalShift = m_timeDiff;
@@ -110,17 +110,17 @@ namespace BraneTro.DataSource
 
 			// The estimate is pushed 100 ms ahead, the same 100 ms added whenever the offset is
 			// rebuilt, so a server timestamp less than 0.5 s away counts as in sync.
-			DateTime now2 = ServerTime.AddMilliseconds(100);
-			double deltaSeconds = Math.Abs((now2 - serverTime).TotalSeconds);
+			DateTime estimated = ServerTime.AddMilliseconds(100);
+			double deltaSeconds = Math.Abs((estimated - serverTime).TotalSeconds);
 			if (deltaSeconds < 0.5)
 				return;
 
 			// A server timestamp ahead of the estimate is always taken, however large the gap.
-			if (now2 < serverTime)
+			if (estimated < serverTime)
 			{
 				m_timeDiff = serverTime - DateTimeUtils.Now + new TimeSpan(0, 0, 0, 0, 100 /* ms */);
 				IsServerTimeWasAproximated = false;
-				Log($"Server time was updated up '{ServerTime}' -> '{now2}'");
+				Log($"Server time was updated up '{ServerTime}' -> '{estimated}'");
 				return;
 			}
 
@@ -135,7 +135,7 @@ namespace BraneTro.DataSource
 				{
 					m_timeDiff = serverTime - DateTimeUtils.Now + new TimeSpan(0, 0, 0, 0, 100 /* ms */);
 					IsServerTimeWasAproximated = false;
-					Log($"Server time was updated down '{ServerTime}' -> '{now2}'");
+					Log($"Server time was updated down '{ServerTime}' -> '{estimated}'");
 				}
 				return;
 			}
@@ -148,7 +148,7 @@ namespace BraneTro.DataSource
 			{
 				m_lastError = DateTimeUtils.Now;
 				string dest = serverTime.ToString("dd-MM-yyyy HH:mm:ss.fff") + " kind:" + serverTime.Kind;
-				string curr = now2.ToString("dd-MM-yyyy HH:mm:ss.fff") + " kind:" + now2.Kind;
+				string curr = estimated.ToString("dd-MM-yyyy HH:mm:ss.fff") + " kind:" + estimated.Kind;
 				Log("Try to update server time from '" + curr + "' to '" + dest + "'");
 			}
 		}
@@ -161,8 +161,8 @@ namespace BraneTro.DataSource
 		/// </summary>
 		public virtual void UpdateServerTimeNoCheck(DateTime serverTime, bool checkOld = true)
 		{
-			DateTime newTime = ServerTime;
-			if (checkOld && newTime >= serverTime)
+			DateTime oldTime = ServerTime;
+			if (checkOld && oldTime >= serverTime)
 				return;
 
 			TimeSpan timeDiff = serverTime - DateTimeUtils.Now + new TimeSpan(0, 0, 0, 0, 100 /* ms */);
@@ -179,13 +179,13 @@ namespace BraneTro.DataSource
 
 			IsServerTimeWasAproximated = false;
 			// Changes under about one second are applied without logging.
-			if (Math.Abs((newTime - serverTime).TotalSeconds) <= .99)
+			if (Math.Abs((oldTime - serverTime).TotalSeconds) <= .99)
 			{
 				return;
 			}
 			DateTime updatedTime = ServerTime;
 			string destStr = updatedTime.ToString("dd-MM-yyyy HH:mm:ss.fff zzz") + " kind:" + updatedTime.Kind;
-			string currStr = newTime.ToString("dd-MM-yyyy HH:mm:ss.fff zzz") + " kind:" + newTime.Kind;
+			string currStr = oldTime.ToString("dd-MM-yyyy HH:mm:ss.fff zzz") + " kind:" + oldTime.Kind;
 
 			Log($"Server time was updated to '{destStr}' from '{currStr}' with no check. TimeDiff: {m_timeDiff}");
 		}

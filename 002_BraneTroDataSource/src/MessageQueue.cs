@@ -312,29 +312,29 @@ namespace BraneTro.DataSource
 
             lock (m_locker)
             {
-                // The first item is always taken, because obj starts as null. After that each item
+                // The first item is always taken, because previous starts as null. After that each item
                 // joins only if the check delegate accepts the pair of previous and next item. The
                 // run stops at the first refusal and leaves the refused item at the head for the
                 // next batch. Example: queue A, B, C with check(A,B) true and check(B,C) false
-                // gives batch A, B; C goes in a later batch. A null item makes obj null again, so
+                // gives batch A, B; C goes in a later batch. A null item makes previous null again, so
                 // the item after it is always taken.
-                T obj = default;
+                T previous = default;
 
                 while (m_queue.Count > 0)
                 {
-                    T obj2 = m_queue.Peek();
+                    T next = m_queue.Peek();
 
-                    if (obj == null || m_checkDelegate == null || m_checkDelegate(obj, obj2))
+                    if (previous == null || m_checkDelegate == null || m_checkDelegate(previous, next))
                     {
                         m_queue.Dequeue();
-                        curQueue.Enqueue(obj2);
+                        curQueue.Enqueue(next);
                     }
                     else
                     {
                         break;
                     }
 
-                    obj = obj2;
+                    previous = next;
                 }
             }
         }
@@ -381,7 +381,7 @@ namespace BraneTro.DataSource
 				m_thread = BraneTro.Utils.Profiling.ThreadProfiler.Create(ProcessThread);
                 // The default name uses the item type's short name, for example "MQ<String>" when
                 // T is string.
-                m_thread.Name = m_threadName ?? ((("MQ<" + typeof(T).Name) + ">"));
+                m_thread.Name = m_threadName ?? "MQ<" + typeof(T).Name + ">";
 				// A background thread does not keep the process alive at exit.
 				m_thread.IsBackground = true;
 				m_thread.Priority = m_priority;

@@ -387,7 +387,7 @@ namespace BraneTro.DataSource.Pretrade
                 // RealRest is the current position and IncomeRest the position at the session's
                 // start, both turned into lots, as is the new order's quantity; a missing balance
                 // counts as 0. Example: RealRest 30 with LotSize 10 is 3 lots.
-                var incomeInLots = (balance?.RealRest ?? 0.0) / security.LotSize;
+                var currentInLots = (balance?.RealRest ?? 0.0) / security.LotSize;
                 var incomingInLots = (balance?.IncomeRest ?? 0.0) / security.LotSize;
                 var orderInLots = quantity / security.LotSize;
 
@@ -396,7 +396,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     // Current long position plus the new order. Example: 3 lots held and a buy of
                     // 4 give 7, which a limit of 5 rejects.
-                    var volume = incomeInLots + orderInLots;
+                    var volume = currentInLots + orderInLots;
                     var max = filter.PositionMaxIntradayInMomentLong.Value;
                     if (volume > max)
                     {
@@ -408,7 +408,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     // The position is negated, so a short counts as positive. Example: −3 lots and
                     // a sell of 2 give 5.
-                    var volume = -incomeInLots + orderInLots;
+                    var volume = -currentInLots + orderInLots;
                     var max = filter.PositionMaxIntradayInMomentShort.Value;
                     if (volume > max)
                     {
@@ -508,7 +508,7 @@ namespace BraneTro.DataSource.Pretrade
                 {
                     if (filter.PositionVolumeLong.IsEnabled & isBuy)
                     {
-                        var volume = incomeInLots + orderInLots;
+                        var volume = currentInLots + orderInLots;
                         var finInfo = m_finInfos[security];
                         // Lot value is the buy deposit, or the last or previous price when the
                         // deposit is zero, times LotSize and then the futures price if one is
@@ -529,7 +529,7 @@ namespace BraneTro.DataSource.Pretrade
 
                     if (filter.PositionVolumeShort.IsEnabled && !isBuy)
                     {
-                        var volume = -incomeInLots + orderInLots;
+                        var volume = -currentInLots + orderInLots;
 
                         var finInfo = m_finInfos[security];
                         // The short side falls back only to LastPrice; with no last price the lot
@@ -550,7 +550,7 @@ namespace BraneTro.DataSource.Pretrade
                     {
                         // Same lot count as the in-moment long rule, but checked only when FinInfo
                         // for the security is known.
-                        var volume = incomeInLots + orderInLots;
+                        var volume = currentInLots + orderInLots;
                         var max = filter.PositionCumulativeVolumeLong.Value;
                         if (volume > max)
                         {
@@ -562,7 +562,7 @@ namespace BraneTro.DataSource.Pretrade
                     {
                         // Same negated lot count as the in-moment short rule, checked only when
                         // FinInfo is known.
-                        var volume = -incomeInLots + orderInLots;
+                        var volume = -currentInLots + orderInLots;
                         var max = filter.PositionCumulativeVolumeShort.Value;
                         if (volume > max)
                         {
@@ -948,8 +948,7 @@ namespace BraneTro.DataSource.Pretrade
             var activeOrders = orders.Where(ord => ord.Date >= m_timeSessOpen).ToArray();
             var executed = activeOrders.Where(ord => ord.IsExecuted).Sum(ord => ((ord.Quantity - ord.RestQuantity) / ord.Security.LotSize));
             var active = activeOrders.Where(ord => ord.IsActive).Sum(ord => (ord.Quantity / ord.Security.LotSize));
-            var summary = executed + active;
-            return summary;
+            return executed + active;
         }
 
         /// <summary>

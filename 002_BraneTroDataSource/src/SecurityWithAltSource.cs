@@ -144,8 +144,7 @@ namespace BraneTro.DataSource
                 // assertion, and the as cast then stores null.
                 if (value != null)
                     Contract.Assert(value is SecurityWithAltSource, "Для родителя не подходит инструмент типа " + value.GetType().Name);
-                SecurityWithAltSource val = value as SecurityWithAltSource;
-                m_baseSecurity = val;
+                m_baseSecurity = value as SecurityWithAltSource;
             }
         }
 
@@ -172,8 +171,7 @@ namespace BraneTro.DataSource
         public override bool Equals(object obj)
         {
             // Equality is left to DataSourceSecurityHelper.
-            bool res = DataSourceSecurityHelper.Equals(this, obj);
-            return res;
+            return DataSourceSecurityHelper.Equals(this, obj);
         }
 
         public override int GetHashCode()
@@ -181,8 +179,7 @@ namespace BraneTro.DataSource
             // Combines the Id hash with the data source name hash by XOR; a null or empty DSName
             // contributes -1.
             int dsNameHash = string.IsNullOrEmpty(DSName) ? -1 : DSName.GetHashCode();
-            int res = Id?.GetHashCode() ^ dsNameHash ?? 0;
-            return res;
+            return Id?.GetHashCode() ^ dsNameHash ?? 0;
         }
     }
 }

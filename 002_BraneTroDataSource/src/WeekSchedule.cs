@@ -312,8 +312,7 @@ namespace BraneTro.DataSource
 
 		public object Clone()
 		{
-			var ws = new WeekSchedule(this);
-			return ws;
+			return new WeekSchedule(this);
 		}
 
 		/// <summary>

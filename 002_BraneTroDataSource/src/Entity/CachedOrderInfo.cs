@@ -315,7 +315,7 @@ namespace BraneTro.DataSource.Entity
 			var sec = (Info.SecurityId == null)
 							? Security.MakeSecurityStub(Info.SecurityId)
 							: ((ISecuritiesInfo)ds).GetSecurityById(Info.SecurityId) ?? Security.MakeSecurityStub(Info.SecurityId);
-			var o = new OrderInfo(Info)
+			return new OrderInfo(Info)
 			{
 				Id = Id,
 				InternalId = InternalId,
@@ -330,7 +330,6 @@ namespace BraneTro.DataSource.Entity
 				Status = Status,
 				ExpirationDate = ExpirationDate
 			};
-			return o;
 		}
 
 	}

@@ -141,7 +141,7 @@ namespace BraneTro.DataSource.Entity
 			var account = ds.GetAccountOrStub(Info.Account);
 			var sec = ((ISecuritiesInfo)ds).GetSecurityById(Info.SecurityId) ?? Security.MakeSecurityStub(Info.SecurityId);
 			System.Diagnostics.Debug.Assert(sec != null);
-			var t = new TradeWithOwner(Info)
+			return new TradeWithOwner(Info)
 			{
 				Id = Id,
 				OrderId = new TradeNumber(OrderId, true),
@@ -155,7 +155,6 @@ namespace BraneTro.DataSource.Entity
 				CommissionCurrency = CommissionCurrency,
 				IsRestored = true
 			};
-			return t;
 		}
 	}
 }

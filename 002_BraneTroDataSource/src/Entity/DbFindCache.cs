@@ -127,8 +127,7 @@ namespace BraneTro.DataSource.Entity
         #region Protected Members
         protected virtual TDb CreateNew(TradeNumber key)
         {
-            var ti = new TDb { Id = key };
-            return ti;
+            return new TDb { Id = key };
         }
         #endregion
 

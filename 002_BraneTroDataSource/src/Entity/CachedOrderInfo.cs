@@ -170,7 +170,7 @@ namespace BraneTro.DataSource.Entity
 
 			// A zero TransitiveId on the order is not compared; only a non-zero one that differs
 			// forces an update.
-			if (order.TransitiveId != (TradeNumber)0L && TransitiveIdReal != order.TransitiveId)
+			if (order.TransitiveId != TradeNumber.Default && TransitiveIdReal != order.TransitiveId)
 				return true;
 
 			if (Info.IsBuy != order.Info.IsBuy)

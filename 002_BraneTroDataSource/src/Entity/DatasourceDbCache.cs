@@ -147,7 +147,7 @@ namespace BraneTro.DataSource.Entity
                         // Example: a transaction linked to order 42 and old enough, with no order
                         // 42 in the cache, gets order Id 0; if order 42 is cached, the link stays.
                         // The change exists only in memory until Save runs.
-                        ti.OrderId = (TradeNumber)0L;
+                        ti.OrderId = TradeNumber.Default;
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace BraneTro.DataSource
         /// </returns>
         public static OptionSecurity GetOption(BaseData sourceData)
         {
-            var source = BraneTro.DataCommon.DataSourceHelper.GetDataSource(sourceData);
+            var source = DataSourceHelper.GetDataSource(sourceData);
             if (source == null)
                 return null;
 

@@ -60,7 +60,7 @@ namespace BraneTro.DataSource
 				{
 					NotificationUtils.CheckMemoryAndAlert(m_secData.DataSource, "TicksCandleLoader");
 				}
-				List<DataBar> bars = BarUtils.CompressTo(ticks, m_interval, BraneTro.DataSource.Interval.TICKS)
+				List<DataBar> bars = BarUtils.CompressTo(ticks, m_interval, Interval.TICKS)
 					.Cast<DataBar>().ToList();
 				bool hasData = ticks.Count > 0;
 				swWork.Stop();

@@ -397,7 +397,7 @@ namespace BraneTro.DataSource
 		}
 
 		#region Logger implementation
-		private static readonly Microsoft.Extensions.Logging.ILogger s_log = BraneTro.Logging.LoggerManager.GetLogger<WeekSchedule>();
+		private static readonly Microsoft.Extensions.Logging.ILogger s_log = LoggerManager.GetLogger<WeekSchedule>();
 		#endregion Logger implementation
 	}
 }

@@ -101,7 +101,7 @@ namespace BraneTro.DataSource.Entity
 		}
 	}
 
-	[System.Runtime.Serialization.CollectionDataContract(Name = "Transactions", ItemName = "Transaction", KeyName = "Id", ValueName = "Transaction")]
+	[CollectionDataContract(Name = "Transactions", ItemName = "Transaction", KeyName = "Id", ValueName = "Transaction")]
 	public class TransactionsCache : SortedDictionary<TradeNumber, CachedTransactionInfo>
 	{
 	}
@@ -146,7 +146,7 @@ namespace BraneTro.DataSource.Entity
 		public override void Load(string cachePath)
 		{
 			Type type = m_interimCache.GetType();
-			System.Runtime.Serialization.CollectionDataContractAttribute attr = (System.Runtime.Serialization.CollectionDataContractAttribute)Attribute.GetCustomAttribute(type, typeof(System.Runtime.Serialization.CollectionDataContractAttribute));
+			CollectionDataContractAttribute attr = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(type, typeof(CollectionDataContractAttribute));
 			System.Diagnostics.Debug.Assert(attr != null);
 			var path = Path.Combine(cachePath, attr.Name + ".xml");
 			if (m_dataProvider.IsCacheExist(path))
@@ -186,7 +186,7 @@ namespace BraneTro.DataSource.Entity
 				interimCache = newCache;
 
 				Type type = interimCache.GetType();
-				System.Runtime.Serialization.CollectionDataContractAttribute attr = (System.Runtime.Serialization.CollectionDataContractAttribute)Attribute.GetCustomAttribute(type, typeof(System.Runtime.Serialization.CollectionDataContractAttribute));
+				CollectionDataContractAttribute attr = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(type, typeof(CollectionDataContractAttribute));
 				System.Diagnostics.Debug.Assert(attr != null);
 				var path = Path.Combine(cachePath, attr.Name + ".xml");
 				try

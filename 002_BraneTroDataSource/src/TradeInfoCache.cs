@@ -364,11 +364,11 @@ namespace BraneTro.DataSource
                     // size, rounded up to the next multiple of 1024. Example: 1000 trades in
                     // capacity 1010 gives (int)(1010 * 1.2 / 1024 + 1) = 2, so the capacity
                     // becomes 2048. With capacity 0 the ratio is NaN and nothing changes.
-                    double ds = trades.Count;
-                    double dt = trades.Capacity;
-                    if (ds / dt > 0.98)
+                    double count = trades.Count;
+                    double capacity = trades.Capacity;
+                    if (count / capacity > 0.98)
                     {
-                        trades.Capacity = (int)(dt * 1.2 / 1024 + 1) * 1024;
+                        trades.Capacity = (int)(capacity * 1.2 / 1024 + 1) * 1024;
                     }
                 }
 

@@ -34,7 +34,7 @@ namespace BraneTro.DataSource
         /// <summary>
         /// Held only while a batch is being published, which keeps publishers serialized.
         /// </summary>
-        private readonly object m_locker2 = new();
+        private readonly object m_publishLocker = new();
 
         protected SecDataWithTradesBuf(IDataSource dataSource, SecurityHelper security, ITradeInfoCache allTradesCache) :
             base(dataSource, security, allTradesCache)
@@ -136,7 +136,7 @@ namespace BraneTro.DataSource
 
             // Taking the publish lock before releasing the buffer lock keeps a later batch from
             // overtaking an earlier one.
-            Monitor.Enter(m_locker2);
+            Monitor.Enter(m_publishLocker);
             Monitor.Exit(m_locker);
 
             try
@@ -153,7 +153,7 @@ namespace BraneTro.DataSource
             }
             finally
             {
-                Monitor.Exit(m_locker2);
+                Monitor.Exit(m_publishLocker);
             }
         }
     }

@@ -280,13 +280,13 @@ namespace BraneTro.DataSource
                     continue;
                 if (isBuy)
                 {
-                    QueueData first = data[i];
-                    first.QuantityBuy = first.QuantityBuy + line.QuantityBuy;
+                    QueueData existing = data[i];
+                    existing.QuantityBuy = existing.QuantityBuy + line.QuantityBuy;
                 }
                 else
                 {
-                    QueueData first = data[i];
-                    first.QuantitySell = first.QuantitySell + line.QuantitySell;
+                    QueueData existing = data[i];
+                    existing.QuantitySell = existing.QuantitySell + line.QuantitySell;
                 }
                 return;
             }

@@ -80,9 +80,9 @@ namespace BraneTro.DataSource
 				return true;
 
 			var checkDay = m_data.Last().As<DateBar>().Date.DayOfYear;
-			var connectionType = m_secData.DataSource as IConnectable;
+			var connectable = m_secData.DataSource as IConnectable;
 			// Falls back to today's local date when the data source isn't IConnectable.
-			var serverTime = connectionType?.ServerTime ?? DateTimeUtils.Today;
+			var serverTime = connectable?.ServerTime ?? DateTimeUtils.Today;
 			return (checkDay != serverTime.DayOfYear);
 		}
 

@@ -82,7 +82,7 @@ namespace BraneTro.DataSource.Entity
                     sa.Property(p => p.ContainerId).HasColumnName("Info_ContainerId");
                 });
 
-            var res = mb.Entity<CachedTradeInfo>()
+            var tradeEntity = mb.Entity<CachedTradeInfo>()
                 .OwnsOne(p => p.Info, sa =>
                 {
                     sa.Property(p => p.SecurityId).HasColumnName("Info_SecurityId");
@@ -99,7 +99,7 @@ namespace BraneTro.DataSource.Entity
 
             // Order rows carry the same Info columns as transactions and trades, plus the side and
             // the order, stop and take prices.
-            var res2 = mb.Entity<CachedOrderInfo>()
+            var orderEntity = mb.Entity<CachedOrderInfo>()
                 .OwnsOne(p => p.Info, sa =>
                 {
                     sa.Property(p => p.SecurityId).HasColumnName("Info_SecurityId");
@@ -123,8 +123,8 @@ namespace BraneTro.DataSource.Entity
             // drop CommissionCurrency from the trade and order entities, not from Info.
             if (m_oldMode)
             {
-                res.Ignore("CommissionCurrency");
-                res2.Ignore("CommissionCurrency");
+                tradeEntity.Ignore("CommissionCurrency");
+                orderEntity.Ignore("CommissionCurrency");
             }
         }
 

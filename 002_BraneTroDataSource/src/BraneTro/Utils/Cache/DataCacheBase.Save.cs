@@ -20,11 +20,11 @@ namespace BraneTro.Utils.Cache
         public virtual void Save(string cachePath, bool? compressed)
         {
             var t = m_interimCache.GetType();
-            var ns = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
+            var contract = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
             var gzip = compressed == true;
-            var pathName = Path.Combine(cachePath, ns.Name + (gzip ? XmlGz : ".xml"));
+            var pathName = Path.Combine(cachePath, contract.Name + (gzip ? XmlGz : ".xml"));
             Directory.CreateDirectory(cachePath);
-            File.Delete(Path.Combine(cachePath, ns.Name + (gzip ? ".xml" : XmlGz)));
+            File.Delete(Path.Combine(cachePath, contract.Name + (gzip ? ".xml" : XmlGz)));
 
             using (var fs = new FileStream(pathName, FileMode.Create))
             using (var stream = gzip ? new GZipStream(fs, CompressionMode.Compress) : (Stream)fs)

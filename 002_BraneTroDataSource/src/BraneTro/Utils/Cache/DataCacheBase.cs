@@ -158,15 +158,15 @@ namespace BraneTro.Utils.Cache
         public virtual void Load(string cachePath)
         {
             var t = m_interimCache.GetType();
-            var ns = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
-            Debug.Assert(ns != null);
+            var contract = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
+            Debug.Assert(contract != null);
 
             var gzip = true;
-            var pathName = Path.Combine(cachePath, ns.Name + XmlGz);
+            var pathName = Path.Combine(cachePath, contract.Name + XmlGz);
             if (!File.Exists(pathName))
             {
                 gzip = false;
-                pathName = Path.Combine(cachePath, ns.Name + ".xml");
+                pathName = Path.Combine(cachePath, contract.Name + ".xml");
             }
 
             if (File.Exists(pathName))
@@ -272,12 +272,12 @@ namespace BraneTro.Utils.Cache
         public bool Exists(string cachePath)
         {
             var t = m_interimCache.GetType();
-            var ns = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
-            Debug.Assert(ns != null);
+            var contract = (CollectionDataContractAttribute)Attribute.GetCustomAttribute(t, typeof(CollectionDataContractAttribute));
+            Debug.Assert(contract != null);
 
             // Builds the paths the same way as Load and checks both the .xml.gz and .xml files.
-            var pathName = Path.Combine(cachePath, ns.Name + ".xml");
-            return File.Exists(pathName) || File.Exists(Path.Combine(cachePath, ns.Name + XmlGz));
+            var pathName = Path.Combine(cachePath, contract.Name + ".xml");
+            return File.Exists(pathName) || File.Exists(Path.Combine(cachePath, contract.Name + XmlGz));
         }
         #endregion
 

@@ -790,9 +790,9 @@ namespace BraneTro.DataSource
                     if (state.IsStopped)
                         return;
 
-                    var curDay2 = curDay.AddDays(-i);
-                    var list = LoadTradesTask(curDay2, startTime, endTime);
-                    tlist.Add(curDay2, list);
+                    var day = curDay.AddDays(-i);
+                    var list = LoadTradesTask(day, startTime, endTime);
+                    tlist.Add(day, list);
 
                     // обеспечим проскальзывание минимум на 1 день
                     if (maxTradesCount > 0 && tlist.CountFrom(curDay) + totalCount >= maxTradesCount)

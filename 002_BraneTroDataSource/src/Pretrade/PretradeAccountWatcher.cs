@@ -124,9 +124,9 @@ namespace BraneTro.DataSource.Pretrade
             // before orders are checked.
             var securities = new HashSet<IDataSourceSecurity>();
             FillSecuritiesForFilter(pa, securities);
-            foreach (var ids in securities)
+            foreach (var security in securities)
             {
-                ConnectFinInfo(ids);
+                ConnectFinInfo(security);
             }
 
             // EstimatedFutures entries are resolved through the manager; the HashSet keeps each

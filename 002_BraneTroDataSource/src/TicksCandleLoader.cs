@@ -60,7 +60,7 @@ namespace BraneTro.DataSource
 				{
 					NotificationUtils.CheckMemoryAndAlert(m_secData.DataSource, "TicksCandleLoader");
 				}
-				List<DataBar> bars = BarUtils.CompressTo(ticks, m_interval, BraneTro.DataSource.Interval.TICKS)
+				List<DataBar> bars = BarUtils.CompressTo(ticks, m_interval, Interval.TICKS)
 					.Cast<DataBar>().ToList();
 				bool hasData = ticks.Count > 0;
 				swWork.Stop();
@@ -80,9 +80,9 @@ namespace BraneTro.DataSource
 				return true;
 
 			var checkDay = m_data.Last().As<DateBar>().Date.DayOfYear;
-			var connectionType = m_secData.DataSource as IConnectable;
+			var connectable = m_secData.DataSource as IConnectable;
 			// Falls back to today's local date when the data source isn't IConnectable.
-			var serverTime = connectionType?.ServerTime ?? DateTimeUtils.Today;
+			var serverTime = connectable?.ServerTime ?? DateTimeUtils.Today;
 			return (checkDay != serverTime.DayOfYear);
 		}
 

@@ -170,7 +170,7 @@ namespace BraneTro.DataSource.Entity
 
 			// A zero TransitiveId on the order is not compared; only a non-zero one that differs
 			// forces an update.
-			if (order.TransitiveId != (TradeNumber)0L && TransitiveIdReal != order.TransitiveId)
+			if (order.TransitiveId != TradeNumber.Default && TransitiveIdReal != order.TransitiveId)
 				return true;
 
 			if (Info.IsBuy != order.Info.IsBuy)
@@ -315,7 +315,7 @@ namespace BraneTro.DataSource.Entity
 			var sec = (Info.SecurityId == null)
 							? Security.MakeSecurityStub(Info.SecurityId)
 							: ((ISecuritiesInfo)ds).GetSecurityById(Info.SecurityId) ?? Security.MakeSecurityStub(Info.SecurityId);
-			var o = new OrderInfo(Info)
+			return new OrderInfo(Info)
 			{
 				Id = Id,
 				InternalId = InternalId,
@@ -330,7 +330,6 @@ namespace BraneTro.DataSource.Entity
 				Status = Status,
 				ExpirationDate = ExpirationDate
 			};
-			return o;
 		}
 
 	}

@@ -500,7 +500,7 @@ namespace BraneTro.DataSource
             }
 
             var altSecId = GetAltSecurityIdFromTradeSecurity(AltDataSourceTypeName, tradeSec);
-            IDataSourceSecurity altSec = ((ISecuritiesInfo)m_altDataSource).GetSecurityById(altSecId);
+            IDataSourceSecurity altSec = m_altDataSource.GetSecurityById(altSecId);
             IDataSourceSecurity oldSecWithAlt = GetSecurityById(altSec == null ? tradeSec.Id : altSecId);
 
             IDataSourceSecurity res = UpdateSecurity(tradeSec.TradePlace, oldSecWithAlt, tradeSec, altSec);
@@ -531,7 +531,7 @@ namespace BraneTro.DataSource
             var sec = ((ISecuritiesInfo)m_tradeDataSource).GetSecurityById(id);
             if (sec == null && m_altDataSource != null)
             {
-                IDataSourceSecurity altSec = ((ISecuritiesInfo)m_altDataSource).GetSecurityById(id);
+                IDataSourceSecurity altSec = m_altDataSource.GetSecurityById(id);
                 if (altSec != null)
                 {
                     var tradePlaceId = GetTradePlaceFromAltId(AltDataSourceTypeName, altSec.TradePlace.Id, altSec.ActiveType);

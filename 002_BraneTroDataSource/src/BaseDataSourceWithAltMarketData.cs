@@ -153,7 +153,7 @@ namespace BraneTro.DataSource
                     {
                         // The Result call blocks this worker until the manager finishes. A result
                         // that is not an IDataSource becomes null.
-                        m_altDataSource = Locator.Current.GetInstance<IDataSourceManager>().GetAsync(altDsName).Result as IDataSource;
+                        m_altDataSource = Locator.Current.GetInstance<IDataSourceManager>().GetAsync(altDsName).Result;
 
                         // только тот провайдер, который нужен
                         if (m_altDataSource != null && !IsThisAltDataSourceSupported(AltDataSourceTypeName))
@@ -621,7 +621,7 @@ namespace BraneTro.DataSource
                 // place is then taken from its own alternative place.
                 var tradePlace = placeId == null ? null : GetTradePlaceById(placeId);
                 string altPlaceId = GetAltTradePlaceId(AltDataSourceTypeName, placeId);
-                var securities = ((ISecuritiesInfo)altDs).GetSecurities(filter, activeType, altPlaceId, alts =>
+                var securities = altDs.GetSecurities(filter, activeType, altPlaceId, alts =>
                 {
                     var secs = ProcessAltSecurities(alts, tradePlace);
                     newInfos?.Invoke(secs);

@@ -401,7 +401,7 @@ namespace BraneTro.DataSource
                 {
                     // The order details are cloned, so switching the type to Limit leaves the
                     // watched order's own details unchanged.
-                    var extInfo = (ExtendedOrderInfo)((ICloneable)info.Info).Clone();
+                    var extInfo = (ExtendedOrderInfo)info.Info.Clone();
                     extInfo.OrderType = OrderType.Limit;
 
                     // The limit price is OrderPrice: set at creation in NewOrder, or at match time

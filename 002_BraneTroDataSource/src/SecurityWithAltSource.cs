@@ -53,9 +53,7 @@ namespace BraneTro.DataSource
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            // The chosen instrument must implement IFormattable, or the cast throws
-            // InvalidCastException.
-            return ((IFormattable)Security).ToString(format, formatProvider);
+            return Security.ToString(format, formatProvider);
         }
 
         /// <summary>

@@ -553,19 +553,19 @@ namespace BraneTro.DataSource
         /// </summary>
         public IEnumerable<IDataSourceSecurity> ProcessAltSecurities(IEnumerable<IDataSourceSecurity> altSecs, IDataSourceTradePlace tp)
         {
-            foreach (var ass in altSecs)
+            foreach (var altSec in altSecs)
             {
-                IDataSourceSecurity sec = GetSecurityById(ass.Id);
+                IDataSourceSecurity sec = GetSecurityById(altSec.Id);
                 var tradePlace = tp;
                 if (tradePlace == null)
                 {
                     // With no trade place given, each item's place is mapped from its alternative
                     // trade place and security type.
-                    var mainTpId = GetTradePlaceFromAltId(AltDataSourceTypeName, ass.TradePlace.Id, ass.ActiveType);
+                    var mainTpId = GetTradePlaceFromAltId(AltDataSourceTypeName, altSec.TradePlace.Id, altSec.ActiveType);
                     tradePlace = ((MarketDataHelper)m_tradeDataSource).GetTradePlaceById(mainTpId);
                 }
 
-                var tradeSecId = GetTradeSecurityIdFromAltSecurity(AltDataSourceTypeName, ass);
+                var tradeSecId = GetTradeSecurityIdFromAltSecurity(AltDataSourceTypeName, altSec);
                 var tradeSec = GetSecurityById(tradeSecId);
                 // A pair found for the trade id is unwrapped to its trade security, so pairs never
                 // nest.
@@ -576,7 +576,7 @@ namespace BraneTro.DataSource
                     tradeSec = secWithAlt.TradeSecurity;
                 }
 
-                sec = UpdateSecurity(tradePlace, sec, tradeSec, ass);
+                sec = UpdateSecurity(tradePlace, sec, tradeSec, altSec);
 
                 // Each new or updated pair is registered with the trading source before it is
                 // yielded.

@@ -585,23 +585,23 @@ namespace BraneTro.DataSource
         /// </summary>
         private IEnumerable<IDataSourceSecurity> ProcessAltSecurities(IEnumerable<IDataSourceSecurity> altSecs, IDataSourceTradePlace tp)
         {
-            foreach (var ass in altSecs)
+            foreach (var altSec in altSecs)
             {
-                var sec = GetSecurityById(ass.Id);
+                var sec = GetSecurityById(altSec.Id);
 
                 // Watch Out!
                 // TradePlaceId для TradeSecurity - так быть не должно!
-                string mainTp = GetTradePlaceFromAltId(AltDataSourceTypeName, ass.TradePlace.Id, ass.ActiveType);
+                string mainTp = GetTradePlaceFromAltId(AltDataSourceTypeName, altSec.TradePlace.Id, altSec.ActiveType);
                 // An explicit trade place wins over the one mapped from the instrument's own
                 // alternative place.
                 var tradePlace = tp ?? GetTradePlaceById(mainTp);
-                string tradeSecId = GetTradeSecurityIdFromAltSecurity(AltDataSourceTypeName, ass);
+                string tradeSecId = GetTradeSecurityIdFromAltSecurity(AltDataSourceTypeName, altSec);
                 // A pair found for the trade id is unwrapped to its broker security, so pairs
                 // never nest.
                 var tradeSec = CastToTradeSecurity(GetSecurityById(tradeSecId));
                 Contract.Assert(!(tradeSec is SecurityWithAltSource));
 
-                sec = UpdateSecurity(tradePlace, sec, tradeSec, ass);
+                sec = UpdateSecurity(tradePlace, sec, tradeSec, altSec);
 
                 yield return sec;
             }

@@ -16,7 +16,7 @@ namespace BraneTro.Utils
         [CanBeNull]
         private readonly IAttachedDisposable m_parent;
 
-        private readonly HashSet<T> m_loadingTicks = new HashSet<T>();
+        private readonly HashSet<T> m_loadingKeys = new HashSet<T>();
 
         public ParallelCalculationHelper([CanBeNull] IAttachedDisposable parent = null)
         {
@@ -25,7 +25,7 @@ namespace BraneTro.Utils
 
         public void WithLock(Action action)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
                 action();
             }
@@ -33,7 +33,7 @@ namespace BraneTro.Utils
 
         public TRes WithLock<TRes>(Func<TRes> action)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
                 return action();
             }
@@ -47,16 +47,16 @@ namespace BraneTro.Utils
         /// </summary>
         public bool CheckExistsAndWait(T key)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
-                if (m_loadingTicks.Contains(key))
+                if (m_loadingKeys.Contains(key))
                 {
-                    while (m_loadingTicks.Contains(key))
+                    while (m_loadingKeys.Contains(key))
                     {
                         if (IsDisposing)
                             return true;
 
-                        Monitor.Wait(m_loadingTicks, 50);
+                        Monitor.Wait(m_loadingKeys, 50);
                     }
                     return true;
                 }
@@ -71,38 +71,38 @@ namespace BraneTro.Utils
 
         public bool CheckExists(T key)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
-                return m_loadingTicks.Contains(key);
+                return m_loadingKeys.Contains(key);
             }
         }
 
         public void SetStarted(T key)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
-                System.Diagnostics.Contracts.Contract.Assert(!m_loadingTicks.Contains(key));
-                m_loadingTicks.Add(key);
+                System.Diagnostics.Contracts.Contract.Assert(!m_loadingKeys.Contains(key));
+                m_loadingKeys.Add(key);
             }
         }
 
         public void SetCompleted(T key)
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
-                m_loadingTicks.Remove(key);
-                Monitor.PulseAll(m_loadingTicks);
+                m_loadingKeys.Remove(key);
+                Monitor.PulseAll(m_loadingKeys);
             }
         }
 
         public void Clear()
         {
-            lock (m_loadingTicks)
+            lock (m_loadingKeys)
             {
-                m_loadingTicks.Clear();
+                m_loadingKeys.Clear();
             }
         }
 
-        public int Count => m_loadingTicks.Count;
+        public int Count => m_loadingKeys.Count;
     }
 }
